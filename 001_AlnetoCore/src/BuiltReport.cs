@@ -1,0 +1,3 @@
+namespace Alneto.Core;
+
+public sealed record BuiltReport(string Markdown, string Html);

@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Alneto.Core;
+
+/// <summary>Answers confirmation prompts from the terminal.</summary>
+internal sealed class ConsoleConfirmer : IConfirmer
+{
+    /// <summary>Asks the user on the terminal (no answer when input is redirected).</summary>
+    public bool Confirm(string prompt)
+    {
+        if (Console.IsInputRedirected) return false;
+        Console.Write(prompt + " [y/N] ");
+        var answer = Console.ReadLine();
+        return answer != null
+               && answer.Trim().Equals("y", StringComparison.OrdinalIgnoreCase);
+    }
+}
+
+/// <summary>Command-line front end, for scripts and headless use of the same checks.</summary>
+internal class Program
+{
+    /// <summary>The running version, with a build number of at least zero.</summary>
+    internal static Version CurrentVersion()
+    {
+        var version = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0, 0);
+        return new Version(version.Major, version.Minor, Math.Max(0, version.Build));
+    }
+
+    internal static void PrintUsbResult(UsbScanResult result)
+    {
+        Console.WriteLine($"[{result.Verdict}] {result.Message}");
+        foreach (string warning in result.Warnings)
+            Console.WriteLine("  ! " + warning);
+    }
+
+    internal static string OnOff(bool? value)
+    {
+        if (value.HasValue) return value.Value ? "on" : "OFF";
+        return "unknown (may need Administrator)";
+    }
+
+    private static bool Gated(FeatureGate gate, string feature)
+    {
+        var result = gate.Check(feature);
+        if (!result.Allowed) { Console.Error.WriteLine(result.Message); return true; }
+        if (result.Warning != null) Console.WriteLine($"Warning: {result.Warning}");
+        return false;
+    }
+
+    private static AssessmentData Gather(AuditLog audit, IReadOnlyList<BehaviorAlert>? alerts = null) =>
+        new AssessmentRunner(new PowerShellRunner(), audit, new WindowsRegistryReader(), null)
+            .Run(alerts);
+
+    private static string? Flag(string[] args, string name)
+    {
+        int index = Array.IndexOf(args, name);
+        if (index < 0 || index + 1 >= args.Length) return null;
+        return args[index + 1];
+    }
+
+    /// <summary>Polls for suspicious behaviour (and, optionally, file activity in a folder) until the time runs out or Ctrl+C.</summary>
+    private static List<BehaviorAlert> Watch(AuditLog audit, int seconds, string? folder, bool print)
+    {
+        var alerts = new List<BehaviorAlert>();
+        var monitor = new BehaviorMonitor(new PowerShellRunner(), audit, null, null);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
+
+        void Add(BehaviorAlert alert)
+        {
+            lock (alerts) alerts.Add(alert);
+            if (print) Console.WriteLine($"[{alert.Severity}] {alert.Rule}: {alert.Description}");
+        }
+
+        ConsoleCancelEventHandler onCancel = (_, e) => { e.Cancel = true; cts.Cancel(); };
+        Console.CancelKeyPress += onCancel;
+        FileActivityWatcher? watcher = null;
+        try
+        {
+            if (folder != null)
+                watcher = new FileActivityWatcher(folder, new RansomwareHeuristic(null, 40), alert =>
+                {
+                    Add(alert);
+                    audit.Write("behavior.alert", alert.Severity.ToString(), new Dictionary<string, string>
+                    {
+                        ["rule"] = alert.Rule,
+                        ["folder"] = folder,
+                    });
+                });
+
+            monitor.Poll();
+            if (print)
+                Console.WriteLine($"Watching for {seconds}s{(folder == null ? "" : " and " + folder)} (Ctrl+C to stop)...");
+
+            while (!cts.IsCancellationRequested)
+            {
+                if (cts.Token.WaitHandle.WaitOne(2000)) break;
+                foreach (var alert in monitor.Poll()) Add(alert);
+            }
+        }
+        finally
+        {
+            Console.CancelKeyPress -= onCancel;
+            watcher?.Dispose();
+        }
+        return alerts;
+    }
+
+    /// <summary>Shows the exact masked text first and sends it to the AI provider only when confirmed.</summary>
+    private static async Task<string?> ExplainAsync(AuditLog audit, ConsoleConfirmer confirmer,
+        AssessmentData data, RiskResult risk)
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(90) };
+        var provider = AiProviderFactory.FromEnvironment(http, null);
+        if (provider == null)
+        {
+            Console.Error.WriteLine("No AI provider configured. Set ANTHROPIC_API_KEY (or OPENAI_API_KEY and ALNETO_AI_MODEL).");
+            return null;
+        }
+
+        string payload = AiAnalyzer.BuildPayload(data, risk, new Redactor(null, null));
+        Console.WriteLine($"----- This exact text would be sent to {provider.Name} -----");
+        Console.WriteLine(payload);
+        Console.WriteLine("----- end (user and computer names are masked; no file contents are included) -----");
+
+        if (!confirmer.Confirm($"Send this text to {provider.Name} for an explanation?"))
+        {
+            audit.Write("ai.analysis", "declined", new Dictionary<string, string>
+            {
+                ["provider"] = provider.Name,
+            });
+            Console.WriteLine("Not sent.");
+            return null;
+        }
+        return await new AiAnalyzer(provider, audit).AnalyzeAsync(payload, default);
+    }
+
+    private static WebProtection Web(AuditLog audit, string home) =>
+        new WebProtection(new PowerShellRunner(), audit, Path.Combine(home, "webprotection"), null, null, null);
+
+    private static ChangeJournal Journal(AuditLog audit, string home)
+    {
+        var journal = new ChangeJournal(Path.Combine(home, "changes"), audit, null);
+        ProtectionWiring.RegisterAll(journal, new PowerShellRunner(), audit, new WindowsRegistryWriter());
+        return journal;
+    }
+
+    private static bool NameMatchesArgument(string[] args, string name) =>
+        name.Replace(" ", "").Equals(args[3].Replace("-", ""), StringComparison.OrdinalIgnoreCase);
+
+    private static void Step(string status, string what, ref CheckCounts counts)
+    {
+        Console.WriteLine("[" + status + "] " + what);
+        if (status == "FAIL") counts.Failures++;
+    }
+
+    private struct CheckCounts
+    {
+        public int Failures;
+    }
+}
