@@ -167,7 +167,7 @@ public sealed class AiAnalyzer
         var sb = new StringBuilder();
         sb.AppendLine($"Risk score: {score.Score}/100 ({score.Band})");
         sb.AppendLine("Score contributions:");
-        foreach (var c in score.Contributions.Take(15)) sb.AppendLine($"- [{c.Category}] +{c.Points}: {c.Reason}");
+        foreach (var c in score.Contributions.Take(15)) sb.AppendLine($"- [{c.Source}] +{c.Points}: {c.Detail}");
         if (score.Unknown.Count > 0) sb.AppendLine("Could not check: " + string.Join("; ", score.Unknown));
         if (d.Threats.Count > 0)
         {

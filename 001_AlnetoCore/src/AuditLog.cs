@@ -49,7 +49,7 @@ public sealed class AuditLog
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
     }
 
-    public void Write(string action, string outcome, IDictionary<string, string>? details = null)
+    public void Write(string action, string outcome, Dictionary<string, string>? details = null)
     {
         var body = JsonSerializer.Serialize(new Dictionary<string, object?>
         {

@@ -50,7 +50,7 @@ public sealed class AutoStart : IUndoHandler
 
         return _journal.Apply(FeatureId, "Start ALNETO in the tray at sign-in",
             "run", original, cmd,
-            applyAction: () => _reg.SetValue(Hive, RunKey, ValueName, cmd, "String"),
+            apply: () => _reg.SetValue(Hive, RunKey, ValueName, cmd, "String"),
             verify: () => string.Equals(Current(), cmd, StringComparison.OrdinalIgnoreCase));
     }
 
@@ -63,7 +63,7 @@ public sealed class AutoStart : IUndoHandler
         }
         return _journal.Apply(FeatureId, "Stop starting ALNETO at sign-in",
             "run", original, null,
-            applyAction: () => _reg.DeleteValue(Hive, RunKey, ValueName),
+            apply: () => _reg.DeleteValue(Hive, RunKey, ValueName),
             verify: () => Current() is null);
     }
 

@@ -147,7 +147,7 @@ public sealed class FirewallManager : IUndoHandler
             throw new OperationCanceledException("Change declined; nothing was modified.");
         }
         return _journal.Apply(FeatureId, "Firewall: turn on " + name + " profile", "profile:" + name,
-            before: "False", applied: "True",
+            original: "False", applied: "True",
             apply: () => Run("Set-NetFirewallProfile -Profile " + name + " -Enabled True -ErrorAction Stop"),
             verify: () =>
             {
@@ -186,7 +186,7 @@ public sealed class FirewallManager : IUndoHandler
         }
         string id = Guid.NewGuid().ToString("N");
         string display = PowerShellRunner.Quote("ALNETO block: " + file);
-        return _journal.Apply(FeatureId, "Firewall: block " + file, "block:" + full, before: null, applied: id,
+        return _journal.Apply(FeatureId, "Firewall: block " + file, "block:" + full, original: null, applied: id,
             apply: () =>
             {
                 foreach (var (dir, dn) in new[] { ("out", "Outbound"), ("in", "Inbound") })

@@ -12,14 +12,3 @@ public sealed record RemediationAction(
     string Name,
     string Path);
 
-/// <summary>Which kind of remediation step this is.</summary>
-public enum RemediationKind
-{
-    ReplaceWinlogonUserinit,
-    RemoveUserRunEntry,
-    RemoveMachineRunEntry,
-    QuarantineDirectory,
-    ReplaceGuidFromConfig,
-    MoveToQuarantine,
-    RemoveHidingLayer,
-}

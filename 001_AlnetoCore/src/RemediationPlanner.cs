@@ -13,7 +13,7 @@ public sealed record PlanResult(RemediationAction? Action, string? ManualReason,
 ///  • Registry Run key → Remove value (RemediationKind.RunValue)
 ///  • Startup folder → move the file (RemediationKind.StartupFile)
 ///  • Scheduled task → disable it (RemediationKind.ScheduledTask)
-///  • Image File Execution Options debugger → remove that one value (RemediationKind.Debugger)
+///  • Image File Execution Options debugger → remove that one value (RemediationKind.IfeoDebugger)
 /// Winlogon, AppInit_DLLs and every other source → ManualReason.
 /// </summary>
 public static class RemediationPlanner
@@ -24,14 +24,14 @@ public static class RemediationPlanner
         // Location is the folder path, Name the file.
         "Startup folder" => new PlanResult(
             Action: new RemediationAction(RemediationKind.StartupFile, Hive: "", SubKey: "", Name: item.Name,
-                StartupFile: System.IO.Path.Combine(item.Location, item.Name)),
+                Path: System.IO.Path.Combine(item.Location, item.Name)),
             ManualReason: null,
             Summary: $"Move '{item.Name}' out of the Startup folder"),
         "Scheduled task" => new PlanResult(
-            Action: new RemediationAction(RemediationKind.ScheduledTask, Hive: "", SubKey: item.Location, Name: item.Name, StartupFile: null),
+            Action: new RemediationAction(RemediationKind.ScheduledTask, Hive: "", SubKey: item.Location, Name: item.Name, Path: null),
             ManualReason: null,
             Summary: $"Disable the scheduled task '{item.Name}'"),
-        "Image File Execution Options" => Registry(item, RemediationKind.Debugger, "Debugger",
+        "Image File Execution Options" => Registry(item, RemediationKind.IfeoDebugger, "Debugger",
             "Remove the debugger setting for " + item.Name),
         "Winlogon" or "AppInit_DLLs" => ManualOnly(item,
             "This is a core Windows logon setting. A wrong change can stop Windows from starting properly, so ALNETO will not change it. Investigate it manually (or with Microsoft support) and consider a full Defender offline scan."),
@@ -46,7 +46,7 @@ public static class RemediationPlanner
         int sep = item.Location.IndexOf('\\');
         if (sep <= 0) return ManualOnly(item, "ALNETO does not know how to change this kind of entry safely.");
         return new PlanResult(
-            Action: new RemediationAction(kind, Hive: item.Location[..sep], SubKey: item.Location[(sep + 1)..], Name: valueName, StartupFile: null),
+            Action: new RemediationAction(kind, Hive: item.Location[..sep], SubKey: item.Location[(sep + 1)..], Name: valueName, Path: null),
             ManualReason: null,
             Summary: summary);
     }

@@ -55,7 +55,7 @@ public static class RiskScorer
 
         // 4. Behaviour (capped).
         int bh = 0, bm = 0;
-        foreach (var a in i.Alerts.Where(a => a.Severity != Severity.None))
+        foreach (var a in i.Alerts.Where(a => a.Severity != Severity.Low))
         {
             if (a.Severity == Severity.High && bh < 45) { bh += 15; c.Add(new("Behaviour", 15, $"{a.Rule}: {a.Description}")); }
             else if (a.Severity == Severity.Medium && bm < 18) { bm += 6; c.Add(new("Behaviour", 6, $"{a.Rule}: {a.Description}")); }
@@ -86,9 +86,9 @@ public static class RiskScorer
         // Every item has been collected: clamp once at the end so the parts can still surface.
         int total = System.Math.Min(100, c.Sum(x => x.Points));
         var band = total < 15 ? RiskBand.Low
-            : total < 35 ? RiskBand.Guarded
-            : total < 60 ? RiskBand.Elevated
-            : RiskBand.High;
+            : total < 35 ? RiskBand.Moderate
+            : total < 60 ? RiskBand.High
+            : RiskBand.Critical;
 
         // The biggest contribution first, ties in discovery order (OrderByDescending is a stable sort).
         return new RiskResult(total, band, c.OrderByDescending(x => x.Points).ToList(), unknown);

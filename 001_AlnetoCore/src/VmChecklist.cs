@@ -194,7 +194,7 @@ public sealed class VmChecklist
                 var confirmer = new ScriptedConfirmer(false);
                 try
                 {
-                    store.Quarantine(samplePath, confirmer, source: "vm-test");
+                    store.Quarantine(samplePath, confirmer, reason: "vm-test");
                     return (CheckOutcome.Fail, "ALNETO quarantined the file although the answer was No.");
                 }
                 catch (OperationCanceledException) { }
@@ -210,7 +210,7 @@ public sealed class VmChecklist
                                         "Needs the sample from V04.");
             else Step("V07", "Quarantine answered YES moves the file under an inert name", () =>
             {
-                entry = store.Quarantine(samplePath, new ScriptedConfirmer(true), source: "vm-test");
+                entry = store.Quarantine(samplePath, new ScriptedConfirmer(true), reason: "vm-test");
                 if (File.Exists(samplePath))
                     return (CheckOutcome.Fail, "The original file is still in place after quarantine.");
                 var qdir = Path.Combine(home, "quarantine");
@@ -247,7 +247,7 @@ public sealed class VmChecklist
                 Skip("V09", "Tampered quarantine data is refused on restore", "Needs the restored sample from V08.");
             else Step("V09", "Tampered quarantine data is refused on restore", () =>
             {
-                var e2 = store.Quarantine(samplePath, new ScriptedConfirmer(true), source: "vm-test-tamper");
+                var e2 = store.Quarantine(samplePath, new ScriptedConfirmer(true), reason: "vm-test-tamper");
                 File.WriteAllBytes(Path.Combine(home, "quarantine", e2.Id + ".qdat"), "tampered"u8.ToArray());
                 try
                 {

@@ -37,3 +37,20 @@ public sealed class WireGuardConfig
     public override string ToString() =>
         $"WireGuard config: {Peers.Count} server(s) [{Endpoints}], kill switch {(KillSwitchOn ? "on" : "off")}";
 }
+
+/// <summary>Outcome of a VPN action, with a line for the user.</summary>
+public sealed record VpnResult(bool Ok, string Message);
+
+/// <summary>The tunnel's state as Windows and WireGuard report it.</summary>
+public sealed record VpnStatus(
+    VpnState State,
+    string? Tunnel,
+    string? Endpoint,
+    DateTimeOffset? LastHandshake,
+    long ReceivedBytes,
+    long SentBytes,
+    bool KillSwitch,
+    string Message);
+
+/// <summary>A parsed .conf, or the reasons it can't be used.</summary>
+public sealed record VpnParseResult(bool Ok, WireGuardConfig? Config, IReadOnlyList<string> Errors);

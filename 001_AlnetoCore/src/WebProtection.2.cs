@@ -138,7 +138,7 @@ public sealed partial class WebProtection
         }
 
         var rec = new WebChangeRecord(NewId(), _clock(), WebChangeKind.Setting,
-            summary, id.ToString(), s.Raw, target, ChangeStatus.Pending);
+            summary, id.ToString(), s.Raw, target, ChangeStatus.Pending, null);
         // Recorded before it runs: if ALNETO dies in between, undo can still find what it was.
         Save(rec);
 
@@ -304,7 +304,7 @@ public sealed partial class WebProtection
 
         var applied = domains is null ? null : id;
         var rec = new WebChangeRecord(id, _clock(), WebChangeKind.Blocklist,
-            title, Target(kind), existing?.Id, applied, ChangeStatus.Pending);
+            title, Target(kind), existing?.Id, applied, ChangeStatus.Pending, null);
         Save(rec);
 
         try
