@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading;
@@ -24,6 +25,104 @@ internal sealed class ConsoleConfirmer : IConfirmer
 /// <summary>Command-line front end, for scripts and headless use of the same checks.</summary>
 internal class Program
 {
+    private const string Usage = """
+        alneto [--home DIR] COMMAND
+          version                                   the running version
+          scan                                      the security check: score, contributions, protection, flagged items
+          threats                                   Defender's detections, explained
+          defender-scan quick|full|PATH             starts a Defender scan, then lists the detections
+        """;
+
+    internal static int Main(string[] args)
+    {
+        string? home = Flag(args, "--home");
+        if (home != null)
+        {
+            int at = Array.IndexOf(args, "--home");
+            args = args[..at].Concat(args[(at + 2)..]).ToArray();
+        }
+        home ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ALNETO");
+
+        var audit = new AuditLog(Path.Combine(home, "audit.jsonl"));
+        var gate = new FeatureGate(new LicenseService(home, KeyStore.LoadPublicKey("license")!, audit), audit, enforce: true);
+        var confirmer = new ConsoleConfirmer();
+        IRegistryReader registry = OperatingSystem.IsWindows() ? new WindowsRegistryReader() : new StandInRegistry();
+
+        try
+        {
+            switch (args.Length == 0 ? "" : args[0])
+            {
+                case "version":
+                    Console.WriteLine(CurrentVersion());
+                    return 0;
+                case "scan":
+                    return Scan(audit, registry);
+                case "threats":
+                    return Threats(audit);
+                case "defender-scan" when args.Length == 2:
+                    return DefenderScan(audit, args[1]);
+                default:
+                    Console.Error.WriteLine(Usage);
+                    return 2;
+            }
+        }
+        catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException
+                                     or ArgumentException or System.Text.Json.JsonException or HttpRequestException)
+        {
+            Console.Error.WriteLine(e.Message.Split('\n')[0]);
+            return 1;
+        }
+    }
+
+    private static int Scan(AuditLog audit, IRegistryReader registry)
+    {
+        var data = Gather(audit, registry);
+        var risk = RiskScorer.Score(data.ToInputs());
+        Console.WriteLine($"Risk score: {risk.Score}/100 ({risk.Band})");
+        foreach (var c in risk.Contributions)
+            Console.WriteLine($"  +{c.Points} {c.Source}: {c.Detail}");
+        foreach (var u in risk.Unknown.Concat(data.Notes))
+            Console.WriteLine("  Could not check: " + u);
+
+        var p = data.Posture;
+        Console.WriteLine("Protection:");
+        Console.WriteLine("  Real-time protection: " + OnOff(p?.RealTimeProtection));
+        Console.WriteLine("  Antivirus:            " + OnOff(p?.AntivirusEnabled));
+        Console.WriteLine("  Tamper protection:    " + OnOff(p?.TamperProtection));
+        Console.WriteLine("  Firewall:             " + OnOff(p?.FirewallEnabled));
+        Console.WriteLine("  Signatures:           " + (p?.SignatureAgeDays is int age ? $"{age} day(s) old" : "unknown"));
+
+        foreach (var s in data.Startup.Where(s => s.IsFlagged))
+            Console.WriteLine($"Startup [{s.Source}] {s.Name}: {s.Command}\n  - " + string.Join("\n  - ", s.Flags));
+        foreach (var c in data.Connections.Where(c => c.IsFlagged))
+            Console.WriteLine($"Connection {c.ProcessName ?? "?"} ({c.Pid}) -> {c.RemoteAddress}:{c.RemotePort}\n  - " + string.Join("\n  - ", c.Flags));
+        return 0;
+    }
+
+    private static int Threats(AuditLog audit)
+    {
+        var threats = new DefenderService(new PowerShellRunner(), audit).GetThreats();
+        if (threats.Count == 0) Console.WriteLine("Defender reports no threats.");
+        var explainer = new BasicExplainer();
+        foreach (var t in threats)
+            Console.WriteLine("- " + explainer.Explain(t));
+        return 0;
+    }
+
+    private static int DefenderScan(AuditLog audit, string what)
+    {
+        var kind = what switch { "quick" => ScanKind.Quick, "full" => ScanKind.Full, _ => ScanKind.Custom };
+        var result = new DefenderService(new PowerShellRunner(), audit)
+            .StartScan(kind, kind == ScanKind.Custom ? Path.GetFullPath(what) : null);
+        if (!result.Success)
+        {
+            Console.Error.WriteLine("Defender scan failed: " + result.StdErr.Trim());
+            return 1;
+        }
+        Console.WriteLine($"Defender {kind.ToString().ToLowerInvariant()} scan finished.");
+        return Threats(audit);
+    }
+
     /// <summary>The running version, with a build number of at least zero.</summary>
     internal static Version CurrentVersion()
     {
@@ -52,8 +151,8 @@ internal class Program
         return false;
     }
 
-    private static AssessmentData Gather(AuditLog audit, IReadOnlyList<BehaviorAlert>? alerts = null) =>
-        new AssessmentRunner(new PowerShellRunner(), audit, new WindowsRegistryReader(), null)
+    private static AssessmentData Gather(AuditLog audit, IRegistryReader registry, IReadOnlyList<BehaviorAlert>? alerts = null) =>
+        new AssessmentRunner(new PowerShellRunner(), audit, registry, null)
             .Run(alerts);
 
     private static string? Flag(string[] args, string name)
