@@ -197,17 +197,6 @@ public sealed partial class DashboardModel : NotifyBase
             Status = "Firewall checked. Nothing was changed.";
         });
 
-    /// <summary>Remove a <c>AlnetoManaged</c> firewall rule created by <see cref="BlockProgramAsync"/>.</summary>
-    public Task UnblockProgramAsync(FirewallRuleRow row)
-        => Guard("Unblock program", async () =>
-        {
-            var fw = RequireFirewall();
-            var rec = await Task.Run(() => fw.UnblockProgram(row.Name, _s.Confirmer));
-            await LoadFirewall();
-            await LoadChanges();
-            Status = $"Done: {rec.Title}. You can undo this on the Changes tab (id {rec.Id[..8]}).";
-        });
-
     private Task FirewallAction(string name, Func<FirewallManager, JournalRecord> action)
         => Guard(name, async () =>
         {
@@ -217,30 +206,6 @@ public sealed partial class DashboardModel : NotifyBase
             await LoadChanges();
             Status = $"Done: {rec.Title}. You can undo this on the Changes tab (id {rec.Id[..8]}).";
         });
-
-    /// <summary>
-    /// Rebuild the firewall profile and rule lists.
-    /// </summary>
-    private async Task LoadFirewall()
-    {
-        var fw = RequireFirewall();
-        var posture = await Task.Run(() => fw.GetPosture());
-
-        Replace(FirewallProfiles, posture.Profiles.Select(p => new FirewallProfileRow(
-            p.Name, p.Enabled,
-            DefaultName(p.InboundAction), DefaultName(p.OutboundAction),
-            p.Name, p.Enabled ? "Turn on" : "Add this firewall profile")));
-
-        Replace(FirewallRules, posture.Rules.Select(r => new FirewallRuleRow(
-            r.Id, r.DisplayName, r.Direction.ToString(), r.Action.ToString(), r.Profiles,
-            r.Managed, r.Managed ? "Unblock" : "")));
-
-        FirewallHeadline = posture.FirewallOn ? "Firewall is on" : "Firewall is OFF";
-        FirewallDetail = posture.FirewallOn
-            ? $"{posture.Profiles.Count} profile(s) checked, all on."
-            : $"Profile(s) off: {string.Join(", ", posture.OffProfiles)}. Turning a profile on is safe and changes nothing else.";
-        FirewallAllOn = posture.AllOn;
-    }
 
     private static string Action(string value, string standard) => value switch
     { "NotConfigured" or "" => standard + " (Windows default)", _ => value };
@@ -381,27 +346,6 @@ public sealed partial class DashboardModel : NotifyBase
             Status = $"Done: {rec.Title}. You can undo this on the Changes tab (id {rec.Id[..8]}).";
         });
 
-    private async Task LoadSchedule()
-    {
-        var sched = _scheduler ?? throw new InvalidOperationException("Scheduled scans are not available in this build.");
-        (AutoStartStatus AutoStart, ScheduledTaskStatus? Task) statuses = (AutoStartStatus.Enabled, null);
-        var cmd = _autoStart;
-        await Task.Run(() => statuses = (cmd?.Status() ?? AutoStartStatus.Enabled, sched.Status()));
-
-        CurrentSchedule = statuses.Task?.Schedule ?? ScanSchedule.Off;
-        ScheduleText = statuses.Task is { } t
-            ? $"{FormatSchedule(t.Schedule)}; the task reports: {(string.IsNullOrWhiteSpace(t.LastResult) ? "not run yet" : t.LastResult)}."
-            : FormatSchedule(ScanSchedule.Off);
-        AutoStartText = cmd is null
-            ? "Start-with-Windows is not available in this build."
-            : statuses.AutoStart switch
-            {
-                AutoStartStatus.Enabled => $"ON. Alneto opens in the background at sign-in{AutoStartPathNote()}.",
-                AutoStartStatus.Disabled => "Off.",
-                _ => "Unknown. ALNETO could not read the Windows registry here."
-            };
-    }
-
     // ----------------------------------------------- ransomware shield ----
 
     public bool ShieldAvailable => _shield is not null;
@@ -443,38 +387,6 @@ public sealed partial class DashboardModel : NotifyBase
             await LoadChanges();
             Status = $"Done: {rec.Title}. You can undo this on the Changes tab (id {rec.Id[..8]}).";
         });
-
-    /// <summary>
-    /// Re-read the Defender preferences behind the ransomware shield.
-    /// </summary>
-    private async Task LoadShield()
-    {
-        var shield = RequireShield();
-        var status = await Task.Run(() => shield.GetStatus());
-
-        ShieldOn = status.EffectiveMode == ShieldMode.Block;
-        var protectedRoots = status.Protected
-            .Where(r => r.Kind == ProtectedKind.ProtectedFolder)
-            .Select(r => r.Value)
-            .ToList();
-        var allowedApps = status.Protected
-            .Where(r => r.Kind == ProtectedKind.AllowedApp)
-            .Select(r => r.Value)
-            .ToList();
-
-        ShieldHeadline = $"Ransomware shield: {status.EffectiveMode}";
-        ShieldDetail = status.IsManaged
-            ? $"{status.Summary} Protected: {protectedRoots.Count} folder(s). Allowed: {allowedApps.Count} program(s)."
-            : $"{status.Summary} These are your existing Defender settings. ALNETO will not change a setting it did not write itself.";
-
-        Replace(ShieldStatusRows,
-        [
-            new KeyValueRow("ALNETO added rules of its own", status.IsManaged ? "Yes" : "No"),
-            new KeyValueRow("Effective mode", status.EffectiveMode.ToString()),
-            new KeyValueRow("Protected folders", $"{protectedRoots.Count} (plus Microsoft's {status.BuiltInProtectedCount} built-in)"),
-            new KeyValueRow("Allowed programs", allowedApps.Count.ToString())
-        ]);
-    }
 
     // ---------------------------------------------------- tracker log ----
 

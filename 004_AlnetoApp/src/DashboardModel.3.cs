@@ -38,9 +38,7 @@ public sealed partial class DashboardModel : NotifyBase
     {
         var web = RequireWeb();
         Status = "Reading the list (nothing changes until you confirm)...";
-        var list = await Task.Run(() => WebProtection.ParseBlocklist(
-            File.ReadAllText(path),
-            Path.GetFileNameWithoutExtension(Path.GetFileName(path)) ?? Path.GetFileName(path), new Uri(Path.GetFullPath(path))));
+        var list = await Task.Run(() => BlocklistParser.Parse(File.ReadAllText(path)));
         var rec = await Task.Run(() => web.ApplyBlocklist(list, path, _s.Confirmer, BlockListKind.Ads));
         await LoadWeb();
         await LoadChanges();
@@ -90,6 +88,25 @@ public sealed partial class DashboardModel : NotifyBase
         Status = "Tracker log on. ALNETO notes which tracking and ad servers this computer contacts. " +
                  "Only tracker names are kept, on this computer.";
         _trackerTask = Task.Run(() => TrackerLoop(trackers, ct));
+    }
+
+    /// <summary>Records tracker sightings each interval until stopped.</summary>
+    private async Task TrackerLoop(TrackerMonitor trackers, CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            try
+            {
+                trackers.Poll();
+                OnUi(() => ShowTrackers(trackers.Sightings));
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or IOException or System.Text.Json.JsonException)
+            {
+                // A failed sample is skipped; the log goes on.
+            }
+            try { await Task.Delay(_s.TrackerInterval, ct); }
+            catch (OperationCanceledException) { break; }
+        }
     }
 
     /// <summary>Stop recording tracker sightings.</summary>
@@ -242,7 +259,7 @@ public sealed partial class DashboardModel : NotifyBase
         foreach (var drive in drives)
         {
             Status = "Scanning " + UsbScanner.Describe(drive) + " with Microsoft Defender...";
-            var result = await Task.Run(() => scanner.Examine(drive));
+            var result = await Task.Run(() => scanner.Scan(drive));
             OnUsbResult(result);
         }
         await LoadUsbDrives();
@@ -264,7 +281,7 @@ public sealed partial class DashboardModel : NotifyBase
     private void OnUsbResult(UsbScanResult r)
     {
         var verdict = r.Verdict switch { UsbVerdict.Clean => r.Warnings.Count > 0 ? "Check warnings" : "Clean",
-                                         UsbVerdict.Malware => "THREAT", _ => "Not scanned" };
+                                         UsbVerdict.Threats => "THREAT", _ => "Not scanned" };
         void apply()
         {
             UsbEvents.Insert(0, new UsbRow(
@@ -273,8 +290,8 @@ public sealed partial class DashboardModel : NotifyBase
                 string.Join(" ", new[] { r.Message }.Concat(r.Warnings))));
             while (UsbEvents.Count > 200) UsbEvents.RemoveAt(UsbEvents.Count - 1);
             Status = r.Message;
-            if (r.Verdict == UsbVerdict.Malware || r.Warnings.Count > 0)
-                Notify?.Invoke(this, new NotifyEventArgs("USB drive", r.Message, r.Verdict == UsbVerdict.Malware));
+            if (r.Verdict == UsbVerdict.Threats || r.Warnings.Count > 0)
+                Notify?.Invoke(this, new NotifyEventArgs("USB drive", r.Message, r.Verdict == UsbVerdict.Threats));
         }
         OnUi(apply);
     }
@@ -332,7 +349,7 @@ public sealed partial class DashboardModel : NotifyBase
         await LoadVpn();
         Status = "Testing " + VpnServers.Count + " VPN server(s)...";
         var vpn = _s.Vpn ?? throw new InvalidOperationException("The VPN is not available in this build.");
-        var results = await Task.Run(vpn.TestServers);
+        var results = await Task.Run(() => vpn.TestServers());
         RecordSpeeds(results);
         ShowServers(await Task.Run(vpn.ListServers));
         var reachable = results.Where(r => r.Ms.HasValue).OrderBy(r => r.Ms).ToList();
@@ -409,15 +426,6 @@ public sealed partial class DashboardModel : NotifyBase
             Status = r.Message;
         });
 
-    private async Task LoadVpn()
-    {
-        var vpn = _s.Vpn;
-        if (vpn == null) return;
-        var (st, cfg) = await Task.Run(() => (vpn.Status(), vpn.CurrentConfig()));
-        ShowVpn(st, cfg);
-        ShowServers(await Task.Run(vpn.ListServers));
-    }
-
     private void ShowVpn(VpnStatus st, WireGuardConfig? cfg)
     {
         VpnWireGuardMissing = st.State == VpnState.NotInstalled;
@@ -427,7 +435,7 @@ public sealed partial class DashboardModel : NotifyBase
         VpnHeadline = st.State switch
         {
             VpnState.NotInstalled => "WireGuard is not installed",
-            VpnState.NotConfigured => "No VPN set up yet",
+            VpnState.NoTunnel => "No VPN set up yet",
             VpnState.Disconnected => "Off: not protected by the VPN",
             VpnState.Connecting => "Connecting",
             VpnState.Connected => "On: your traffic goes through the VPN",

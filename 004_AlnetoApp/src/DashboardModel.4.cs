@@ -111,7 +111,7 @@ public sealed partial class DashboardModel : NotifyBase
     public Task ImportBlocklistAsync(string path) => Guard("Block list import", async () =>
     {
         var web = RequireWeb();
-        var list = web.ReadBlocklistFile(path);
+        var list = await Task.Run(() => BlocklistParser.Parse(File.ReadAllText(path)));
         var rec = await Task.Run(() => web.ApplyBlocklist(list, $"imported: {Path.GetFileName(path)}", _s.Confirmer));
         await LoadWeb();
         await LoadChanges();
@@ -258,9 +258,9 @@ public sealed partial class DashboardModel : NotifyBase
         var result = e.Verdict switch
         {
             DownloadVerdict.Clean => "Clean",
-            DownloadVerdict.Threat => "THREAT",
-            DownloadVerdict.DeletedByDefender => "Removed by Defender",
-            DownloadVerdict.Inconclusive => "Not scanned",
+            DownloadVerdict.Flagged => "THREAT",
+            DownloadVerdict.Removed => "Removed by Defender",
+            DownloadVerdict.Failed => "Not scanned",
             _ => "Skipped"
         };
         OnUi(() =>
@@ -269,7 +269,7 @@ public sealed partial class DashboardModel : NotifyBase
                 e.Time.LocalDateTime.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
                 Path.GetFileName(e.Path), source, result, e.Detail, e.Path));
             while (DownloadEvents.Count > 500) DownloadEvents.RemoveAt(DownloadEvents.Count - 1);
-            if (e.Verdict is DownloadVerdict.Threat or DownloadVerdict.DeletedByDefender)
+            if (e.Verdict is DownloadVerdict.Flagged or DownloadVerdict.Removed)
                 Status = $"Warning: {Path.GetFileName(e.Path)} - {e.Detail}";
         });
     }
@@ -392,20 +392,7 @@ public sealed partial class DashboardModel : NotifyBase
             : "Not connected to Wi-Fi.";
     });
 
-    public Task SetWifiAutoVpnAsync(bool on) => Guard("Wi-Fi auto-VPN", async () =>
-    {
-        WifiAutoVpn = on;
-        _s.Audit.Write("wifi.autovpn", on ? "on" : "off");
-        // Going off is always allowed, even while we cannot stop our own watch.
-        if (!on) { StopWifiWatch(); SavePreference(false, "wifiAutoVpn"); return; }
-
-        // Starting needs the watch to be ours to start.
-        if (_s.Wifi is null || _s.Vpn is null || !WatchRunning || IsBusy) { WifiAutoVpn = false; return; }
-        SavePreference(true, "wifiAutoVpn");
-        await LoadWifi();
-        StartWifiWatch();
-        Status = "Wi-Fi auto-VPN on: while ALNETO is open, an unsafe network gets the VPN connected after confirmation.";
-    });
+    public Task SetWifiAutoVpnAsync(bool on) => Guard("Wi-Fi auto-VPN", () => ConnectAutoVpnAsync(on));
 
     /// <summary>Brings the Wi-Fi auto-VPN back if the user had it on.</summary>
     public void ResumeWifiWatchIfWanted()
@@ -455,8 +442,6 @@ public sealed partial class DashboardModel : NotifyBase
         });
     }
 
-    private Task<WifiStatus> CheckWifiCore() => Task.Run(() => _s.Wifi!.Check());
-
     private async Task AutoVpnIfNeeded(WifiStatus st)
     {
         if (!WifiAutoVpn || _s.Vpn is null) return;
@@ -491,8 +476,8 @@ public sealed partial class DashboardModel : NotifyBase
             : st.Risk switch
             {
                 WifiRisk.Safe => $"\"{st.Ssid}\" looks safe",
-                WifiRisk.Weak => $"\"{st.Ssid}\" is weakly protected",
-                WifiRisk.Unsafe => $"\"{st.Ssid}\" is NOT safe",
+                WifiRisk.Caution => $"\"{st.Ssid}\" is weakly protected",
+                WifiRisk.Danger => $"\"{st.Ssid}\" is NOT safe",
                 _ => $"\"{st.Ssid}\": protection unknown"
             };
 
@@ -513,7 +498,7 @@ public sealed partial class DashboardModel : NotifyBase
         WatchRunning = false;
     }
 
-    internal static string OnOffText(bool? value, string on = "On", string off = "OFF") =>
+    internal static string TriState(bool? value, string on = "On", string off = "OFF") =>
         value is null ? "Unknown" : value.Value ? on : off;
 
     private IReadOnlyList<ShieldBlock> RecentShieldBlocks() => _shield.RecentBlocks(30);

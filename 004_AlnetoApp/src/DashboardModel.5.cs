@@ -13,7 +13,7 @@ public sealed partial class DashboardModel : NotifyBase
     {
         var vpn = _s.Vpn ?? throw new InvalidOperationException("The VPN is not available in this build.");
         Status = "Testing your VPN servers (a few seconds)...";
-        IReadOnlyList<VpnSpeedResult> results = await Task.Run(() => vpn.SpeedTest());
+        IReadOnlyList<VpnSpeedResult> results = await Task.Run(() => vpn.TestServers());
         RecordSpeeds(results);
         await LoadVpn();
         VpnSpeedResult? fastest = results.FirstOrDefault(r => r.Ms >= 0);

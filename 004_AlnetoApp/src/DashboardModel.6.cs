@@ -8,7 +8,7 @@ namespace Alneto.App;
 public sealed partial class DashboardModel : NotifyBase
 {
     /// <summary>Reverts a change and reports what happened.</summary>
-    public async Task UndoAsync(ChangeRow row)
+    public async Task UndoChangeAsync(ChangeRow row)
     {
         try
         {
@@ -39,7 +39,7 @@ public sealed partial class DashboardModel : NotifyBase
     }
 
     /// <summary>Ends one process after confirmation.</summary>
-    public async Task KillProcessAsync(int pid)
+    public async Task EndProcessAsync(int pid)
     {
         try
         {
@@ -68,7 +68,7 @@ public sealed partial class DashboardModel : NotifyBase
 
             var list = await Task.Run(() => BlocklistParser.Parse(File.ReadAllText(path)));
             var rec = await Task.Run(() => web.ApplyBlocklist(list, "file " + info.Name, _s.Confirmer,
-                BlockListKind.File));
+                BlockListKind.Ads));
             await LoadWeb();
             await LoadChanges();
             Status = $"Ad blocker on: {list.Domains.Count:N0} domains from {info.Name}. Undo on the Changes tab (id {rec.Id.Substring(0, 8)}).";
@@ -83,14 +83,14 @@ public sealed partial class DashboardModel : NotifyBase
     // ------------------------------------------------------------------
 
     /// <summary>Removes the firewall rule ALNETO created for this row by undoing its journal record.</summary>
-    public async Task UnblockRuleAsync(FirewallRuleRow row)
+    public async Task UnblockProgramAsync(FirewallRuleRow row)
     {
         try
         {
             var journal = _s.Journal ?? throw new InvalidOperationException("Undo is not available in this build.");
 
             var rec = await Task.Run(() => journal.List().FirstOrDefault(r => r.Feature == "firewall"
-                && r.Status == ChangeStatus.Done
+                && r.Status == ChangeStatus.Applied
                 && r.Applied is not null
                 && row.RuleName.StartsWith("ALNETO-" + r.Applied, StringComparison.Ordinal)))
                 ?? throw new InvalidOperationException("ALNETO has no undo record for this rule.");
@@ -103,23 +103,6 @@ public sealed partial class DashboardModel : NotifyBase
         catch (Exception ex)
         {
             ShowError("Unblock", ex);
-        }
-    }
-
-    // ------------------------------------------------------------------
-    // LICENSE
-    // ------------------------------------------------------------------
-    public async Task InstallLicenseAsync(string path)
-    {
-        try
-        {
-            var status = await Task.Run(() => _s.Gate.InstallLicense(path));
-            RefreshLicense();
-            Status = $"License installed. {status.Message}";
-        }
-        catch (Exception ex)
-        {
-            ShowError("Install license", ex);
         }
     }
 }

@@ -52,7 +52,7 @@ public sealed partial class DashboardModel : NotifyBase
         var sources = answer.Sources.Count == 0
             ? "No ALNETO files matched; this is general advice."
             : "Sources: " + string.Join("   ", answer.Sources.Select((h, i) => $"[{i + 1}] {h.Source}"));
-        ChatMessages.Add(new ChatMessageRow("ALNETO AI", answer.Text.Length == 0 ? "(The model gave an empty answer. Try asking again.)" : answer.Text, sources, user: false, Now()));
+        ChatMessages.Add(new ChatMessageRow("ALNETO AI", answer.Text.Length == 0 ? "(The model gave an empty answer. Try asking again.)" : answer.Text, sources, IsUser: false, Now()));
         ShowIndexText();
     }
 
@@ -105,7 +105,7 @@ public sealed partial class DashboardModel : NotifyBase
         Status = WifiAutoVpnText;
     }
 
-    private async Task<WifiStatus> CheckWifiAsync()
+    private async Task<WifiStatus> CheckWifiCore()
     {
         var guard = _s.Wifi ?? throw new InvalidOperationException("The Wi-Fi check is not available in this build.");
         var status = await Task.Run(guard.Check);
@@ -114,19 +114,35 @@ public sealed partial class DashboardModel : NotifyBase
         return status;
     }
 
-    private async Task RunAndRefreshAsync(Func<LocalAiServices, Task> work, Action<string>? onError = null, string? name = null)
+    private async Task AssistantWork(string name, Func<LocalAiServices, Task> work)
     {
-        var ai = _ai;
-        if (ai is null) { Status = LocalAi.MissingMessage; return; }
+        var ai = _s.LocalAi;
+        if (ai is null) { AssistantStatus = "The AI assistant is not available in this build."; return; }
+        AssistantBusy = true;
         try
         {
             await work(ai);
         }
-        catch (OperationCanceledException) { Status = name is null ? "Stopped." : name + " stopped."; }
+        catch (OperationCanceledException) { Status = name + " stopped."; }
         catch (Exception ex)
         {
-            if (onError is not null) onError(ex.Message);
-            else Status = (name is null ? "" : name + ": ") + ExplainFirewallError(ex.Message);
+            Status = name + ": " + FirstLine(ex.Message, ex.GetType().Name);
         }
+        finally { AssistantBusy = false; }
     }
+
+    /// <summary>Asks the assistant a question, with the chat so far as context.</summary>
+    public Task AskAssistantAsync(string question) => AssistantWork("Question", ai =>
+    {
+        var history = ChatMessages.Select(m => new ChatTurn(m.IsUser ? "user" : "assistant", m.Text)).ToList();
+        ChatMessages.Add(new ChatMessageRow("You", question, "", IsUser: true, Now()));
+        return AskAssistantAsync(ai, question, history);
+    });
+
+    public Task AddKnowledgeFilesAsync(IEnumerable<string> paths) => AssistantWork("Add documents", ai => AddKnowledgeAsync(ai, paths));
+
+    public Task CheckAppUpdatesAsync() => Guard("App updates", CheckAppUpdates);
+
+    private void ShowError(string what, Exception ex)
+        => Status = ex is OperationCanceledException ? ex.Message : $"{what} failed: {FirstLine(ex.Message, ex.GetType().Name)}";
 }

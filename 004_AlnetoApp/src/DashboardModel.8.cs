@@ -7,7 +7,7 @@ using Alneto.Core;
 public sealed partial class DashboardModel : NotifyBase
 {
     /// <summary>Reads the firewall's state in the background.</summary>
-    private async Task RefreshFirewallAsync()
+    private async Task LoadFirewall()
     {
         if (_firewall is null)
         {
@@ -37,7 +37,7 @@ public sealed partial class DashboardModel : NotifyBase
     }
 
     /// <summary>Reads Defender's scan schedule and the start-with-Windows setting in the background.</summary>
-    private async Task RefreshScheduleAsync()
+    private async Task LoadSchedule()
     {
         if (_scheduler is null)
         {
@@ -65,7 +65,7 @@ public sealed partial class DashboardModel : NotifyBase
     }
 
     /// <summary>Reads the ransomware shield's setting and its recent blocks in the background.</summary>
-    private async Task RefreshShieldAsync()
+    private async Task LoadShield()
     {
         if (_shield is null)
         {
@@ -79,9 +79,9 @@ public sealed partial class DashboardModel : NotifyBase
         ShieldHeadline = status.Mode switch
         {
             null => "Could not read the shield setting",
-            ShieldMode.Enabled => "On: your folders are protected from ransomware",
-            ShieldMode.AuditMode => "Test mode: watching, but not blocking yet",
-            ShieldMode.Disabled => "Off: programs can change your files freely",
+            ShieldMode.On => "On: your folders are protected from ransomware",
+            ShieldMode.Audit => "Test mode: watching, but not blocking yet",
+            ShieldMode.Off => "Off: programs can change your files freely",
             _ => RansomwareShield.NameOf(status.Mode),
         };
 
@@ -108,7 +108,7 @@ public sealed partial class DashboardModel : NotifyBase
     }
 
     /// <summary>Reads the VPN's status, servers and configuration in the background.</summary>
-    private async Task RefreshVpnAsync()
+    private async Task LoadVpn()
     {
         var vpn = _s.Vpn;
         if (vpn is null)
@@ -125,7 +125,7 @@ public sealed partial class DashboardModel : NotifyBase
     }
 
     /// <summary>Checks the current Wi-Fi network in the background.</summary>
-    private async Task RefreshWifiAsync()
+    private async Task LoadWifi()
     {
         if (_s.Wifi is null)
         {

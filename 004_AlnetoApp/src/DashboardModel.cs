@@ -313,18 +313,14 @@ public sealed partial class DashboardModel : NotifyBase
 
     public Task QuarantineFileAsync(string path) => Guard("Quarantine", async () =>
     {
-        var result = await Task.Run(() => _s.Remediator.QuarantineFile(path, _s.Confirmer));
+        var result = await Task.Run(() => _s.Quarantine.Quarantine(path, _s.Confirmer));
         await DoRefresh();
         Status = $"Quarantined (protected by this account only): {result.OriginalPath}";
     });
 
     public Task RestoreAsync(QuarantineRow row, string? alternatePath = null) => Guard("Restore", async () =>
     {
-        if (row.Entry is null)
-        {
-            return;
-        }
-        var path = await Task.Run(() => _s.Remediator.RestoreFromQuarantine(row.Entry, _s.Confirmer, alternatePath));
+        var path = await Task.Run(() => _s.Quarantine.Restore(row.Id, _s.Confirmer, alternatePath));
         await DoRefresh();
         Status = $"Restored to: {path}";
     });
@@ -340,29 +336,6 @@ public sealed partial class DashboardModel : NotifyBase
         var rec = await Task.Run(() => _s.Remediator.Apply(plan.Action, _s.Confirmer, forced: item.IsFlagged));
         await DoRefresh();
         Status = $"Done: {plan.Summary}. Nothing was deleted from disk. You can undo this on the Changes tab (id {rec.Id[..8]}).";
-    });
-
-    public Task UndoChangeAsync(ChangeRow row) => Guard("Undo", async () =>
-    {
-        var rec = await Task.Run(() => _s.Remediator.UndoByRecord(row.Record, _s.Confirmer));
-        await DoRefresh();
-        Status = $"Undone: {rec.Summary}";
-    });
-
-    public Task EndProcessAsync(int pid) => Guard("End process", async () =>
-    {
-        var confirmed = _s.Confirmer.Confirm(
-            "End a running process",
-            $"Ending a process can cause data loss in whatever it was doing.\n\nEnd process id {pid}?",
-            "Ending a process does not remove anything from disk.");
-        if (!confirmed)
-        {
-            Status = "Cancelled: process not ended.";
-            return;
-        }
-        var result = await Task.Run(() => _s.Shell.EndProcess(pid));
-        await DoRefresh();
-        Status = result.Success ? $"Process {pid} ended." : "Could not end it: " + FirstLine(result.StdErr, result.Detail);
     });
 
     public Task GenerateReportAsync() => Guard("Report", async () =>
@@ -433,13 +406,31 @@ public sealed partial class DashboardModel : NotifyBase
         Status = "Behaviour watch stopped.";
     }
 
+    /// <summary>The behaviour watch: new processes are judged each interval, and the folder (if any) is watched for mass file changes.</summary>
+    private void WatchLoop(string? folder, CancellationToken ct)
+    {
+        try
+        {
+            var monitor = new BehaviorMonitor(_s.Shell, _s.Audit);
+            using var files = folder is null ? null : new FileActivityWatcher(folder, new RansomwareHeuristic(), AddAlert);
+            monitor.Poll();   // baseline: programs already running are not judged
+            while (!ct.WaitHandle.WaitOne(_s.WatchInterval))
+                foreach (var a in monitor.Poll()) AddAlert(a);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or System.Text.Json.JsonException)
+        {
+            OnUi(() => Status = "Behaviour watch stopped: " + FirstLine(ex.Message, ex.GetType().Name));
+        }
+        finally { OnUi(MarkWatchStopped); }
+    }
+
     // ----------------------------------------------------------------- license
 
     public Task InstallLicenseAsync(string path) => Guard("Install license", async () =>
     {
         var status = await Task.Run(() => _s.Gate.InstallLicense(path));
         RefreshLicense();
-        Status = status.State == LicenseState.Active
+        Status = status.State == LicenseState.Valid
             ? "License installed: " + status.Message
             : status.Message;
     });
@@ -451,7 +442,7 @@ public sealed partial class DashboardModel : NotifyBase
         LicenseSummary = _s.Gate.Enforced ? status.State switch
         {
             LicenseState.NoLicense => "No license: free features only. Pro features (reports, behaviour watch, AI explanations) are locked.",
-            LicenseState.Active or LicenseState.NearExpiry => "License: " + status.Message,
+            LicenseState.Valid or LicenseState.ExpiredInGrace => "License: " + status.Message,
             LicenseState.Expired => status.Message + " Pro features are locked; everything that protects you stays free.",
             _ => status.Message,
         } : _s.Gate.ModeText;
