@@ -205,13 +205,13 @@ public partial class MainWindow : Window
 
         _tray = null;
 
-        _model.StopDownloadWatch(logAction: false);
+        _model.StopDownloadWatch(remember: false);
 
-        _model.StopUsbAutoScan(logAction: false);
+        _model.StopUsbAutoScan(remember: false);
 
         _model.StopWifiWatch();
 
-        await _model.StopTrackerLogAsync(logAction: false);
+        await _model.StopTrackerLogAsync(remember: false);
 
         if (_model.WatchRunning)
 
