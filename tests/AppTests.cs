@@ -1,0 +1,265 @@
+using System.Net;
+using System.Text.Json.Nodes;
+using Alneto.App;
+using Alneto.Core;
+
+namespace Alneto.Tests;
+
+/// <summary>The App tests change the process's current folder and PATH, so they run alone, one at a time.</summary>
+[CollectionDefinition("App", DisableParallelization = true)]
+public sealed class AppCollection;
+
+/// <summary>Answers the model's confirmations as the user would: <see cref="Answer"/>, and keeps each question.</summary>
+internal sealed class ScriptedConfirmer : IConfirmer
+{
+    public bool Answer = true;
+    public List<string> Prompts { get; } = [];
+
+    public bool Confirm(string prompt)
+    {
+        Prompts.Add(prompt);
+        return Answer;
+    }
+}
+
+/// <summary>Answers HTTP requests with <see cref="Reply"/> and keeps each address asked for.</summary>
+internal sealed class TestHttp(Func<Uri, string> reply) : HttpMessageHandler
+{
+    public List<Uri> Asked { get; } = [];
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        Asked.Add(request.RequestUri!);
+        return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(reply(request.RequestUri!)) });
+    }
+}
+
+/// <summary>The dashboard's model as the window holds it, over the real Core classes on a fresh copy of the stand-in PC
+/// (the current folder), with the stand-in powershell.exe first on PATH.</summary>
+internal sealed class App : IDisposable
+{
+    private readonly string _dir = Environment.CurrentDirectory;
+    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
+
+    public Cli Pc { get; } = new();
+    public ScriptedConfirmer Confirmer { get; } = new();
+    public DashboardServices Services { get; }
+    public DashboardModel Model { get; }
+    public string Downloads => Path.Combine(Pc.Folder, "Users", "alex", "Downloads");
+
+    public App(Action<Cli>? setup = null, HttpMessageHandler? http = null)
+    {
+        setup?.Invoke(Pc);
+        Environment.CurrentDirectory = Pc.Folder;
+        Environment.SetEnvironmentVariable("PATH", string.Join(':', Cli.Stubs,
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dotnet", "tools"), _path));
+        Directory.CreateDirectory(Downloads);
+        var home = Pc.Home;
+        var audit = new AuditLog(Path.Combine(home, "audit.jsonl"));
+        var shell = new PowerShellRunner();
+        var registry = new StandInRegistry();
+        Services = new DashboardServices
+        {
+            Shell = shell, Registry = registry, RegistryWriter = registry, Audit = audit, Confirmer = Confirmer,
+            Quarantine = new QuarantineStore(Path.Combine(home, "quarantine"), audit),
+            Remediator = new Remediator(shell, registry, audit, home),
+            Gate = new FeatureGate(new LicenseService(home, KeyStore.LoadPublicKey("license")!, audit), audit, enforce: true),
+            Processes = new SystemProcessApi(),
+            ReportsDir = Path.Combine(home, "reports"),
+            IsElevated = true,
+            Journal = new ChangeJournal(Path.Combine(home, "changes"), audit),
+            Web = new WebProtection(shell, audit, Path.Combine(home, "webprotection"), Path.Combine(Pc.Folder, "drivers", "etc", "hosts")),
+            DownloadsFolder = Downloads,
+            DownloadSettle = TimeSpan.FromMilliseconds(300),
+            PreferencesFile = Path.Combine(home, "preferences.json"),
+            TrackerLogFile = Path.Combine(home, "trackers.json"),
+            TrackerInterval = TimeSpan.FromMilliseconds(300),
+            Leaks = http == null ? null : new LeakChecker(new HttpClient(http), audit),
+            HibpKey = () => null,
+            VirusTotalKey = () => null,
+            Wifi = new WifiChecker(shell, audit),
+            WifiInterval = TimeSpan.FromMilliseconds(300),
+            Vpn = new VpnManager(shell, new WireGuardLocator(), audit, home),
+            VpnSettle = TimeSpan.Zero,
+            ExePath = Path.Combine(Pc.Folder, "Program Files", "ALNETO", "alneto.exe"),
+        };
+        Model = new DashboardModel(Services);
+    }
+
+    /// <summary>Waits up to 60 s for a background job of the model.</summary>
+    public static void Until(Func<bool> done, string what)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(60); !done(); Thread.Sleep(100))
+            if (DateTime.UtcNow > end) throw new TimeoutException(what);
+    }
+
+    public void Dispose()
+    {
+        Environment.CurrentDirectory = _dir;
+        Environment.SetEnvironmentVariable("PATH", _path);
+        Pc.Dispose();
+    }
+}
+
+/// <summary>Each dashboard job, driven on <see cref="DashboardModel"/> as the window drives it.</summary>
+[Collection("App")]
+public sealed class AppJobTests
+{
+    private const string RunKey = "HKCU\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
+
+    private static void BadStartup(Cli pc) => pc.Edit(m =>
+        m["registry"]![RunKey]!["Updater"] = "wscript.exe \"C:\\Users\\alex\\AppData\\Local\\Temp\\upd.vbs\"");
+
+    [Fact]
+    public async Task RefreshShowsWhatThePcHolds()
+    {
+        using var app = new App(pc =>
+        {
+            BadStartup(pc);
+            pc.Edit(m =>
+            {
+                m["defender"]!["status"]!["RealTimeProtectionEnabled"] = false;
+                m["defender"]!["threats"]!.AsArray().Add(new JsonObject
+                {
+                    ["ThreatID"] = 7, ["ThreatName"] = "Trojan:Win32/Test", ["SeverityID"] = 5, ["IsActive"] = true,
+                    ["Resources"] = new JsonArray("file:_C:\\Users\\alex\\x.exe"),
+                });
+            });
+        });
+        var m = app.Model;
+        await m.RefreshAsync();
+
+        Assert.StartsWith("Checked at", m.Status);
+        Assert.True(m.Score >= 50, m.Score.ToString());
+        Assert.True(m.Band is RiskBand.High or RiskBand.Critical);
+        Assert.Contains(m.Contributions, c => c.Detail.Contains("Trojan:Win32/Test"));
+        Assert.Contains(m.Threats, t => t.Name == "Trojan:Win32/Test" && t.State == "ACTIVE");
+        Assert.Contains(m.Startup, s => s.Name == "Updater");
+        Assert.Contains(m.Posture, p => p.Label == "Real-time protection" && p.Value == "OFF");
+        Assert.Contains(m.Posture, p => p.Label == "Windows Firewall" && p.Value == "On");
+    }
+
+    [Fact]
+    public async Task QuickScanFindsTheTestFile()
+    {
+        using var app = new App();
+        File.WriteAllText(Path.Combine(app.Downloads, "eicar.com"), ScanJobTests.Eicar);
+        await app.Model.QuickScanAsync();
+
+        Assert.StartsWith("Quick scan finished.", app.Model.Status);
+        Assert.Contains(app.Model.Threats, t => t.Name == "Virus:DOS/EICAR_Test_File" && t.Items.Contains("eicar.com"));
+    }
+
+    [Fact]
+    public async Task QuarantineAndRestore()
+    {
+        using var app = new App();
+        var file = Path.Combine(app.Downloads, "tool.exe");
+        File.WriteAllText(file, "MZ suspicious");
+        var m = app.Model;
+
+        app.Confirmer.Answer = false;
+        await m.QuarantineFileAsync(file);
+        Assert.True(File.Exists(file));
+        Assert.Empty(m.QuarantineItems);
+
+        app.Confirmer.Answer = true;
+        await m.QuarantineFileAsync(file);
+        Assert.False(File.Exists(file), m.Status);
+        var row = Assert.Single(m.QuarantineItems);
+        Assert.Equal(file, row.OriginalPath);
+
+        await m.RestoreAsync(row);
+        Assert.Equal("MZ suspicious", File.ReadAllText(file));
+        Assert.Equal("Restored to: " + file, m.Status);
+    }
+
+    [Fact]
+    public async Task StartupFixAndItsUndo()
+    {
+        using var app = new App(BadStartup);
+        var m = app.Model;
+        await m.RefreshAsync();
+        await m.FixStartupAsync(m.Startup.Single(s => s.Name == "Updater"));
+
+        Assert.StartsWith("Done:", m.Status);
+        Assert.Null(app.Pc.Machine["registry"]![RunKey]!["Updater"]);
+        Assert.DoesNotContain(m.Startup, s => s.Name == "Updater");
+
+        await m.UndoChangeAsync(m.Changes.Single(c => c.Source == "fix"));
+        Assert.StartsWith("Undone:", m.Status);
+        Assert.Contains("upd.vbs", (string)app.Pc.Machine["registry"]![RunKey]!["Updater"]!);
+        Assert.Contains(m.Startup, s => s.Name == "Updater");
+    }
+
+    [Fact]
+    public async Task PasswordCheckSendsOnlyTheHashPrefix()
+    {
+        // SHA-1 of "password" is 5BAA61E4C9B93F3F0682250B6CF8331B7EE68FD8.
+        var http = new TestHttp(_ => "1E4C9B93F3F0682250B6CF8331B7EE68FD8:3861493\r\n0018A45C4D1DEF81644B54AB7F969B88D65:1\r\n");
+        using var app = new App(http: http);
+        await app.Model.CheckPasswordAsync("password");
+
+        Assert.Equal("LEAKED: change this password", app.Model.LeakVerdict);
+        Assert.Equal(LeakChecker.RangeApi + "5BAA6", Assert.Single(http.Asked).ToString());
+
+        await app.Model.CheckPasswordAsync("a much longer and rarer phrase");
+        Assert.Equal("Not found in known breaches", app.Model.LeakVerdict);
+    }
+
+    [Fact]
+    public async Task LicenceRefusedAndProActionsLocked()
+    {
+        using var app = new App();
+        var m = app.Model;
+        var locked = new List<string>();
+        m.FeatureLocked += (_, why) => locked.Add(why);
+        var forged = Path.Combine(app.Pc.Folder, "license.json");
+        File.WriteAllText(forged, """{"payload":"eyJwbGFuIjoicHJvIn0=","signature":"AAAA"}""");
+
+        await m.InstallLicenseAsync(forged);
+        Assert.NotEqual(LicenseState.Valid, app.Services.Gate.Status().State);
+        Assert.StartsWith("No license", m.LicenseSummary);
+
+        await m.GenerateReportAsync();
+        m.StartWatch(null);
+        Assert.Equal(2, locked.Count);
+        Assert.False(m.WatchRunning);
+        Assert.False(Directory.Exists(app.Services.ReportsDir));
+    }
+
+    [Fact]
+    public async Task AuditLogCheckFindsTampering()
+    {
+        using var app = new App();
+        var m = app.Model;
+        await m.RefreshAsync();
+        await m.VerifyAuditAsync();
+        Assert.StartsWith("Intact:", m.AuditSummary);
+        Assert.NotEmpty(m.AuditLines);
+
+        var log = Path.Combine(app.Pc.Home, "audit.jsonl");
+        var lines = File.ReadAllLines(log);
+        lines[0] = lines[0].Replace("\"ok\"", "\"changed\"");
+        File.WriteAllLines(log, lines);
+        await m.VerifyAuditAsync();
+        Assert.StartsWith("TAMPERING OR CORRUPTION at line 1", m.AuditSummary);
+        Assert.Equal("Audit log verification FAILED.", m.Status);
+    }
+
+    [Fact]
+    public async Task DownloadWatchFlagsTheTestFile()
+    {
+        using var app = new App();
+        var m = app.Model;
+        m.StartDownloadWatch();
+        Assert.True(m.DownloadWatchRunning, m.Status);
+        File.WriteAllText(Path.Combine(app.Downloads, "invoice.com"), ScanJobTests.Eicar);
+
+        App.Until(() => m.DownloadEvents.Count > 0, "download scan");
+        var row = m.DownloadEvents[0];
+        Assert.Equal("invoice.com", row.File);
+        Assert.Contains(row.Result, new[] { "THREAT", "Removed by Defender" });
+        m.StopDownloadWatch();
+    }
+}
