@@ -97,3 +97,20 @@ public sealed class OllamaProvider(OllamaClient client, string model) : ILocalAi
     public Task<string> ChatAsync(IReadOnlyList<(string Role, string Content)> messages, CancellationToken ct = default) =>
         client.ChatAsync(model, messages, ct);
 }
+
+/// <summary>
+/// Embeddings from Ollama for the knowledge base. nomic-embed-text wants its texts marked as a
+/// search question or a document; the flag says which.
+/// </summary>
+public sealed class OllamaEmbedder(OllamaClient client, string model) : IEmbedder
+{
+    public string Name => "ollama:" + model;
+
+    public Task<float[][]> EmbedAsync(IReadOnlyList<string> texts, bool isQuery, CancellationToken ct = default)
+    {
+        if (!model.StartsWith("nomic-embed", StringComparison.OrdinalIgnoreCase))
+            return client.EmbedAsync(model, texts, ct);
+        var prefix = isQuery ? "search_query: " : "search_document: ";
+        return client.EmbedAsync(model, texts.Select(t => prefix + t).ToList(), ct);
+    }
+}
