@@ -122,10 +122,11 @@ public static class TextChunker
         foreach (var raw in text.Replace("\r\n", "\n").Split('\n'))
         {
             var line = raw.TrimEnd();
-            while (line.Length > OverlapChars)
+            const int limit = OverlapChars - 1;
+            while (line.Length > limit)
             {
-                int cut = line.LastIndexOf(' ', OverlapChars - 1);
-                if (cut < OverlapChars / 2) cut = OverlapChars;
+                int cut = line.LastIndexOf(' ', limit);
+                if (cut < limit / 2) cut = limit;
                 yield return line[..cut].TrimEnd();
                 line = line[cut..].TrimStart();
             }
