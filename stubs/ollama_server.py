@@ -29,23 +29,20 @@ def embed(text):
     return [math.log1p(x) for x in vector]
 
 
-def overlap(question, text):
-    q = set(words(question))
-    return sum(1 for w in set(words(text)) if w in q)
-
-
 def answer(messages):
-    """Quotes the context excerpt that shares the most words with the question."""
+    """Quotes the context line that best matches the question (rarer and longer shared words count more), citing its excerpt."""
     user = next((m["content"] for m in reversed(messages) if m.get("role") == "user"), "")
     question = user.rsplit("Question:", 1)[-1].strip()
     context = re.search(r"<context>\n(.*)</context>", user, re.S)
     excerpts = re.findall(r"^\[(\d+)\] from (.*?):\n(.*?)(?=^\[\d+\] from |\Z)", context.group(1) if context else "", re.S | re.M)
-    if not excerpts:
+    lines = [(n, src, l.strip()) for n, src, text in excerpts for l in text.splitlines() if l.strip()]
+    if not lines:
         return f"The context has nothing about that. As general advice: {question} is best checked in ALNETO's audit log."
-    number, source, text = max(excerpts, key=lambda e: overlap(question, e[2]))
-    lines = [l for l in text.strip().splitlines() if l.strip()]
-    best = max(lines, key=lambda l: overlap(question, l))
-    return f"According to [{number}] ({source}): {best.strip()}"
+    asked = set(words(question))
+    seen = [set(words(l)) & asked for _, _, l in lines]
+    df = {w: sum(1 for s in seen if w in s) for w in asked}
+    number, source, best = max(zip(lines, seen), key=lambda x: sum(len(w) * math.log(1 + len(lines) / df[w]) for w in x[1]))[0]
+    return f"According to [{number}] ({source}): {best}"
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -73,8 +70,18 @@ class Handler(BaseHTTPRequestHandler):
         else:
             self._send(404, {"error": "not found"})
 
+    def _body(self):
+        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
+            return self.rfile.read(int(self.headers.get("Content-Length", 0)))
+        body = b""
+        while (size := int(self.rfile.readline().split(b";")[0], 16)) > 0:
+            body += self.rfile.read(size)
+            self.rfile.readline()
+        self.rfile.readline()
+        return body
+
     def do_POST(self):
-        request = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))) or b"{}")
+        request = json.loads(self._body() or b"{}")
         if self.path == "/api/embed":
             if self._model(request):
                 texts = request.get("input", [])

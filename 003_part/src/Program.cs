@@ -31,6 +31,10 @@ internal class Program
           scan                                      the security check: score, contributions, protection, flagged items
           threats                                   Defender's detections, explained
           defender-scan quick|full|PATH             starts a Defender scan, then lists the detections
+          explain                                   Pro: an AI explanation of the scan (shows the masked text first)
+          vt FILE|URL                               VirusTotal's verdict by hash or address (VT_API_KEY)
+          leak password | leak email ADDRESS        known breaches (password read from standard input; email needs HIBP_API_KEY)
+          ai status | ai ask QUESTION               the local AI assistant (Ollama at ALNETO_OLLAMA_URL)
         """;
 
     internal static int Main(string[] args)
@@ -61,6 +65,18 @@ internal class Program
                     return Threats(audit);
                 case "defender-scan" when args.Length == 2:
                     return DefenderScan(audit, args[1]);
+                case "explain":
+                    return Explain(audit, gate, confirmer, registry);
+                case "vt" when args.Length == 2:
+                    return Vt(audit, args[1]);
+                case "leak" when args.Length == 2 && args[1] == "password":
+                    return LeakPassword(audit);
+                case "leak" when args.Length == 3 && args[1] == "email":
+                    return LeakEmail(audit, confirmer, args[2]);
+                case "ai" when args.Length == 2 && args[1] == "status":
+                    return AiStatus();
+                case "ai" when args.Length > 2 && args[1] == "ask":
+                    return AiAsk(audit, home, string.Join(" ", args[2..]));
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
@@ -121,6 +137,134 @@ internal class Program
         }
         Console.WriteLine($"Defender {kind.ToString().ToLowerInvariant()} scan finished.");
         return Threats(audit);
+    }
+
+    private static int Explain(AuditLog audit, FeatureGate gate, ConsoleConfirmer confirmer, IRegistryReader registry)
+    {
+        if (Gated(gate, "ai")) return 1;
+        var data = Gather(audit, registry);
+        var text = ExplainAsync(audit, confirmer, data, RiskScorer.Score(data.ToInputs())).GetAwaiter().GetResult();
+        if (text == null) return 1;
+        Console.WriteLine(text);
+        return 0;
+    }
+
+    private static int Vt(AuditLog audit, string target)
+    {
+        var key = Environment.GetEnvironmentVariable("VT_API_KEY");
+        if (string.IsNullOrWhiteSpace(key))
+        {
+            Console.Error.WriteLine("Set VT_API_KEY to your VirusTotal API key (free at https://www.virustotal.com).");
+            return 1;
+        }
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        var client = new VirusTotalClient(http, key);
+        bool isUrl = target.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+                     || target.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
+        if (isUrl)
+        {
+            var v = client.LookupUrlAsync(target).GetAwaiter().GetResult();
+            audit.Write("virustotal.lookup", v.Found ? "found" : "not-found", new() { ["kind"] = "url" });
+            Console.WriteLine(v.Url);
+            Console.WriteLine(v.Summary());
+            if (v.Found) Console.WriteLine($"Malicious {v.Malicious}, suspicious {v.Suspicious}, harmless {v.Harmless}, undetected {v.Undetected}");
+            Console.WriteLine(v.Permalink);
+            return 0;
+        }
+        string sha256;
+        using (var stream = File.OpenRead(target))
+            sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)).ToLowerInvariant();
+        var f = client.LookupAsync(sha256).GetAwaiter().GetResult();
+        audit.Write("virustotal.lookup", f.Found ? "found" : "not-found", new() { ["kind"] = "file", ["sha256"] = sha256 });
+        Console.WriteLine("SHA-256: " + sha256);
+        Console.WriteLine(f.Summary());
+        if (f.Found) Console.WriteLine($"Malicious {f.Malicious}, suspicious {f.Suspicious}, harmless {f.Harmless}, undetected {f.Undetected}");
+        Console.WriteLine(f.Permalink);
+        return 0;
+    }
+
+    private static int LeakPassword(AuditLog audit)
+    {
+        string password;
+        if (Console.IsInputRedirected) password = Console.In.ReadLine() ?? "";
+        else
+        {
+            Console.Error.Write("Password (not shown): ");
+            var typed = new System.Text.StringBuilder();
+            for (var k = Console.ReadKey(true); k.Key != ConsoleKey.Enter; k = Console.ReadKey(true))
+                if (k.Key == ConsoleKey.Backspace) typed.Length = Math.Max(0, typed.Length - 1);
+                else if (k.KeyChar != '\0') typed.Append(k.KeyChar);
+            Console.Error.WriteLine();
+            password = typed.ToString();
+        }
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        var result = new LeakChecker(http, audit).CheckPasswordAsync(password).GetAwaiter().GetResult();
+        Console.WriteLine(LeakChecker.Advice(result));
+        return 0;
+    }
+
+    private static int LeakEmail(AuditLog audit, ConsoleConfirmer confirmer, string address)
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        EmailLeakResult result;
+        try
+        {
+            result = new LeakChecker(http, audit)
+                .CheckEmailAsync(address, Environment.GetEnvironmentVariable("HIBP_API_KEY"), confirmer).GetAwaiter().GetResult();
+        }
+        catch (OperationCanceledException e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+        if (!result.Found)
+        {
+            Console.WriteLine("This address was not found in any breach Have I Been Pwned knows of.");
+            return 0;
+        }
+        Console.WriteLine($"Found in {result.Breaches.Count} known breach(es), newest first:");
+        foreach (var b in result.Breaches)
+            Console.WriteLine($"  {b.Date}  {b.Title}: {string.Join(", ", b.DataClasses)}");
+        Console.WriteLine("Change the password of those accounts, and anywhere the same password is used.");
+        return 0;
+    }
+
+    private static LocalAiSettings AiSettings() => new(
+        OllamaClient.ResolveBaseUrl(Environment.GetEnvironmentVariable),
+        Environment.GetEnvironmentVariable("ALNETO_LOCAL_MODEL") is { Length: > 0 } model ? model : LocalAiDefaults.ChatModel,
+        LocalAiDefaults.EmbedModel);
+
+    private static int AiStatus()
+    {
+        var settings = AiSettings();
+        using var http = OllamaClient.CreateHttp();
+        var status = LocalAiSetup.CheckAsync(new OllamaClient(http, settings.BaseUrl), settings.ChatModel, settings.EmbedModel, default)
+            .GetAwaiter().GetResult();
+        Console.WriteLine(status.Ready ? $"Local AI: ready ({status.ChatModel} at {settings.BaseUrl})"
+            : status.Running ? $"Local AI: running at {settings.BaseUrl}, but not ready" : "Local AI: not running");
+        Console.WriteLine(status.Message);
+        return 0;
+    }
+
+    private static int AiAsk(AuditLog audit, string home, string question)
+    {
+        var settings = AiSettings();
+        using var http = OllamaClient.CreateHttp();
+        var client = new OllamaClient(http, settings.BaseUrl);
+        var knowledge = new KnowledgeBase(home, new OllamaEmbedder(client, settings.EmbedModel), audit);
+        if (knowledge.FileCount == 0)
+        {
+            var update = knowledge.UpdateAsync().GetAwaiter().GetResult();
+            Console.WriteLine($"Indexed {update.Indexed} file(s) into {update.Chunks} piece(s).");
+            foreach (var note in update.Notes) Console.WriteLine("  " + note);
+        }
+        var answer = new LocalAssistant(new OllamaProvider(client, settings.ChatModel), knowledge, audit)
+            .AskAsync(question).GetAwaiter().GetResult();
+        Console.WriteLine(answer.Text);
+        if (answer.Sources.Count > 0) Console.WriteLine("Sources:");
+        for (int i = 0; i < answer.Sources.Count; i++)
+            Console.WriteLine($"  [{i + 1}] {answer.Sources[i].Source} (part {answer.Sources[i].Part + 1})");
+        return 0;
     }
 
     /// <summary>The running version, with a build number of at least zero.</summary>
