@@ -205,13 +205,13 @@ public partial class MainWindow : Window
 
         _tray = null;
 
-        _model.StopDownloadWatch(logAction: false);
+        _model.StopDownloadWatch(remember: false);
 
-        _model.StopUsbAutoScan(logAction: false);
+        _model.StopUsbAutoScan(remember: false);
 
         _model.StopWifiWatch();
 
-        await _model.StopTrackerLogAsync(logAction: false);
+        await _model.StopTrackerLogAsync(remember: false);
 
         if (_model.WatchRunning)
 
@@ -625,11 +625,11 @@ public partial class MainWindow : Window
 
 
 
-    private async void ShieldOn_Click(object sender, RoutedEventArgs e) => await _model.SetShieldModeAsync(Alneto.Core.ShieldMode.Active);
+    private async void ShieldOn_Click(object sender, RoutedEventArgs e) => await _model.SetShieldModeAsync(Alneto.Core.ShieldMode.On);
 
 
 
-    private async void ShieldAudit_Click(object sender, RoutedEventArgs e) => await _model.SetShieldModeAsync(Alneto.Core.ShieldMode.AuditOnly);
+    private async void ShieldAudit_Click(object sender, RoutedEventArgs e) => await _model.SetShieldModeAsync(Alneto.Core.ShieldMode.Audit);
 
 
 
@@ -841,9 +841,9 @@ public partial class MainWindow : Window
 
     {
 
-        var kind = ScheduleKindBox.SelectedIndex == 1 ? Alneto.Core.ScheduleKind.Weekly : Alneto.Core.ScheduleKind.Daily;
+        var kind = _model.CurrentSchedule?.Kind == 2 ? 2 : 1;
 
-        var day = Math.Max(0, ScheduleDayBox.SelectedIndex);
+        var day = ScheduleKindBox.SelectedIndex == 1 ? Math.Max(0, ScheduleDayBox.SelectedIndex) + 1 : 0;
 
         var time = TimeSpan.FromHours(Math.Max(0, ScheduleTimeBox.SelectedIndex));
 
@@ -931,9 +931,9 @@ public partial class MainWindow : Window
 
             }
 
-            ScheduleKindBox.SelectedIndex = s.Kind == Alneto.Core.ScheduleKind.Weekly ? 1 : 0;
+            ScheduleKindBox.SelectedIndex = s.Day is >= 1 and <= 7 ? 1 : 0;
 
-            ScheduleDayBox.SelectedIndex = s.Day;
+            ScheduleDayBox.SelectedIndex = Math.Max(0, s.Day - 1);
 
             ScheduleTimeBox.SelectedIndex = s.Time.Hours;
 
