@@ -45,6 +45,7 @@ function Start-MpScan {
                  else { Get-ChildItem -LiteralPath $root -File -Recurse -Force -ErrorAction SilentlyContinue }
         foreach ($f in $files) {
             if ($f.FullName -eq $script:PcFile) { continue }
+            if (@($pc.defender.preferences.ExclusionPath) | Where-Object { $_ -and $f.FullName.StartsWith($_) }) { continue }
             $text = [System.Text.Encoding]::Latin1.GetString([System.IO.File]::ReadAllBytes($f.FullName))
             if ($text.Contains($script:Eicar)) { Add-Detection $pc $f.FullName }
         }
@@ -81,4 +82,63 @@ function Get-Process {
     [CmdletBinding()] param([int[]]$Id)
     $all = @(@((Get-PC).processes) | Out-Obj) + @(Microsoft.PowerShell.Management\Get-Process)
     $all | Where-Object { -not $Id -or $Id -contains $_.Id }
+}
+
+# ---------------- Behaviour watch, apps and the VM checklist ----------------
+
+# CIM classes by name; a section that stands in for another class adds its own entry here.
+$script:CimClasses = @{
+    # This machine's real processes (parent from /proc), after the stand-in PC's own.
+    Win32_Process = {
+        @((Get-PC).processes) | Where-Object { $_ } | ForEach-Object {
+            [pscustomobject]@{ ProcessId = $_.Id; ParentProcessId = [int]$_.ParentId; Name = $_.ProcessName + '.exe'
+                ExecutablePath = $_.Path; CommandLine = $_.CommandLine; CreationDate = $null } }
+        foreach ($p in Microsoft.PowerShell.Management\Get-Process) {
+            $parent = 0
+            try { $parent = [int](([IO.File]::ReadAllText("/proc/$($p.Id)/stat") -replace '^.*\) ', '').Split(' ')[1]) } catch { }
+            [pscustomobject]@{ ProcessId = $p.Id; ParentProcessId = $parent; Name = $p.ProcessName; ExecutablePath = $p.Path
+                CommandLine = $p.CommandLine; CreationDate = $p.StartTime }
+        }
+    }
+    # The stand-in PC's maker and model.
+    Win32_ComputerSystem = { [pscustomobject](Get-PC).computer }
+}
+
+function Get-CimInstance {
+    [CmdletBinding()] param([Parameter(Position = 0)][Alias('ClassName')][string]$Class)
+    if (-not $script:CimClasses.ContainsKey($Class)) { throw "Invalid class '$Class'" }
+    & $script:CimClasses[$Class]
+}
+
+# winget's upgrade table for machine.json's apps whose available version is newer than the installed one,
+# drawn in winget's fixed-width columns after its spinner.
+function winget.exe {
+    if ($args[0] -ne 'upgrade') { "Unrecognized command: '$($args[0])'"; $global:LASTEXITCODE = 1; return }
+    $rows = @(@((Get-PC).apps) | Where-Object { $_ -and [version]$_.Version -lt [version]$_.Available })
+    if ($rows.Count -eq 0) { 'No available upgrade found.'; return }
+    $cols = 'Name', 'Id', 'Version', 'Available', 'Source'
+    $width = @{}; foreach ($c in $cols) { $width[$c] = (@($c) + @($rows | ForEach-Object { [string]$_[$c] }) | Measure-Object Length -Maximum).Maximum + 1 }
+    $line = { param($values) -join ($cols | ForEach-Object { ([string]$values[$_]).PadRight($width[$_]) }) }
+    $head = @{}; foreach ($c in $cols) { $head[$c] = $c }
+    "   -`r   \`r" + (& $line $head).TrimEnd()
+    '-' * ($width.Values | Measure-Object -Sum).Sum
+    foreach ($r in $rows) { (& $line $r).TrimEnd() }
+    "$($rows.Count) upgrades available."
+}
+
+# Defender's preferences (exclusions), read back as Get-MpPreference shows them.
+function Get-MpPreference { [CmdletBinding()] param() [pscustomobject](Get-PC).defender.preferences }
+
+function Add-MpPreference {
+    [CmdletBinding()] param([string[]]$ExclusionPath)
+    $pc = Get-PC
+    $pc.defender.preferences.ExclusionPath = @(@($pc.defender.preferences.ExclusionPath) + $ExclusionPath | Where-Object { $_ } | Select-Object -Unique)
+    Save-PC $pc
+}
+
+function Remove-MpPreference {
+    [CmdletBinding()] param([string[]]$ExclusionPath)
+    $pc = Get-PC
+    $pc.defender.preferences.ExclusionPath = @(@($pc.defender.preferences.ExclusionPath) | Where-Object { $_ -and $ExclusionPath -notcontains $_ })
+    Save-PC $pc
 }

@@ -100,7 +100,7 @@ public sealed class VmChecklistEnvironment(IShellRunner shell, IProcessApi proce
     {
         var encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes("Start-Sleep -Seconds 120"));
         var p = Process.Start(new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -EncodedCommand " + encoded)
-        { UseShellExecute = false, CreateNoWindow = true })
+        { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true })
             ?? throw new InvalidOperationException("Could not start the sleeper process.");
         _sleepers.Add(p); // kept, so an ended sleeper is reaped rather than lingering
         return p.Id;

@@ -31,6 +31,13 @@ internal class Program
           scan                                      the security check: score, contributions, protection, flagged items
           threats                                   Defender's detections, explained
           defender-scan quick|full|PATH             starts a Defender scan, then lists the detections
+          scan --watch SECONDS                      (Pro) watches behaviour that long, then scans with its alerts
+          watch [--seconds N] [--folder DIR]        (Pro) watches new processes and a folder's file activity
+          report [--out DIR]                        (Pro) writes the scan as .md and .html (default: HOME/reports)
+          apps                                      apps with updates (winget), security-sensitive first
+          update check [URL]                        checks for a newer signed ALNETO (URL else ALNETO_UPDATE_URL)
+          update download [URL] [DIR]               stages the verified package (default DIR: HOME/updates)
+          vmtest [--dry-run] [--work DIR]           the disposable-VM self-test V01-V13
         """;
 
     internal static int Main(string[] args)
@@ -55,12 +62,27 @@ internal class Program
                 case "version":
                     Console.WriteLine(CurrentVersion());
                     return 0;
+                case "scan" when Flag(args, "--watch") is { } watchFor:
+                    if (Gated(gate, "watch")) return 1;
+                    return Scan(audit, registry, Watch(audit, Seconds(watchFor), null, print: false));
                 case "scan":
                     return Scan(audit, registry);
                 case "threats":
                     return Threats(audit);
                 case "defender-scan" when args.Length == 2:
                     return DefenderScan(audit, args[1]);
+                case "watch":
+                    if (Gated(gate, "watch")) return 1;
+                    Watch(audit, Seconds(Flag(args, "--seconds") ?? "60"), Flag(args, "--folder"), print: true);
+                    return 0;
+                case "report":
+                    return Report(audit, registry, gate, Flag(args, "--out") ?? Path.Combine(home, "reports"));
+                case "apps":
+                    return Apps(audit);
+                case "update" when args.Length is >= 2 and <= 4 && args[1] is "check" or "download":
+                    return Update(audit, home, args);
+                case "vmtest":
+                    return VmTest(args.Contains("--dry-run"), Flag(args, "--work"));
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
@@ -74,9 +96,9 @@ internal class Program
         }
     }
 
-    private static int Scan(AuditLog audit, IRegistryReader registry)
+    private static int Scan(AuditLog audit, IRegistryReader registry, IReadOnlyList<BehaviorAlert>? alerts = null)
     {
-        var data = Gather(audit, registry);
+        var data = Gather(audit, registry, alerts);
         var risk = RiskScorer.Score(data.ToInputs());
         Console.WriteLine($"Risk score: {risk.Score}/100 ({risk.Band})");
         foreach (var c in risk.Contributions)
@@ -96,7 +118,110 @@ internal class Program
             Console.WriteLine($"Startup [{s.Source}] {s.Name}: {s.Command}\n  - " + string.Join("\n  - ", s.Flags));
         foreach (var c in data.Connections.Where(c => c.IsFlagged))
             Console.WriteLine($"Connection {c.ProcessName ?? "?"} ({c.Pid}) -> {c.RemoteAddress}:{c.RemotePort}\n  - " + string.Join("\n  - ", c.Flags));
+        foreach (var a in data.Alerts)
+            Console.WriteLine($"Alert [{a.Severity}] {a.Rule}: {a.Description}");
         return 0;
+    }
+
+    private static int Seconds(string text) => int.TryParse(text, out int n) && n > 0
+        ? n : throw new ArgumentException($"'{text}' is not a number of seconds.");
+
+    private static int Report(AuditLog audit, IRegistryReader registry, FeatureGate gate, string dir)
+    {
+        if (Gated(gate, "reports")) return 1;
+        var data = Gather(audit, registry);
+        var report = ReportBuilder.Build(data, RiskScorer.Score(data.ToInputs()), null);
+        Directory.CreateDirectory(dir);
+        var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
+        var baseName = Path.Combine(dir, "alneto-report-" + stamp);
+        for (int n = 2; File.Exists(baseName + ".md") || File.Exists(baseName + ".html"); n++)
+            baseName = Path.Combine(dir, $"alneto-report-{stamp}-{n}");
+        File.WriteAllText(baseName + ".md", report.Markdown);
+        File.WriteAllText(baseName + ".html", report.Html);
+        audit.Write("report.write", "ok", new Dictionary<string, string> { ["file"] = baseName, ["source"] = "cli" });
+        Console.WriteLine($"Report written: {baseName}.md and {baseName}.html");
+        return 0;
+    }
+
+    private static int Apps(AuditLog audit)
+    {
+        var result = new AppUpdateChecker(new PowerShellRunner(), audit).Check();
+        if (!result.Ok)
+        {
+            Console.Error.WriteLine(result.Message);
+            return 1;
+        }
+        Console.WriteLine(result.Message);
+        foreach (var u in result.Updates)
+            Console.WriteLine($"{(u.SecuritySensitive ? "! " : "  ")}{u.Name}: {u.Installed} -> {u.Available}\n    {u.Command}");
+        if (result.Updates.Count > 0)
+            Console.WriteLine("Update everything: " + AppUpdateChecker.UpdateAllCommand);
+        return 0;
+    }
+
+    /// <summary>update check [URL] | update download [URL] [DIR]: the URL is the argument with "://" in it.</summary>
+    private static int Update(AuditLog audit, string home, string[] args)
+    {
+        var key = KeyStore.LoadPublicKey("update");
+        if (key == null)
+        {
+            Console.Error.WriteLine("No update verification key is installed, so no update can be trusted; nothing was checked.");
+            return 1;
+        }
+        var rest = args.Skip(2).ToList();
+        var url = rest.FirstOrDefault(a => a.Contains("://")) ?? Environment.GetEnvironmentVariable("ALNETO_UPDATE_URL");
+        if (string.IsNullOrWhiteSpace(url))
+        {
+            Console.Error.WriteLine("No update address: give a URL or set ALNETO_UPDATE_URL.");
+            return 1;
+        }
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
+        var checker = new UpdateChecker(http, key, CurrentVersion(), audit);
+        try
+        {
+            var offer = checker.CheckAsync(new Uri(url)).GetAwaiter().GetResult();
+            if (offer == null)
+            {
+                Console.WriteLine($"ALNETO {CurrentVersion()} is up to date.");
+                return 0;
+            }
+            var m = offer.Manifest;
+            Console.WriteLine($"ALNETO {offer.Version} is available (this is {CurrentVersion()}), released {m.ReleasedAt:yyyy-MM-dd}, signature verified.");
+            if (m.Notes.Length > 0) Console.WriteLine(m.Notes);
+            if (args[1] == "check") return 0;
+            var dir = rest.FirstOrDefault(a => !a.Contains("://")) ?? Path.Combine(home, "updates");
+            var staged = checker.DownloadAsync(offer, dir).GetAwaiter().GetResult();
+            Console.WriteLine($"Downloaded and verified ({m.SizeBytes} bytes, SHA-256 {m.Sha256}): {staged}");
+            Console.WriteLine("Nothing was run; install it yourself when ready.");
+            return 0;
+        }
+        catch (Exception e) when (e is InvalidDataException or UriFormatException or TaskCanceledException)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    private static int VmTest(bool dryRun, string? work)
+    {
+        var env = new VmChecklistEnvironment(new PowerShellRunner(), new SystemProcessApi());
+        bool confirmed = false;
+        if (!dryRun && env.DetectVm() is { IsVirtualMachine: false } vm)
+        {
+            Console.WriteLine($"This computer does not look like a virtual machine ({vm.Evidence}). The real test writes " +
+                              "the antivirus test file and briefly changes a Defender setting.");
+            Console.Write($"Only on a disposable machine: type its name ({env.MachineName}) to go on: ");
+            confirmed = Console.IsInputRedirected ? false
+                : string.Equals(Console.ReadLine()?.Trim(), env.MachineName, StringComparison.OrdinalIgnoreCase);
+            Console.WriteLine();
+        }
+        work ??= Path.Combine(Path.GetTempPath(), "alneto-vmtest-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+        var report = new VmChecklist(env, new VmChecklistOptions { DryRun = dryRun, ConfirmedDisposable = confirmed, WorkDir = work }).Run();
+        var counts = new CheckCounts();
+        foreach (var r in report.Results)
+            Step(r.Outcome.ToString().ToUpperInvariant(), $"{r.Id} {r.Title}: {r.Detail}", ref counts);
+        Console.WriteLine($"{report.Results.Count} checks ({report.Mode}, {report.MachineName}), {counts.Failures} failed. Work folder: {work}");
+        return counts.Failures == 0 ? 0 : 1;
     }
 
     private static int Threats(AuditLog audit)
