@@ -129,16 +129,21 @@ function winget.exe {
 # Defender's preferences (exclusions), read back as Get-MpPreference shows them.
 function Get-MpPreference { [CmdletBinding()] param() [pscustomobject](Get-PC).defender.preferences }
 
-function Add-MpPreference {
-    [CmdletBinding()] param([string[]]$ExclusionPath)
-    $pc = Get-PC
-    $pc.defender.preferences.ExclusionPath = @(@($pc.defender.preferences.ExclusionPath) + $ExclusionPath | Where-Object { $_ } | Select-Object -Unique)
+# Add-/Remove-MpPreference add to or take from the list preferences they are given (the same lists the
+# protection controls use, so either section's definition serves both).
+function Edit-MpList($bound, [bool]$add) {
+    $pc = Get-PC; $p = $pc.defender.preferences
+    foreach ($k in @($bound.Keys | Where-Object { $_ -notin [System.Management.Automation.Cmdlet]::CommonParameters })) {
+        $old = @($p[$k] | Where-Object { $_ })
+        $p[$k] = if ($add) { @($old + @($bound[$k] | Where-Object { $old -notcontains $_ })) } else { @($old | Where-Object { $bound[$k] -notcontains $_ }) }
+    }
     Save-PC $pc
 }
-
+function Add-MpPreference {
+    [CmdletBinding()] param([string[]]$ExclusionPath, [string[]]$ControlledFolderAccessProtectedFolders, [string[]]$ControlledFolderAccessAllowedApplications)
+    Edit-MpList $PSBoundParameters $true
+}
 function Remove-MpPreference {
-    [CmdletBinding()] param([string[]]$ExclusionPath)
-    $pc = Get-PC
-    $pc.defender.preferences.ExclusionPath = @(@($pc.defender.preferences.ExclusionPath) | Where-Object { $_ -and $ExclusionPath -notcontains $_ })
-    Save-PC $pc
+    [CmdletBinding()] param([string[]]$ExclusionPath, [string[]]$ControlledFolderAccessProtectedFolders, [string[]]$ControlledFolderAccessAllowedApplications)
+    Edit-MpList $PSBoundParameters $false
 }
