@@ -35,6 +35,13 @@ internal class Program
           vt FILE|URL                               VirusTotal's verdict by hash or address (VT_API_KEY)
           leak password | leak email ADDRESS        known breaches (password read from standard input; email needs HIBP_API_KEY)
           ai status | ai ask QUESTION               the local AI assistant (Ollama at ALNETO_OLLAMA_URL)
+          quarantine FILE | quarantine list         moves a file into the quarantine (home/quarantine), or lists it
+          restore ID [--to PATH]                    puts a quarantined file back, if its bytes are unchanged
+          kill PID                                  ends a process (never a critical one, nor alneto itself)
+          audit verify                              checks the audit log's hash chain
+          license | license install FILE            the licence state and every feature, Free or Pro; installs a licence
+          yara RULES PATH                           the YARA rules that match PATH (yara64.exe or yara.exe on PATH)
+          hashcheck LIST FILE                       is FILE's SHA-256 in the blocklist LIST
         """;
 
     internal static int Main(string[] args)
@@ -77,6 +84,24 @@ internal class Program
                     return AiStatus();
                 case "ai" when args.Length > 2 && args[1] == "ask":
                     return AiAsk(audit, home, string.Join(" ", args[2..]));
+                case "quarantine" when args.Length == 2 && args[1] == "list":
+                    return QuarantineList(audit, home);
+                case "quarantine" when args.Length == 2:
+                    return Quarantine(audit, home, confirmer, args[1]);
+                case "restore" when args.Length == 2 || (args.Length == 4 && args[2] == "--to"):
+                    return Restore(audit, home, confirmer, args[1], Flag(args, "--to"));
+                case "kill" when args.Length == 2 && int.TryParse(args[1], out int pid):
+                    return Kill(audit, confirmer, pid);
+                case "audit" when args.Length == 2 && args[1] == "verify":
+                    return AuditVerify(audit);
+                case "license" when args.Length == 1:
+                    return License(gate);
+                case "license" when args.Length == 3 && args[1] == "install":
+                    return LicenseInstall(gate, args[2]);
+                case "yara" when args.Length == 3:
+                    return Yara(args[1], args[2]);
+                case "hashcheck" when args.Length == 3:
+                    return HashCheck(args[1], args[2]);
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
@@ -233,6 +258,126 @@ internal class Program
         OllamaClient.ResolveBaseUrl(Environment.GetEnvironmentVariable),
         Environment.GetEnvironmentVariable("ALNETO_LOCAL_MODEL") is { Length: > 0 } model ? model : LocalAiDefaults.ChatModel,
         LocalAiDefaults.EmbedModel);
+
+    private static QuarantineStore Store(AuditLog audit, string home) => new(Path.Combine(home, "quarantine"), audit);
+
+    private static int Quarantine(AuditLog audit, string home, ConsoleConfirmer confirmer, string file)
+    {
+        try
+        {
+            var entry = Store(audit, home).Quarantine(file, confirmer, "alneto quarantine");
+            Console.WriteLine($"Quarantined {entry.OriginalPath} as {entry.Id} (SHA-256 {entry.Sha256}).");
+            return 0;
+        }
+        catch (OperationCanceledException e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    private static int QuarantineList(AuditLog audit, string home)
+    {
+        var entries = Store(audit, home).List();
+        if (entries.Count == 0) Console.WriteLine("The quarantine is empty.");
+        foreach (var e in entries)
+            Console.WriteLine($"{e.Id}  {e.QuarantinedAt.LocalDateTime:yyyy-MM-dd HH:mm}  {e.SizeBytes} bytes  {e.OriginalPath}");
+        return 0;
+    }
+
+    private static int Restore(AuditLog audit, string home, ConsoleConfirmer confirmer, string id, string? to)
+    {
+        try
+        {
+            Console.WriteLine("Restored " + Store(audit, home).Restore(id, confirmer, to));
+            return 0;
+        }
+        catch (Exception e) when (e is OperationCanceledException or InvalidDataException or KeyNotFoundException)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    private static int Kill(AuditLog audit, ConsoleConfirmer confirmer, int pid)
+    {
+        try
+        {
+            new ProcessGuard(new SystemProcessApi(), audit).Terminate(pid, confirmer);
+            Console.WriteLine($"Process {pid} ended.");
+            return 0;
+        }
+        catch (OperationCanceledException e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    private static int AuditVerify(AuditLog audit)
+    {
+        var v = audit.Verify();
+        if (!v.Ok)
+        {
+            Console.Error.WriteLine($"Audit log broken at line {v.FirstBadLine}: {v.BadReason} ({v.Chained} entries verified before it).");
+            return 1;
+        }
+        Console.WriteLine($"Audit log intact: {v.Total} entries ({v.Chained} chained, {v.Legacy} from before chaining).");
+        Console.WriteLine("Head hash: " + (v.HeadHash ?? "none"));
+        return 0;
+    }
+
+    private static int License(FeatureGate gate)
+    {
+        var status = gate.Status();
+        Console.WriteLine($"License: {status.State}. {status.Message}");
+        Console.WriteLine(gate.ModeText);
+        foreach (var f in gate.Describe())
+        {
+            Console.WriteLine($"  {(f.RequiresLicense ? "Pro " : "Free")}  {(f.Available ? "available" : "LOCKED   ")}  {f.Name}: {f.Description}");
+            if (!f.Available) Console.WriteLine("        " + f.Note);
+        }
+        return 0;
+    }
+
+    private static int LicenseInstall(FeatureGate gate, string file)
+    {
+        try
+        {
+            var status = gate.InstallLicense(file);
+            Console.WriteLine($"License installed: {status.State}. {status.Message}");
+            return 0;
+        }
+        catch (InvalidDataException e)
+        {
+            Console.Error.WriteLine("License refused: " + e.Message);
+            return 1;
+        }
+    }
+
+    private static int Yara(string rules, string path)
+    {
+        var exe = YaraScanner.FindExecutable();
+        if (exe == null)
+        {
+            Console.Error.WriteLine("YARA is not installed: put yara64.exe or yara.exe on PATH.");
+            return 1;
+        }
+        var matches = new YaraScanner(exe, rules).Scan(path);
+        if (matches.Count == 0) Console.WriteLine("No YARA rule matched.");
+        foreach (var m in matches)
+            Console.WriteLine($"{m.Rule}: {m.File}");
+        return 0;
+    }
+
+    private static int HashCheck(string listFile, string file)
+    {
+        var list = HashBlocklist.FromFile(listFile);
+        Console.WriteLine(list.IsKnownBadFile(file)
+            ? $"KNOWN BAD: {file} has a SHA-256 on the blocklist ({list.Count} hashes)."
+            : $"Not on the blocklist ({list.Count} hashes): {file}");
+        return 0;
+    }
 
     private static int AiStatus()
     {
