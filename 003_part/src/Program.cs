@@ -31,10 +31,24 @@ internal class Program
           scan                                      the security check: score, contributions, protection, flagged items
           threats                                   Defender's detections, explained
           defender-scan quick|full|PATH             starts a Defender scan, then lists the detections
+          scan --watch SECONDS                      (Pro) watches behaviour that long, then scans with its alerts
+          watch [--seconds N] [--folder DIR]        (Pro) watches new processes and a folder's file activity
+          report [--out DIR]                        (Pro) writes the scan as .md and .html (default: HOME/reports)
+          apps                                      apps with updates (winget), security-sensitive first
+          update check [URL]                        checks for a newer signed ALNETO (URL else ALNETO_UPDATE_URL)
+          update download [URL] [DIR]               stages the verified package (default DIR: HOME/updates)
+          vmtest [--dry-run] [--work DIR]           the disposable-VM self-test V01-V13
           explain                                   Pro: an AI explanation of the scan (shows the masked text first)
           vt FILE|URL                               VirusTotal's verdict by hash or address (VT_API_KEY)
           leak password | leak email ADDRESS        known breaches (password read from standard input; email needs HIBP_API_KEY)
           ai status | ai ask QUESTION               the local AI assistant (Ollama at ALNETO_OLLAMA_URL)
+          quarantine FILE | quarantine list         moves a file into the quarantine (home/quarantine), or lists it
+          restore ID [--to PATH]                    puts a quarantined file back, if its bytes are unchanged
+          kill PID                                  ends a process (never a critical one, nor alneto itself)
+          audit verify                              checks the audit log's hash chain
+          license | license install FILE            the licence state and every feature, Free or Pro; installs a licence
+          yara RULES PATH                           the YARA rules that match PATH (yara64.exe or yara.exe on PATH)
+          hashcheck LIST FILE                       is FILE's SHA-256 in the blocklist LIST
         """;
 
     internal static int Main(string[] args)
@@ -59,12 +73,27 @@ internal class Program
                 case "version":
                     Console.WriteLine(CurrentVersion());
                     return 0;
+                case "scan" when Flag(args, "--watch") is { } watchFor:
+                    if (Gated(gate, "watch")) return 1;
+                    return Scan(audit, registry, Watch(audit, Seconds(watchFor), null, print: false));
                 case "scan":
                     return Scan(audit, registry);
                 case "threats":
                     return Threats(audit);
                 case "defender-scan" when args.Length == 2:
                     return DefenderScan(audit, args[1]);
+                case "watch":
+                    if (Gated(gate, "watch")) return 1;
+                    Watch(audit, Seconds(Flag(args, "--seconds") ?? "60"), Flag(args, "--folder"), print: true);
+                    return 0;
+                case "report":
+                    return Report(audit, registry, gate, Flag(args, "--out") ?? Path.Combine(home, "reports"));
+                case "apps":
+                    return Apps(audit);
+                case "update" when args.Length is >= 2 and <= 4 && args[1] is "check" or "download":
+                    return Update(audit, home, args);
+                case "vmtest":
+                    return VmTest(args.Contains("--dry-run"), Flag(args, "--work"));
                 case "explain":
                     return Explain(audit, gate, confirmer, registry);
                 case "vt" when args.Length == 2:
@@ -77,6 +106,24 @@ internal class Program
                     return AiStatus();
                 case "ai" when args.Length > 2 && args[1] == "ask":
                     return AiAsk(audit, home, string.Join(" ", args[2..]));
+                case "quarantine" when args.Length == 2 && args[1] == "list":
+                    return QuarantineList(audit, home);
+                case "quarantine" when args.Length == 2:
+                    return Quarantine(audit, home, confirmer, args[1]);
+                case "restore" when args.Length == 2 || (args.Length == 4 && args[2] == "--to"):
+                    return Restore(audit, home, confirmer, args[1], Flag(args, "--to"));
+                case "kill" when args.Length == 2 && int.TryParse(args[1], out int pid):
+                    return Kill(audit, confirmer, pid);
+                case "audit" when args.Length == 2 && args[1] == "verify":
+                    return AuditVerify(audit);
+                case "license" when args.Length == 1:
+                    return License(gate);
+                case "license" when args.Length == 3 && args[1] == "install":
+                    return LicenseInstall(gate, args[2]);
+                case "yara" when args.Length == 3:
+                    return Yara(args[1], args[2]);
+                case "hashcheck" when args.Length == 3:
+                    return HashCheck(args[1], args[2]);
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
@@ -90,9 +137,9 @@ internal class Program
         }
     }
 
-    private static int Scan(AuditLog audit, IRegistryReader registry)
+    private static int Scan(AuditLog audit, IRegistryReader registry, IReadOnlyList<BehaviorAlert>? alerts = null)
     {
-        var data = Gather(audit, registry);
+        var data = Gather(audit, registry, alerts);
         var risk = RiskScorer.Score(data.ToInputs());
         Console.WriteLine($"Risk score: {risk.Score}/100 ({risk.Band})");
         foreach (var c in risk.Contributions)
@@ -112,7 +159,110 @@ internal class Program
             Console.WriteLine($"Startup [{s.Source}] {s.Name}: {s.Command}\n  - " + string.Join("\n  - ", s.Flags));
         foreach (var c in data.Connections.Where(c => c.IsFlagged))
             Console.WriteLine($"Connection {c.ProcessName ?? "?"} ({c.Pid}) -> {c.RemoteAddress}:{c.RemotePort}\n  - " + string.Join("\n  - ", c.Flags));
+        foreach (var a in data.Alerts)
+            Console.WriteLine($"Alert [{a.Severity}] {a.Rule}: {a.Description}");
         return 0;
+    }
+
+    private static int Seconds(string text) => int.TryParse(text, out int n) && n > 0
+        ? n : throw new ArgumentException($"'{text}' is not a number of seconds.");
+
+    private static int Report(AuditLog audit, IRegistryReader registry, FeatureGate gate, string dir)
+    {
+        if (Gated(gate, "reports")) return 1;
+        var data = Gather(audit, registry);
+        var report = ReportBuilder.Build(data, RiskScorer.Score(data.ToInputs()), null);
+        Directory.CreateDirectory(dir);
+        var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
+        var baseName = Path.Combine(dir, "alneto-report-" + stamp);
+        for (int n = 2; File.Exists(baseName + ".md") || File.Exists(baseName + ".html"); n++)
+            baseName = Path.Combine(dir, $"alneto-report-{stamp}-{n}");
+        File.WriteAllText(baseName + ".md", report.Markdown);
+        File.WriteAllText(baseName + ".html", report.Html);
+        audit.Write("report.write", "ok", new Dictionary<string, string> { ["file"] = baseName, ["source"] = "cli" });
+        Console.WriteLine($"Report written: {baseName}.md and {baseName}.html");
+        return 0;
+    }
+
+    private static int Apps(AuditLog audit)
+    {
+        var result = new AppUpdateChecker(new PowerShellRunner(), audit).Check();
+        if (!result.Ok)
+        {
+            Console.Error.WriteLine(result.Message);
+            return 1;
+        }
+        Console.WriteLine(result.Message);
+        foreach (var u in result.Updates)
+            Console.WriteLine($"{(u.SecuritySensitive ? "! " : "  ")}{u.Name}: {u.Installed} -> {u.Available}\n    {u.Command}");
+        if (result.Updates.Count > 0)
+            Console.WriteLine("Update everything: " + AppUpdateChecker.UpdateAllCommand);
+        return 0;
+    }
+
+    /// <summary>update check [URL] | update download [URL] [DIR]: the URL is the argument with "://" in it.</summary>
+    private static int Update(AuditLog audit, string home, string[] args)
+    {
+        var key = KeyStore.LoadPublicKey("update");
+        if (key == null)
+        {
+            Console.Error.WriteLine("No update verification key is installed, so no update can be trusted; nothing was checked.");
+            return 1;
+        }
+        var rest = args.Skip(2).ToList();
+        var url = rest.FirstOrDefault(a => a.Contains("://")) ?? Environment.GetEnvironmentVariable("ALNETO_UPDATE_URL");
+        if (string.IsNullOrWhiteSpace(url))
+        {
+            Console.Error.WriteLine("No update address: give a URL or set ALNETO_UPDATE_URL.");
+            return 1;
+        }
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
+        var checker = new UpdateChecker(http, key, CurrentVersion(), audit);
+        try
+        {
+            var offer = checker.CheckAsync(new Uri(url)).GetAwaiter().GetResult();
+            if (offer == null)
+            {
+                Console.WriteLine($"ALNETO {CurrentVersion()} is up to date.");
+                return 0;
+            }
+            var m = offer.Manifest;
+            Console.WriteLine($"ALNETO {offer.Version} is available (this is {CurrentVersion()}), released {m.ReleasedAt:yyyy-MM-dd}, signature verified.");
+            if (m.Notes.Length > 0) Console.WriteLine(m.Notes);
+            if (args[1] == "check") return 0;
+            var dir = rest.FirstOrDefault(a => !a.Contains("://")) ?? Path.Combine(home, "updates");
+            var staged = checker.DownloadAsync(offer, dir).GetAwaiter().GetResult();
+            Console.WriteLine($"Downloaded and verified ({m.SizeBytes} bytes, SHA-256 {m.Sha256}): {staged}");
+            Console.WriteLine("Nothing was run; install it yourself when ready.");
+            return 0;
+        }
+        catch (Exception e) when (e is InvalidDataException or UriFormatException or TaskCanceledException)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    private static int VmTest(bool dryRun, string? work)
+    {
+        var env = new VmChecklistEnvironment(new PowerShellRunner(), new SystemProcessApi());
+        bool confirmed = false;
+        if (!dryRun && env.DetectVm() is { IsVirtualMachine: false } vm)
+        {
+            Console.WriteLine($"This computer does not look like a virtual machine ({vm.Evidence}). The real test writes " +
+                              "the antivirus test file and briefly changes a Defender setting.");
+            Console.Write($"Only on a disposable machine: type its name ({env.MachineName}) to go on: ");
+            confirmed = Console.IsInputRedirected ? false
+                : string.Equals(Console.ReadLine()?.Trim(), env.MachineName, StringComparison.OrdinalIgnoreCase);
+            Console.WriteLine();
+        }
+        work ??= Path.Combine(Path.GetTempPath(), "alneto-vmtest-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+        var report = new VmChecklist(env, new VmChecklistOptions { DryRun = dryRun, ConfirmedDisposable = confirmed, WorkDir = work }).Run();
+        var counts = new CheckCounts();
+        foreach (var r in report.Results)
+            Step(r.Outcome.ToString().ToUpperInvariant(), $"{r.Id} {r.Title}: {r.Detail}", ref counts);
+        Console.WriteLine($"{report.Results.Count} checks ({report.Mode}, {report.MachineName}), {counts.Failures} failed. Work folder: {work}");
+        return counts.Failures == 0 ? 0 : 1;
     }
 
     private static int Threats(AuditLog audit)
@@ -233,6 +383,126 @@ internal class Program
         OllamaClient.ResolveBaseUrl(Environment.GetEnvironmentVariable),
         Environment.GetEnvironmentVariable("ALNETO_LOCAL_MODEL") is { Length: > 0 } model ? model : LocalAiDefaults.ChatModel,
         LocalAiDefaults.EmbedModel);
+
+    private static QuarantineStore Store(AuditLog audit, string home) => new(Path.Combine(home, "quarantine"), audit);
+
+    private static int Quarantine(AuditLog audit, string home, ConsoleConfirmer confirmer, string file)
+    {
+        try
+        {
+            var entry = Store(audit, home).Quarantine(file, confirmer, "alneto quarantine");
+            Console.WriteLine($"Quarantined {entry.OriginalPath} as {entry.Id} (SHA-256 {entry.Sha256}).");
+            return 0;
+        }
+        catch (OperationCanceledException e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    private static int QuarantineList(AuditLog audit, string home)
+    {
+        var entries = Store(audit, home).List();
+        if (entries.Count == 0) Console.WriteLine("The quarantine is empty.");
+        foreach (var e in entries)
+            Console.WriteLine($"{e.Id}  {e.QuarantinedAt.LocalDateTime:yyyy-MM-dd HH:mm}  {e.SizeBytes} bytes  {e.OriginalPath}");
+        return 0;
+    }
+
+    private static int Restore(AuditLog audit, string home, ConsoleConfirmer confirmer, string id, string? to)
+    {
+        try
+        {
+            Console.WriteLine("Restored " + Store(audit, home).Restore(id, confirmer, to));
+            return 0;
+        }
+        catch (Exception e) when (e is OperationCanceledException or InvalidDataException or KeyNotFoundException)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    private static int Kill(AuditLog audit, ConsoleConfirmer confirmer, int pid)
+    {
+        try
+        {
+            new ProcessGuard(new SystemProcessApi(), audit).Terminate(pid, confirmer);
+            Console.WriteLine($"Process {pid} ended.");
+            return 0;
+        }
+        catch (OperationCanceledException e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    private static int AuditVerify(AuditLog audit)
+    {
+        var v = audit.Verify();
+        if (!v.Ok)
+        {
+            Console.Error.WriteLine($"Audit log broken at line {v.FirstBadLine}: {v.BadReason} ({v.Chained} entries verified before it).");
+            return 1;
+        }
+        Console.WriteLine($"Audit log intact: {v.Total} entries ({v.Chained} chained, {v.Legacy} from before chaining).");
+        Console.WriteLine("Head hash: " + (v.HeadHash ?? "none"));
+        return 0;
+    }
+
+    private static int License(FeatureGate gate)
+    {
+        var status = gate.Status();
+        Console.WriteLine($"License: {status.State}. {status.Message}");
+        Console.WriteLine(gate.ModeText);
+        foreach (var f in gate.Describe())
+        {
+            Console.WriteLine($"  {(f.RequiresLicense ? "Pro " : "Free")}  {(f.Available ? "available" : "LOCKED   ")}  {f.Name}: {f.Description}");
+            if (!f.Available) Console.WriteLine("        " + f.Note);
+        }
+        return 0;
+    }
+
+    private static int LicenseInstall(FeatureGate gate, string file)
+    {
+        try
+        {
+            var status = gate.InstallLicense(file);
+            Console.WriteLine($"License installed: {status.State}. {status.Message}");
+            return 0;
+        }
+        catch (InvalidDataException e)
+        {
+            Console.Error.WriteLine("License refused: " + e.Message);
+            return 1;
+        }
+    }
+
+    private static int Yara(string rules, string path)
+    {
+        var exe = YaraScanner.FindExecutable();
+        if (exe == null)
+        {
+            Console.Error.WriteLine("YARA is not installed: put yara64.exe or yara.exe on PATH.");
+            return 1;
+        }
+        var matches = new YaraScanner(exe, rules).Scan(path);
+        if (matches.Count == 0) Console.WriteLine("No YARA rule matched.");
+        foreach (var m in matches)
+            Console.WriteLine($"{m.Rule}: {m.File}");
+        return 0;
+    }
+
+    private static int HashCheck(string listFile, string file)
+    {
+        var list = HashBlocklist.FromFile(listFile);
+        Console.WriteLine(list.IsKnownBadFile(file)
+            ? $"KNOWN BAD: {file} has a SHA-256 on the blocklist ({list.Count} hashes)."
+            : $"Not on the blocklist ({list.Count} hashes): {file}");
+        return 0;
+    }
 
     private static int AiStatus()
     {
