@@ -82,3 +82,108 @@ function Get-Process {
     $all = @(@((Get-PC).processes) | Out-Obj) + @(Microsoft.PowerShell.Management\Get-Process)
     $all | Where-Object { -not $Id -or $Id -contains $_.Id }
 }
+
+# ---------------- Protection controls: Defender preferences, shield events, firewall rules, task state ----------------
+# What the ransomware shield, Defender's scan schedule, the firewall manager and the startup fixes change. An action
+# that needs Administrator on Windows is allowed here.
+
+# The parameters a caller gave, without the common ones (-ErrorAction ...).
+function Get-Given($bound) { @($bound.Keys | Where-Object { $_ -notin [System.Management.Automation.Cmdlet]::CommonParameters }) }
+
+# Controlled Folder Access modes by name, kept as the number Get-MpPreference reports.
+$script:CfaModes = @{ Disabled = 0; Enabled = 1; AuditMode = 2; BlockDiskModificationOnly = 3; AuditDiskModificationOnly = 4 }
+
+function Get-MpPreference { [CmdletBinding()] param() [pscustomobject](Get-PC).defender.preferences }
+
+function Set-MpPreference {
+    [CmdletBinding()] param([string]$EnableControlledFolderAccess, [int]$ScanParameters, [int]$ScanScheduleDay, [string]$ScanScheduleTime)
+    $pc = Get-PC
+    foreach ($k in Get-Given $PSBoundParameters) {
+        $v = $PSBoundParameters[$k]
+        if ($k -eq 'EnableControlledFolderAccess') {
+            if (-not $script:CfaModes.ContainsKey($v)) { throw "Cannot convert value '$v' to a Controlled Folder Access mode." }
+            $v = $script:CfaModes[$v]
+        }
+        $pc.defender.preferences[$k] = $v
+    }
+    Save-PC $pc
+}
+
+# Add-/Remove-MpPreference add to or take from the list preferences they are given.
+function Edit-MpList($bound, [bool]$add) {
+    $pc = Get-PC; $p = $pc.defender.preferences
+    foreach ($k in Get-Given $bound) {
+        $old = @($p[$k] | Where-Object { $_ })
+        $p[$k] = if ($add) { @($old + @($bound[$k] | Where-Object { $old -notcontains $_ })) } else { @($old | Where-Object { $bound[$k] -notcontains $_ }) }
+    }
+    Save-PC $pc
+}
+function Add-MpPreference {
+    [CmdletBinding()] param([string[]]$ControlledFolderAccessProtectedFolders, [string[]]$ControlledFolderAccessAllowedApplications)
+    Edit-MpList $PSBoundParameters $true
+}
+function Remove-MpPreference {
+    [CmdletBinding()] param([string[]]$ControlledFolderAccessProtectedFolders, [string[]]$ControlledFolderAccessAllowedApplications)
+    Edit-MpList $PSBoundParameters $false
+}
+
+# The event logs of the stand-in PC ("events": LogName, Id, TimeCreated, Message), newest first.
+function Get-WinEvent {
+    [CmdletBinding()] param([hashtable]$FilterHashtable, [int]$MaxEvents = [int]::MaxValue)
+    $f = $FilterHashtable
+    @((Get-PC).events) | Where-Object { $_ -and $_.LogName -eq $f.LogName -and (-not $f.Id -or @($f.Id) -contains $_.Id) } |
+        ForEach-Object { [pscustomobject]@{ Id = $_.Id; LogName = $_.LogName; TimeCreated = [datetime]$_.TimeCreated; Message = $_.Message } } |
+        Sort-Object TimeCreated -Descending | Select-Object -First $MaxEvents
+}
+
+# Firewall rules ("firewall.rules"): each filter given must match the rule's value as text.
+function Get-NetFirewallRule {
+    [CmdletBinding()] param([string]$Name, [string]$Group, [string]$Direction, [string]$Action, [string]$Enabled)
+    $f = $PSBoundParameters; $keys = Get-Given $f
+    @((Get-PC).firewall.rules) | Where-Object { $r = $_; $r -and -not @($keys | Where-Object { [string]$r[$_] -ne [string]$f[$_] }) } | Out-Obj
+}
+
+function Get-NetFirewallApplicationFilter {
+    [CmdletBinding()] param([Parameter(ValueFromPipeline)]$AssociatedNetFirewallRule)
+    process { [pscustomobject]@{ Program = $AssociatedNetFirewallRule.Program } }
+}
+
+function New-NetFirewallRule {
+    [CmdletBinding()] param([string]$Name, [string]$DisplayName, [string]$Group, [string]$Direction, [string]$Action,
+        [string]$Program, [string]$Profile = 'Any', [string]$Enabled = 'True')
+    $pc = Get-PC
+    if (@($pc.firewall.rules) | Where-Object { $_ -and $_.Name -eq $Name }) { throw "Cannot create a file when that file already exists: rule '$Name'." }
+    $rule = [ordered]@{ Name = $Name; DisplayName = $DisplayName; Group = $Group; Direction = $Direction; Action = $Action
+        Program = $Program; Profile = $Profile; Enabled = $Enabled }
+    $pc.firewall.rules = @(@($pc.firewall.rules | Where-Object { $_ }) + $rule)
+    Save-PC $pc
+    [pscustomobject]$rule
+}
+
+function Remove-NetFirewallRule {
+    [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject)
+    process {
+        $pc = Get-PC
+        $pc.firewall.rules = @(@($pc.firewall.rules) | Where-Object { $_ -and $_.Name -ne $InputObject.Name })
+        Save-PC $pc
+    }
+}
+
+function Set-NetFirewallProfile {
+    [CmdletBinding()] param([string[]]$Profile, [string]$Enabled)
+    $pc = Get-PC
+    foreach ($p in @($pc.firewall.profiles)) { if ($Profile -contains $p.Name) { $p.Enabled = $Enabled -eq 'True' } }
+    Save-PC $pc
+}
+
+# A task's State ("Ready" or "Disabled").
+function Set-TaskState([string]$TaskPath, [string]$TaskName, [string]$State) {
+    $pc = Get-PC
+    $t = @($pc.tasks) | Where-Object { $_.TaskPath -eq $TaskPath -and $_.TaskName -eq $TaskName } | Select-Object -First 1
+    if (-not $t) { throw "No MSFT_ScheduledTask objects found with property 'TaskName' equal to '$TaskName'." }
+    $t.State = $State
+    Save-PC $pc
+    [pscustomobject]$t
+}
+function Disable-ScheduledTask { [CmdletBinding()] param([string]$TaskName, [string]$TaskPath = '\') Set-TaskState $TaskPath $TaskName 'Disabled' }
+function Enable-ScheduledTask { [CmdletBinding()] param([string]$TaskName, [string]$TaskPath = '\') Set-TaskState $TaskPath $TaskName 'Ready' }

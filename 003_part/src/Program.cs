@@ -31,6 +31,12 @@ internal class Program
           scan                                      the security check: score, contributions, protection, flagged items
           threats                                   Defender's detections, explained
           defender-scan quick|full|PATH             starts a Defender scan, then lists the detections
+          startup | fix NAME                        startup entries and their flags; fix one (or why it is left to you)
+          changes | undo ID                         the changes ALNETO made, newest first; put one back
+          shield [status] | shield on|audit|off | shield folder DIR | shield allow EXE | shield blocks
+          firewall [status] | firewall on PROFILE | firewall block EXE
+          schedule | schedule set quick|full DAY HH:MM   Defender's scan schedule (DAY: every-day, sunday ... saturday, never)
+          autostart on|off                          start ALNETO in the tray at sign-in
         """;
 
     internal static int Main(string[] args)
@@ -47,6 +53,7 @@ internal class Program
         var gate = new FeatureGate(new LicenseService(home, KeyStore.LoadPublicKey("license")!, audit), audit, enforce: true);
         var confirmer = new ConsoleConfirmer();
         IRegistryReader registry = OperatingSystem.IsWindows() ? new WindowsRegistryReader() : new StandInRegistry();
+        IRegistryWriter registryWriter = OperatingSystem.IsWindows() ? new WindowsRegistryWriter() : new StandInRegistry();
 
         try
         {
@@ -61,13 +68,30 @@ internal class Program
                     return Threats(audit);
                 case "defender-scan" when args.Length == 2:
                     return DefenderScan(audit, args[1]);
+                case "startup" when args.Length == 1:
+                    return Startup(registry);
+                case "fix" when args.Length == 2:
+                    return Fix(audit, home, registry, registryWriter, confirmer, args[1]);
+                case "changes" when args.Length == 1:
+                    return Changes(audit, home, registryWriter);
+                case "undo" when args.Length == 2:
+                    return Undo(audit, home, registryWriter, confirmer, args[1]);
+                case "shield" when args is [_] or [_, "status" or "on" or "audit" or "off" or "blocks"] or [_, "folder" or "allow", _]:
+                    return Shield(Journal(audit, home, registryWriter), audit, confirmer, args);
+                case "firewall" when args is [_] or [_, "status"] or [_, "on" or "block", _]:
+                    return Firewall(Journal(audit, home, registryWriter), audit, confirmer, args);
+                case "schedule" when args is [_] or [_, "set", "quick" or "full", _, _]:
+                    return Schedule(Journal(audit, home, registryWriter), audit, confirmer, args);
+                case "autostart" when args is [_, "on" or "off"]:
+                    return Autostart(Journal(audit, home, registryWriter), audit, registryWriter, confirmer, args[1] == "on");
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
             }
         }
         catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException
-                                     or ArgumentException or System.Text.Json.JsonException or HttpRequestException)
+                                     or ArgumentException or System.Text.Json.JsonException or HttpRequestException
+                                     or OperationCanceledException or KeyNotFoundException)
         {
             Console.Error.WriteLine(e.Message.Split('\n')[0]);
             return 1;
@@ -121,6 +145,120 @@ internal class Program
         }
         Console.WriteLine($"Defender {kind.ToString().ToLowerInvariant()} scan finished.");
         return Threats(audit);
+    }
+
+    /// <summary>Every startup entry (Run keys, Startup folders, Winlogon, IFEO, scheduled tasks) with its flags.</summary>
+    private static List<StartupItem> StartupItems(IRegistryReader registry) =>
+        [.. new StartupScanner(registry, OperatingSystem.IsWindows() ? null : StandInFolders.Startup).Scan()
+            .Concat(new TaskScanner(new PowerShellRunner()).Scan())];
+
+    private static int Startup(IRegistryReader registry)
+    {
+        foreach (var s in StartupItems(registry))
+        {
+            Console.WriteLine($"[{s.Source}] {s.Name}: {s.Command}");
+            foreach (var flag in s.Flags) Console.WriteLine("  - " + flag);
+        }
+        return 0;
+    }
+
+    private static Remediator Fixes(AuditLog audit, string home, IRegistryWriter registry) =>
+        new(new PowerShellRunner(), registry, audit, home);
+
+    private static int Fix(AuditLog audit, string home, IRegistryReader registry, IRegistryWriter writer, IConfirmer confirmer, string name)
+    {
+        var item = StartupItems(registry).FirstOrDefault(s => s.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
+            ?? throw new InvalidOperationException("No startup entry is named " + name + ".");
+        var plan = RemediationPlanner.Plan(item);
+        if (plan.Action is null) throw new InvalidOperationException(plan.ManualReason);
+        var rec = Fixes(audit, home, writer).Apply(plan.Action, confirmer, forced: item.IsFlagged);
+        Console.WriteLine($"Done: {plan.Summary}. Nothing was deleted from disk. Undo: alneto undo {rec.Id}");
+        return 0;
+    }
+
+    private static int Changes(AuditLog audit, string home, IRegistryWriter registry)
+    {
+        var rows = Journal(audit, home, registry).List().Select(r => (r.Id, r.Time, r.Title, r.Status, r.Note))
+            .Concat(Fixes(audit, home, registry).List().Select(r => (r.Id, r.Time, r.Title, r.Status, r.Note)));
+        foreach (var r in rows.OrderByDescending(r => r.Time))
+            Console.WriteLine($"{r.Id}  {r.Time.LocalDateTime:yyyy-MM-dd HH:mm:ss}  {r.Status,-8} {r.Title}" + (r.Note is null ? "" : $" ({r.Note})"));
+        return 0;
+    }
+
+    private static int Undo(AuditLog audit, string home, IRegistryWriter registry, IConfirmer confirmer, string id)
+    {
+        var journal = Journal(audit, home, registry);
+        string title = journal.Owns(id) ? journal.Undo(id, confirmer).Title
+            : Fixes(audit, home, registry).Undo(id, confirmer).Title;
+        Console.WriteLine("Undone: " + title);
+        return 0;
+    }
+
+    private static int Done(JournalRecord rec)
+    {
+        Console.WriteLine($"Done: {rec.Title}. Undo: alneto undo {rec.Id}");
+        return 0;
+    }
+
+    private static int Shield(ChangeJournal journal, AuditLog audit, IConfirmer confirmer, string[] args)
+    {
+        var shield = new RansomwareShield(new PowerShellRunner(), audit, journal);
+        switch (args.Length == 1 ? "status" : args[1])
+        {
+            case "on": return Done(shield.SetMode(ShieldMode.On, confirmer));
+            case "audit": return Done(shield.SetMode(ShieldMode.Audit, confirmer));
+            case "off": return Done(shield.SetMode(ShieldMode.Off, confirmer));
+            case "folder": return Done(shield.AddProtectedFolder(args[2], confirmer));
+            case "allow": return Done(shield.AllowApp(args[2], confirmer));
+            case "blocks":
+                foreach (var b in shield.RecentBlocks())
+                    Console.WriteLine($"{b.Time.LocalDateTime:yyyy-MM-dd HH:mm}  {(b.Blocked ? "blocked" : "audited")}  {b.Program} -> {b.Target}");
+                return 0;
+        }
+        var s = shield.Status();
+        if (s.Error != null) throw new InvalidOperationException(s.Error);
+        Console.WriteLine("Ransomware shield: " + RansomwareShield.NameOf(s.Mode));
+        Console.WriteLine("Protected folders (besides Windows' own): " + (s.ProtectedFolders.Count == 0 ? "none" : string.Join(", ", s.ProtectedFolders)));
+        Console.WriteLine("Allowed programs: " + (s.AllowedApps is not { Count: > 0 } ? "none" : string.Join(", ", s.AllowedApps)));
+        return 0;
+    }
+
+    private static int Firewall(ChangeJournal journal, AuditLog audit, IConfirmer confirmer, string[] args)
+    {
+        var firewall = new FirewallManager(new PowerShellRunner(), audit, journal);
+        if (args.Length == 3)
+            return Done(args[1] == "on" ? firewall.EnableProfile(args[2], confirmer) : firewall.BlockProgram(args[2], confirmer));
+        var s = firewall.Status();
+        if (s.Error != null) throw new InvalidOperationException(s.Error);
+        foreach (var p in s.Profiles)
+            Console.WriteLine($"{p.Name,-8} {OnOff(p.Enabled),-3}  {FirewallManager.Explain(p.Name)}");
+        foreach (var r in s.AlnetoRules)
+            Console.WriteLine($"ALNETO rule {r.Name} ({r.Direction}{(r.Enabled ? "" : ", disabled")}): {r.Program}");
+        Console.WriteLine("Inbound allow rules: " + s.InboundAllowRules);
+        return 0;
+    }
+
+    private static int Schedule(ChangeJournal journal, AuditLog audit, IConfirmer confirmer, string[] args)
+    {
+        var scheduler = new ScanScheduler(new PowerShellRunner(), audit, journal);
+        if (args.Length == 1)
+        {
+            var now = scheduler.Read() ?? throw new InvalidOperationException("ALNETO could not read Defender's scan schedule.");
+            Console.WriteLine("Defender's scheduled scan: " + now.Describe());
+            return 0;
+        }
+        int day = Array.FindIndex(ScanSchedule.DayNames, d => d.Replace(' ', '-').Equals(args[3], StringComparison.OrdinalIgnoreCase));
+        if (day < 0) throw new ArgumentException("DAY must be every-day, sunday ... saturday or never.");
+        if (!TimeSpan.TryParseExact(args[4], @"h\:mm", System.Globalization.CultureInfo.InvariantCulture, out var time))
+            throw new ArgumentException("The time must be HH:MM, for example 02:30.");
+        return Done(scheduler.Set(new ScanSchedule(args[2] == "full" ? 2 : 1, day, time), confirmer));
+    }
+
+    private static int Autostart(ChangeJournal journal, AuditLog audit, IRegistryWriter registry, IConfirmer confirmer, bool on)
+    {
+        var autoStart = new AutoStart(registry, audit, journal);
+        string self = OperatingSystem.IsWindows() ? Environment.ProcessPath! : StandInFolders.ProgramPath;
+        return Done(on ? autoStart.Enable(self, confirmer) : autoStart.Disable(confirmer));
     }
 
     /// <summary>The running version, with a build number of at least zero.</summary>
@@ -241,10 +379,10 @@ internal class Program
     private static WebProtection Web(AuditLog audit, string home) =>
         new WebProtection(new PowerShellRunner(), audit, Path.Combine(home, "webprotection"), null, null, null);
 
-    private static ChangeJournal Journal(AuditLog audit, string home)
+    private static ChangeJournal Journal(AuditLog audit, string home, IRegistryWriter registry)
     {
         var journal = new ChangeJournal(Path.Combine(home, "changes"), audit, null);
-        ProtectionWiring.RegisterAll(journal, new PowerShellRunner(), audit, new WindowsRegistryWriter());
+        ProtectionWiring.RegisterAll(journal, new PowerShellRunner(), audit, registry);
         return journal;
     }
 

@@ -1,0 +1,12 @@
+// Stand-in for the Windows known folders that .NET leaves empty on this OS (not part of the product): the Startup
+// folders of the stand-in PC in the current folder, and the program's own path as Windows gives it (alneto.exe).
+internal static class StandInFolders
+{
+    public static string[] Startup =>
+    [
+        Path.Combine(Environment.CurrentDirectory, "Users", "alex", "AppData", "Roaming", "Microsoft", "Windows", "Start Menu", "Programs", "Startup"),
+        Path.Combine(Environment.CurrentDirectory, "ProgramData", "Microsoft", "Windows", "Start Menu", "Programs", "StartUp"),
+    ];
+
+    public static string ProgramPath => Path.Combine(AppContext.BaseDirectory, "alneto.exe");
+}
