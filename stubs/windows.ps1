@@ -114,7 +114,7 @@ function Edit-MpList($bound, [bool]$add) {
     $pc = Get-PC; $p = $pc.defender.preferences
     foreach ($k in Get-Given $bound) {
         $old = @($p[$k] | Where-Object { $_ })
-        $p[$k] = if ($add) { @($old + @($bound[$k] | Where-Object { $old -notcontains $_ })) } else { @($old | Where-Object { $bound[$k] -notcontains $_ }) }
+        $p[$k] = @(if ($add) { $old + @($bound[$k] | Where-Object { $old -notcontains $_ }) } else { $old | Where-Object { $bound[$k] -notcontains $_ } })
     }
     Save-PC $pc
 }
