@@ -194,7 +194,7 @@ public class ProtectionJobTests
         pc.Edit(m => m["tasks"]!.AsArray().Add(new JsonObject
         {
             ["TaskPath"] = "\\", ["TaskName"] = "Beacon", ["State"] = "Ready",
-            ["Actions"] = new JsonArray(new JsonObject { ["Execute"] = "mshta.exe", ["Arguments"] = "http://198.51.100.7/a.hta" }),
+            ["Actions"] = new JsonArray(new JsonObject { ["Execute"] = "mshta.exe", ["Arguments"] = "http://example.invalid/a.hta" }),
         }));
         JsonNode Task() => pc.Machine["tasks"]![1]!;
         string id = Yes(pc, "fix", "Beacon");
