@@ -37,6 +37,17 @@ internal class Program
           firewall [status] | firewall on PROFILE | firewall block EXE
           schedule | schedule set quick|full DAY HH:MM   Defender's scan schedule (DAY: every-day, sunday ... saturday, never)
           autostart on|off                          start ALNETO in the tray at sign-in
+          explain                                   Pro: an AI explanation of the scan (shows the masked text first)
+          vt FILE|URL                               VirusTotal's verdict by hash or address (VT_API_KEY)
+          leak password | leak email ADDRESS        known breaches (password read from standard input; email needs HIBP_API_KEY)
+          ai status | ai ask QUESTION               the local AI assistant (Ollama at ALNETO_OLLAMA_URL)
+          quarantine FILE | quarantine list         moves a file into the quarantine (home/quarantine), or lists it
+          restore ID [--to PATH]                    puts a quarantined file back, if its bytes are unchanged
+          kill PID                                  ends a process (never a critical one, nor alneto itself)
+          audit verify                              checks the audit log's hash chain
+          license | license install FILE            the licence state and every feature, Free or Pro; installs a licence
+          yara RULES PATH                           the YARA rules that match PATH (yara64.exe or yara.exe on PATH)
+          hashcheck LIST FILE                       is FILE's SHA-256 in the blocklist LIST
         """;
 
     internal static int Main(string[] args)
@@ -84,6 +95,36 @@ internal class Program
                     return Schedule(Journal(audit, home, registryWriter), audit, confirmer, args);
                 case "autostart" when args is [_, "on" or "off"]:
                     return Autostart(Journal(audit, home, registryWriter), audit, registryWriter, confirmer, args[1] == "on");
+                case "explain":
+                    return Explain(audit, gate, confirmer, registry);
+                case "vt" when args.Length == 2:
+                    return Vt(audit, args[1]);
+                case "leak" when args.Length == 2 && args[1] == "password":
+                    return LeakPassword(audit);
+                case "leak" when args.Length == 3 && args[1] == "email":
+                    return LeakEmail(audit, confirmer, args[2]);
+                case "ai" when args.Length == 2 && args[1] == "status":
+                    return AiStatus();
+                case "ai" when args.Length > 2 && args[1] == "ask":
+                    return AiAsk(audit, home, string.Join(" ", args[2..]));
+                case "quarantine" when args.Length == 2 && args[1] == "list":
+                    return QuarantineList(audit, home);
+                case "quarantine" when args.Length == 2:
+                    return Quarantine(audit, home, confirmer, args[1]);
+                case "restore" when args.Length == 2 || (args.Length == 4 && args[2] == "--to"):
+                    return Restore(audit, home, confirmer, args[1], Flag(args, "--to"));
+                case "kill" when args.Length == 2 && int.TryParse(args[1], out int pid):
+                    return Kill(audit, confirmer, pid);
+                case "audit" when args.Length == 2 && args[1] == "verify":
+                    return AuditVerify(audit);
+                case "license" when args.Length == 1:
+                    return License(gate);
+                case "license" when args.Length == 3 && args[1] == "install":
+                    return LicenseInstall(gate, args[2]);
+                case "yara" when args.Length == 3:
+                    return Yara(args[1], args[2]);
+                case "hashcheck" when args.Length == 3:
+                    return HashCheck(args[1], args[2]);
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
@@ -259,6 +300,254 @@ internal class Program
         var autoStart = new AutoStart(registry, audit, journal);
         string self = OperatingSystem.IsWindows() ? Environment.ProcessPath! : StandInFolders.ProgramPath;
         return Done(on ? autoStart.Enable(self, confirmer) : autoStart.Disable(confirmer));
+    }
+
+    private static int Explain(AuditLog audit, FeatureGate gate, ConsoleConfirmer confirmer, IRegistryReader registry)
+    {
+        if (Gated(gate, "ai")) return 1;
+        var data = Gather(audit, registry);
+        var text = ExplainAsync(audit, confirmer, data, RiskScorer.Score(data.ToInputs())).GetAwaiter().GetResult();
+        if (text == null) return 1;
+        Console.WriteLine(text);
+        return 0;
+    }
+
+    private static int Vt(AuditLog audit, string target)
+    {
+        var key = Environment.GetEnvironmentVariable("VT_API_KEY");
+        if (string.IsNullOrWhiteSpace(key))
+        {
+            Console.Error.WriteLine("Set VT_API_KEY to your VirusTotal API key (free at https://www.virustotal.com).");
+            return 1;
+        }
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        var client = new VirusTotalClient(http, key);
+        bool isUrl = target.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+                     || target.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
+        if (isUrl)
+        {
+            var v = client.LookupUrlAsync(target).GetAwaiter().GetResult();
+            audit.Write("virustotal.lookup", v.Found ? "found" : "not-found", new() { ["kind"] = "url" });
+            Console.WriteLine(v.Url);
+            Console.WriteLine(v.Summary());
+            if (v.Found) Console.WriteLine($"Malicious {v.Malicious}, suspicious {v.Suspicious}, harmless {v.Harmless}, undetected {v.Undetected}");
+            Console.WriteLine(v.Permalink);
+            return 0;
+        }
+        string sha256;
+        using (var stream = File.OpenRead(target))
+            sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)).ToLowerInvariant();
+        var f = client.LookupAsync(sha256).GetAwaiter().GetResult();
+        audit.Write("virustotal.lookup", f.Found ? "found" : "not-found", new() { ["kind"] = "file", ["sha256"] = sha256 });
+        Console.WriteLine("SHA-256: " + sha256);
+        Console.WriteLine(f.Summary());
+        if (f.Found) Console.WriteLine($"Malicious {f.Malicious}, suspicious {f.Suspicious}, harmless {f.Harmless}, undetected {f.Undetected}");
+        Console.WriteLine(f.Permalink);
+        return 0;
+    }
+
+    private static int LeakPassword(AuditLog audit)
+    {
+        string password;
+        if (Console.IsInputRedirected) password = Console.In.ReadLine() ?? "";
+        else
+        {
+            Console.Error.Write("Password (not shown): ");
+            var typed = new System.Text.StringBuilder();
+            for (var k = Console.ReadKey(true); k.Key != ConsoleKey.Enter; k = Console.ReadKey(true))
+                if (k.Key == ConsoleKey.Backspace) typed.Length = Math.Max(0, typed.Length - 1);
+                else if (k.KeyChar != '\0') typed.Append(k.KeyChar);
+            Console.Error.WriteLine();
+            password = typed.ToString();
+        }
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        var result = new LeakChecker(http, audit).CheckPasswordAsync(password).GetAwaiter().GetResult();
+        Console.WriteLine(LeakChecker.Advice(result));
+        return 0;
+    }
+
+    private static int LeakEmail(AuditLog audit, ConsoleConfirmer confirmer, string address)
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        EmailLeakResult result;
+        try
+        {
+            result = new LeakChecker(http, audit)
+                .CheckEmailAsync(address, Environment.GetEnvironmentVariable("HIBP_API_KEY"), confirmer).GetAwaiter().GetResult();
+        }
+        catch (OperationCanceledException e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+        if (!result.Found)
+        {
+            Console.WriteLine("This address was not found in any breach Have I Been Pwned knows of.");
+            return 0;
+        }
+        Console.WriteLine($"Found in {result.Breaches.Count} known breach(es), newest first:");
+        foreach (var b in result.Breaches)
+            Console.WriteLine($"  {b.Date}  {b.Title}: {string.Join(", ", b.DataClasses)}");
+        Console.WriteLine("Change the password of those accounts, and anywhere the same password is used.");
+        return 0;
+    }
+
+    private static LocalAiSettings AiSettings() => new(
+        OllamaClient.ResolveBaseUrl(Environment.GetEnvironmentVariable),
+        Environment.GetEnvironmentVariable("ALNETO_LOCAL_MODEL") is { Length: > 0 } model ? model : LocalAiDefaults.ChatModel,
+        LocalAiDefaults.EmbedModel);
+
+    private static QuarantineStore Store(AuditLog audit, string home) => new(Path.Combine(home, "quarantine"), audit);
+
+    private static int Quarantine(AuditLog audit, string home, ConsoleConfirmer confirmer, string file)
+    {
+        try
+        {
+            var entry = Store(audit, home).Quarantine(file, confirmer, "alneto quarantine");
+            Console.WriteLine($"Quarantined {entry.OriginalPath} as {entry.Id} (SHA-256 {entry.Sha256}).");
+            return 0;
+        }
+        catch (OperationCanceledException e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    private static int QuarantineList(AuditLog audit, string home)
+    {
+        var entries = Store(audit, home).List();
+        if (entries.Count == 0) Console.WriteLine("The quarantine is empty.");
+        foreach (var e in entries)
+            Console.WriteLine($"{e.Id}  {e.QuarantinedAt.LocalDateTime:yyyy-MM-dd HH:mm}  {e.SizeBytes} bytes  {e.OriginalPath}");
+        return 0;
+    }
+
+    private static int Restore(AuditLog audit, string home, ConsoleConfirmer confirmer, string id, string? to)
+    {
+        try
+        {
+            Console.WriteLine("Restored " + Store(audit, home).Restore(id, confirmer, to));
+            return 0;
+        }
+        catch (Exception e) when (e is OperationCanceledException or InvalidDataException or KeyNotFoundException)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    private static int Kill(AuditLog audit, ConsoleConfirmer confirmer, int pid)
+    {
+        try
+        {
+            new ProcessGuard(new SystemProcessApi(), audit).Terminate(pid, confirmer);
+            Console.WriteLine($"Process {pid} ended.");
+            return 0;
+        }
+        catch (OperationCanceledException e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    private static int AuditVerify(AuditLog audit)
+    {
+        var v = audit.Verify();
+        if (!v.Ok)
+        {
+            Console.Error.WriteLine($"Audit log broken at line {v.FirstBadLine}: {v.BadReason} ({v.Chained} entries verified before it).");
+            return 1;
+        }
+        Console.WriteLine($"Audit log intact: {v.Total} entries ({v.Chained} chained, {v.Legacy} from before chaining).");
+        Console.WriteLine("Head hash: " + (v.HeadHash ?? "none"));
+        return 0;
+    }
+
+    private static int License(FeatureGate gate)
+    {
+        var status = gate.Status();
+        Console.WriteLine($"License: {status.State}. {status.Message}");
+        Console.WriteLine(gate.ModeText);
+        foreach (var f in gate.Describe())
+        {
+            Console.WriteLine($"  {(f.RequiresLicense ? "Pro " : "Free")}  {(f.Available ? "available" : "LOCKED   ")}  {f.Name}: {f.Description}");
+            if (!f.Available) Console.WriteLine("        " + f.Note);
+        }
+        return 0;
+    }
+
+    private static int LicenseInstall(FeatureGate gate, string file)
+    {
+        try
+        {
+            var status = gate.InstallLicense(file);
+            Console.WriteLine($"License installed: {status.State}. {status.Message}");
+            return 0;
+        }
+        catch (InvalidDataException e)
+        {
+            Console.Error.WriteLine("License refused: " + e.Message);
+            return 1;
+        }
+    }
+
+    private static int Yara(string rules, string path)
+    {
+        var exe = YaraScanner.FindExecutable();
+        if (exe == null)
+        {
+            Console.Error.WriteLine("YARA is not installed: put yara64.exe or yara.exe on PATH.");
+            return 1;
+        }
+        var matches = new YaraScanner(exe, rules).Scan(path);
+        if (matches.Count == 0) Console.WriteLine("No YARA rule matched.");
+        foreach (var m in matches)
+            Console.WriteLine($"{m.Rule}: {m.File}");
+        return 0;
+    }
+
+    private static int HashCheck(string listFile, string file)
+    {
+        var list = HashBlocklist.FromFile(listFile);
+        Console.WriteLine(list.IsKnownBadFile(file)
+            ? $"KNOWN BAD: {file} has a SHA-256 on the blocklist ({list.Count} hashes)."
+            : $"Not on the blocklist ({list.Count} hashes): {file}");
+        return 0;
+    }
+
+    private static int AiStatus()
+    {
+        var settings = AiSettings();
+        using var http = OllamaClient.CreateHttp();
+        var status = LocalAiSetup.CheckAsync(new OllamaClient(http, settings.BaseUrl), settings.ChatModel, settings.EmbedModel, default)
+            .GetAwaiter().GetResult();
+        Console.WriteLine(status.Ready ? $"Local AI: ready ({status.ChatModel} at {settings.BaseUrl})"
+            : status.Running ? $"Local AI: running at {settings.BaseUrl}, but not ready" : "Local AI: not running");
+        Console.WriteLine(status.Message);
+        return 0;
+    }
+
+    private static int AiAsk(AuditLog audit, string home, string question)
+    {
+        var settings = AiSettings();
+        using var http = OllamaClient.CreateHttp();
+        var client = new OllamaClient(http, settings.BaseUrl);
+        var knowledge = new KnowledgeBase(home, new OllamaEmbedder(client, settings.EmbedModel), audit);
+        if (knowledge.FileCount == 0)
+        {
+            var update = knowledge.UpdateAsync().GetAwaiter().GetResult();
+            Console.WriteLine($"Indexed {update.Indexed} file(s) into {update.Chunks} piece(s).");
+            foreach (var note in update.Notes) Console.WriteLine("  " + note);
+        }
+        var answer = new LocalAssistant(new OllamaProvider(client, settings.ChatModel), knowledge, audit)
+            .AskAsync(question).GetAwaiter().GetResult();
+        Console.WriteLine(answer.Text);
+        if (answer.Sources.Count > 0) Console.WriteLine("Sources:");
+        for (int i = 0; i < answer.Sources.Count; i++)
+            Console.WriteLine($"  [{i + 1}] {answer.Sources[i].Source} (part {answer.Sources[i].Part + 1})");
+        return 0;
     }
 
     /// <summary>The running version, with a build number of at least zero.</summary>
