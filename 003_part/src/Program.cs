@@ -704,7 +704,7 @@ internal class Program
     }
 
     private static AssessmentData Gather(AuditLog audit, IRegistryReader registry, IReadOnlyList<BehaviorAlert>? alerts = null) =>
-        new AssessmentRunner(new PowerShellRunner(), audit, registry, null)
+        new AssessmentRunner(new PowerShellRunner(), audit, registry, OperatingSystem.IsWindows() ? null : StandInFolders.Startup)
             .Run(alerts);
 
     private static string? Flag(string[] args, string name)
