@@ -81,7 +81,8 @@ internal sealed class App : IDisposable
             WifiInterval = TimeSpan.FromMilliseconds(300),
             Vpn = new VpnManager(shell, new WireGuardLocator(), audit, home),
             VpnSettle = TimeSpan.Zero,
-            ExePath = Path.Combine(Pc.Folder, "Program Files", "ALNETO", "alneto.exe"),
+            StartupFolders = StandInFolders.Startup,
+            ExePath = StandInFolders.ProgramPath,
         };
         Model = new DashboardModel(Services);
     }
@@ -214,11 +215,12 @@ public sealed class AppJobTests
         var m = app.Model;
         var locked = new List<string>();
         m.FeatureLocked += (_, why) => locked.Add(why);
-        var forged = Path.Combine(app.Pc.Folder, "license.json");
-        File.WriteAllText(forged, """{"payload":"eyJwbGFuIjoicHJvIn0=","signature":"AAAA"}""");
+        var file = Path.Combine(app.Pc.Folder, "license.json");
+        File.WriteAllText(file, "not a licence");
 
-        await m.InstallLicenseAsync(forged);
-        Assert.NotEqual(LicenseState.Valid, app.Services.Gate.Status().State);
+        await m.InstallLicenseAsync(file);
+        Assert.StartsWith("Install license failed:", m.Status);
+        Assert.Equal(LicenseState.NoLicense, app.Services.Gate.Status().State);
         Assert.StartsWith("No license", m.LicenseSummary);
 
         await m.GenerateReportAsync();
@@ -262,4 +264,69 @@ public sealed class AppJobTests
         Assert.Contains(row.Result, new[] { "THREAT", "Removed by Defender" });
         m.StopDownloadWatch();
     }
+    [Theory]
+    [InlineData("shield", "On:")]
+    [InlineData("firewall", "On for every kind")]
+    [InlineData("schedule", "wednesday at 03:00")]
+    [InlineData("autostart", "On:")]
+    public async Task ProtectionChangeAndItsUndo(string what, string changed)
+    {
+        using var app = new App(pc => pc.Edit(m => m["firewall"]!["profiles"]![2]!["Enabled"] = false));
+        var m = app.Model;
+        Func<JsonObject, string?> read = what switch
+        {
+            "shield" => pc => pc["defender"]!["preferences"]!["EnableControlledFolderAccess"]!.ToString(),
+            "firewall" => pc => pc["firewall"]!["profiles"]![2]!["Enabled"]!.ToString(),
+            "schedule" => pc => pc["defender"]!["preferences"]!["ScanScheduleDay"]!.ToString(),
+            _ => pc => pc["registry"]![RunKey]!["ALNETO Security"]?.ToString(),
+        };
+        Func<string> shown = what switch
+        {
+            "shield" => () => m.ShieldHeadline,
+            "firewall" => () => m.FirewallHeadline,
+            "schedule" => () => m.ScheduleText,
+            _ => () => m.AutoStartText,
+        };
+        var before = read(app.Pc.Machine);
+        await (what switch
+        {
+            "shield" => m.SetShieldModeAsync(ShieldMode.On),
+            "firewall" => m.EnableFirewallProfileAsync(new FirewallProfileRow("Public", "", "OFF", "", "")),
+            "schedule" => m.SetScanScheduleAsync(new ScanSchedule(1, 4, TimeSpan.FromHours(3))),
+            _ => m.EnableAutoStartAsync(),
+        });
+        Assert.StartsWith("Done:", m.Status);
+        Assert.NotEqual(before, read(app.Pc.Machine));
+        Assert.Contains(changed, shown());
+
+        await m.UndoChangeAsync(Assert.Single(m.Changes));
+        Assert.StartsWith("Undone:", m.Status);
+        Assert.Equal(before, read(app.Pc.Machine));
+        Assert.DoesNotContain(changed, shown());
+    }
+
+    [Fact]
+    public async Task BlockedProgramIsUnblocked()
+    {
+        using var app = new App();
+        var exe = Path.Combine(app.Downloads, "game.exe");
+        File.WriteAllText(exe, "MZ");
+        var m = app.Model;
+        await m.BlockProgramAsync(exe);
+        var row = Assert.Single(m.FirewallRules);
+        Assert.Equal((exe, "Blocked"), (row.Program, row.State));
+        Assert.Equal(2, app.Pc.Machine["firewall"]!["rules"]!.AsArray().Count(r => ((string)r!["Name"]!).StartsWith("ALNETO-")));
+
+        await m.UnblockProgramAsync(row);
+        Assert.Equal("Unblocked: " + exe, m.Status);
+        Assert.Empty(m.FirewallRules);
+        Assert.DoesNotContain(app.Pc.Machine["firewall"]!["rules"]!.AsArray(), r => ((string)r!["Name"]!).StartsWith("ALNETO-"));
+    }
+
+
+
+
+    private static string Conf(App app, string name) => Path.Combine(app.Downloads, name + ".conf");
+
+
 }
