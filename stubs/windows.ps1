@@ -82,3 +82,69 @@ function Get-Process {
     $all = @(@((Get-PC).processes) | Out-Obj) + @(Microsoft.PowerShell.Management\Get-Process)
     $all | Where-Object { -not $Id -or $Id -contains $_.Id }
 }
+
+# ---------------- USB drives ----------------
+
+# A removable drive's files are the folder named like its root ("E:\") in the PC folder. PowerShell on this OS reads
+# "E:\" as a drive that does not exist, so a Defender scan of a drive path reads that folder through .NET and records
+# each detection under its drive path (E:\...), as Defender on Windows does.
+$script:MpScanOfFolders = ${function:Start-MpScan}
+function Start-MpScan {
+    [CmdletBinding()] param([string]$ScanType = 'QuickScan', [string]$ScanPath)
+    if ($ScanType -ne 'CustomScan' -or $ScanPath -notmatch '^[A-Za-z]:\\') { return & $script:MpScanOfFolders @PSBoundParameters }
+    $drive = $ScanPath.Substring(0, 3)
+    $folder = [System.IO.Path]::Combine((Get-Location).Path, $drive)
+    $target = [System.IO.Path]::Combine($folder, $ScanPath.Substring(3).Replace('\', '/'))
+    if (-not [System.IO.Directory]::Exists($folder)) { throw "The path '$ScanPath' does not exist." }
+    $pc = Get-PC
+    $files = if ([System.IO.File]::Exists($target)) { @($target) } else { [System.IO.Directory]::EnumerateFiles($target, '*', 'AllDirectories') }
+    foreach ($file in $files) {
+        $text = [System.Text.Encoding]::Latin1.GetString([System.IO.File]::ReadAllBytes($file))
+        if ($text.Contains($script:Eicar)) { Add-Detection $pc ($drive + $file.Substring($folder.Length).TrimStart('/').Replace('/', '\')) }
+    }
+    Save-PC $pc
+}
+
+# ---------------- Wi-Fi and network profiles ----------------
+
+# netsh's report of the PC's wireless interfaces ("wifi.interfaces"), in netsh's own layout.
+function netsh.exe {
+    if ("$args" -ne 'wlan show interfaces') { Write-Error "netsh.exe $args is not available on the stand-in PC"; return }
+    $interfaces = @((Get-PC).wifi.interfaces)
+    ''
+    "There $(if ($interfaces.Count -eq 1) { 'is 1 interface' } else { "are $($interfaces.Count) interfaces" }) on the system:"
+    foreach ($i in $interfaces) {
+        ''
+        $keys = if ($i.State -eq 'connected') { $i.Keys } else { @($i.Keys) | Where-Object { $_ -in 'Name', 'Description', 'GUID', 'Physical address', 'State' } }
+        foreach ($k in $keys) { '    {0,-23}: {1}' -f $k, $i[$k] }
+    }
+    ''
+    '    Hosted network status  : Not available'
+}
+
+function Get-NetConnectionProfile {
+    [CmdletBinding()] param([string]$InterfaceAlias)
+    @((Get-PC).networkProfiles) | Where-Object { -not $InterfaceAlias -or $_.InterfaceAlias -like $InterfaceAlias } | Out-Obj
+}
+
+# ---------------- Services ----------------
+
+function Get-Service {
+    [CmdletBinding()] param([string[]]$Name)
+    $found = @((Get-PC).services) | Where-Object { -not $Name -or $Name -contains $_.Name }
+    if ($Name -and -not $found) { Write-Error "Cannot find any service with service name '$Name'."; return }
+    $found | Out-Obj
+}
+
+# ---------------- File permissions ----------------
+
+# icacls.exe FILE /inheritance:r /grant:r ACCOUNT:F ...: only the listed accounts keep access. On this OS that is the
+# file's owner (Administrators, SYSTEM and the user are the owner here), so the file becomes owner read/write only.
+function icacls.exe {
+    $path, $rest = $args
+    if (-not [System.IO.File]::Exists($path)) { Write-Error "${path}: The system cannot find the file specified."; $global:LASTEXITCODE = 2; return }
+    if ($rest -contains '/inheritance:r' -and $rest -contains '/grant:r') { [System.IO.File]::SetUnixFileMode($path, 'UserRead, UserWrite') }
+    "processed file: $path"
+    'Successfully processed 1 files; Failed processing 0 files'
+    $global:LASTEXITCODE = 0
+}

@@ -31,6 +31,10 @@ internal class Program
           scan                                      the security check: score, contributions, protection, flagged items
           threats                                   Defender's detections, explained
           defender-scan quick|full|PATH             starts a Defender scan, then lists the detections
+          usb | usb scan                            the removable drives; each one scanned
+          wifi                                      how safe the Wi-Fi network is
+          vpn [status] | vpn servers | vpn import FILE | vpn connect [NAME] | vpn fastest | vpn test
+              | vpn disconnect | vpn remove NAME | vpn killswitch on|off
         """;
 
     internal static int Main(string[] args)
@@ -47,6 +51,7 @@ internal class Program
         var gate = new FeatureGate(new LicenseService(home, KeyStore.LoadPublicKey("license")!, audit), audit, enforce: true);
         var confirmer = new ConsoleConfirmer();
         IRegistryReader registry = OperatingSystem.IsWindows() ? new WindowsRegistryReader() : new StandInRegistry();
+        IDriveLister drives = OperatingSystem.IsWindows() ? new SystemDriveLister() : new StandInDriveLister();
 
         try
         {
@@ -61,6 +66,12 @@ internal class Program
                     return Threats(audit);
                 case "defender-scan" when args.Length == 2:
                     return DefenderScan(audit, args[1]);
+                case "usb" when args.Length == 1 || args is [_, "scan"]:
+                    return Usb(audit, drives, args.Length == 2);
+                case "wifi":
+                    return Wifi(audit);
+                case "vpn":
+                    return Vpn(audit, home, confirmer, args);
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
@@ -121,6 +132,93 @@ internal class Program
         }
         Console.WriteLine($"Defender {kind.ToString().ToLowerInvariant()} scan finished.");
         return Threats(audit);
+    }
+
+    private static int Usb(AuditLog audit, IDriveLister drives, bool scan)
+    {
+        var scanner = new UsbScanner(new PowerShellRunner(), audit, drives);
+        var list = scanner.ListDrives();
+        if (list.Count == 0) Console.WriteLine("No removable drives.");
+        int code = 0;
+        foreach (var drive in list)
+        {
+            if (!scan) { Console.WriteLine($"{UsbScanner.Describe(drive)}  {drive.SizeBytes / 1e9:0.0} GB"); continue; }
+            var result = scanner.Scan(drive);
+            PrintUsbResult(result);
+            if (result.Verdict == UsbVerdict.Failed) code = 1;
+        }
+        return code;
+    }
+
+    private static int Wifi(AuditLog audit)
+    {
+        var w = new WifiChecker(new PowerShellRunner(), audit).Check();
+        if (w.Connected)
+        {
+            Console.WriteLine($"Network:    {w.Ssid}");
+            Console.WriteLine($"Protection: {w.Authentication}, cipher {w.Cipher}");
+            Console.WriteLine($"Signal:     {w.Signal ?? "not reported"}");
+            Console.WriteLine($"Category:   {(string.IsNullOrEmpty(w.NetworkCategory) ? "unknown" : w.NetworkCategory)}");
+        }
+        Console.WriteLine($"Risk:       {w.Risk}");
+        foreach (var reason in w.Reasons) Console.WriteLine("  - " + reason);
+        return 0;
+    }
+
+    private static int Vpn(AuditLog audit, string home, IConfirmer confirmer, string[] args)
+    {
+        var vpn = new VpnManager(new PowerShellRunner(), new WireGuardLocator(), audit, home, new IcmpLatencyProbe());
+        VpnResult result;
+        switch (args.Length > 1 ? args[1] : "status")
+        {
+            case "status" when args.Length <= 2:
+                var s = vpn.GetStatus();
+                Console.WriteLine($"VPN: {s.State}" + (s.Message == s.State + "." ? "" : ". " + s.Message));
+                if (vpn.ActiveServerName != null) Console.WriteLine($"Server:         {vpn.ActiveServerName} ({s.Endpoint})");
+                if (s.LastHandshake is DateTimeOffset hs)
+                    Console.WriteLine($"Last handshake: {(int)(DateTimeOffset.UtcNow - hs).TotalSeconds}s ago");
+                if (s.State == VpnState.Connected || s.LastHandshake != null)
+                    Console.WriteLine($"Traffic:        {s.ReceivedBytes} bytes in, {s.SentBytes} bytes out");
+                Console.WriteLine("Kill switch:    " + (s.KillSwitch ? "on" : "off"));
+                return 0;
+            case "servers" when args.Length == 2:
+                var tested = LastSpeedTest(audit);
+                var servers = vpn.ListServers();
+                if (servers.Count == 0) Console.WriteLine("No VPN servers yet. Add one with: alneto vpn import FILE");
+                foreach (var server in servers)
+                    Console.WriteLine($"{(server.IsActive ? "*" : " ")} {server.Name}  {server.Endpoint}  last speed test: {tested.GetValueOrDefault(server.Name, "not yet")}");
+                return 0;
+            case "test" when args.Length == 2:
+                var results = vpn.TestServers();
+                if (results.Count == 0) Console.WriteLine("No VPN servers yet. Add one with: alneto vpn import FILE");
+                foreach (var r in results)
+                    Console.WriteLine($"{r.Server.Name}  {r.Server.Endpoint}  {(r.Ms == null ? "no answer" : r.Ms + " ms")}  ({r.Lost} of {r.Tries} lost)");
+                return 0;
+            case "import" when args.Length == 3: result = vpn.Import(args[2], confirmer); break;
+            case "connect" when args.Length <= 3: result = args.Length == 3 ? vpn.ConnectTo(args[2], confirmer) : vpn.Connect(confirmer); break;
+            case "fastest" when args.Length == 2: result = vpn.ConnectFastest(confirmer); break;
+            case "disconnect" when args.Length == 2: result = vpn.Disconnect(confirmer); break;
+            case "remove" when args.Length == 3: result = vpn.RemoveServer(args[2], confirmer); break;
+            case "killswitch" when args is [_, _, "on" or "off"]: result = vpn.SetKillSwitch(args[2] == "on", confirmer); break;
+            default:
+                Console.Error.WriteLine(Usage);
+                return 2;
+        }
+        (result.Ok ? Console.Out : Console.Error).WriteLine(result.Message);
+        return result.Ok ? 0 : 1;
+    }
+
+    /// <summary>Each server's answer in the last speed test the audit log holds ("name=12ms, other=no answer").</summary>
+    private static Dictionary<string, string> LastSpeedTest(AuditLog audit)
+    {
+        var last = audit.ReadAll().LastOrDefault(l => l.Contains("\"action\":\"vpn.speedtest\""));
+        var tested = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        if (last == null) return tested;
+        using var doc = System.Text.Json.JsonDocument.Parse(last);
+        var results = doc.RootElement.GetProperty("details").GetProperty("results").GetString() ?? "";
+        foreach (var item in results.Split(", ", StringSplitOptions.RemoveEmptyEntries))
+            if (item.Split('=', 2) is [var name, var answer]) tested[name] = answer;
+        return tested;
     }
 
     /// <summary>The running version, with a build number of at least zero.</summary>
