@@ -62,10 +62,10 @@ public class UsbWifiJobTests
 /// <summary>The WireGuard VPN, run through alneto on the stand-in PC with its two servers' configs.</summary>
 public class VpnJobTests
 {
-    private static Cli WithServers()
+    private static Cli WithServers(params string[] names)
     {
         var pc = new Cli();
-        foreach (var name in new[] { "amsterdam", "zurich" })
+        foreach (var name in names.Length > 0 ? names : ["amsterdam", "zurich"])
             Assert.Equal(0, pc.Answer("y\n", "vpn", "import", Path.Combine(pc.Folder, "Users", "alex", "Downloads", name + ".conf")).Code);
         return pc;
     }
@@ -108,7 +108,7 @@ public class VpnJobTests
     [Fact]
     public void ConnectThenStatusNeedsTheServersHandshake()
     {
-        using var pc = WithServers();
+        using var pc = WithServers("amsterdam");
         Assert.Contains("VPN starting through amsterdam.", pc.Answer("y\n", "vpn", "connect").Out);
         var up = pc.Run("vpn", "status").Out;
         Assert.Contains("VPN: Connected", up);
@@ -132,7 +132,7 @@ public class VpnJobTests
     [Fact]
     public void KillSwitchWaitsForDisconnect()
     {
-        using var pc = WithServers();
+        using var pc = WithServers("amsterdam");
         pc.Answer("y\n", "vpn", "connect");
         var refused = pc.Run("vpn", "killswitch", "on");
         Assert.Equal((1, "Disconnect the VPN before changing the kill switch."), (refused.Code, refused.Err.Trim()));
