@@ -12,7 +12,7 @@ public static class WireGuardConfigParser
     /// <summary>Interface keys a tunnel may carry besides Address and DNS (AmneziaWG adds Jc … H4).</summary>
     private static readonly HashSet<string> OtherInterfaceKeys = new(StringComparer.OrdinalIgnoreCase)
     {
-        "PrivateKey", "ListenPort", "MTU", "Table", "PreUp", "PostUp", "PreDown", "PostDown",
+        "PrivateKey", "ListenPort", "MTU", "Table", "FwMark", "PreUp", "PostUp", "PreDown", "PostDown",
         "Jc", "Jmin", "Jmax", "S1", "S2", "H1", "H2", "H3", "H4",
     };
 
