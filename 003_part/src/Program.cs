@@ -260,6 +260,8 @@ internal class Program
         foreach (var item in results.Split(", ", StringSplitOptions.RemoveEmptyEntries))
             if (item.Split('=', 2) is [var name, var answer]) tested[name] = answer;
         return tested;
+    }
+
     private static int Explain(AuditLog audit, FeatureGate gate, ConsoleConfirmer confirmer, IRegistryReader registry)
     {
         if (Gated(gate, "ai")) return 1;
