@@ -82,3 +82,70 @@ function Get-Process {
     $all = @(@((Get-PC).processes) | Out-Obj) + @(Microsoft.PowerShell.Management\Get-Process)
     $all | Where-Object { -not $Id -or $Id -contains $_.Id }
 }
+
+# ---------------- Web protection: network and PUA protection, SmartScreen's registry values, DNS cache ----------------
+# Defender's preferences live in defender.preferences (numbers, as Get-MpPreference reports them); HKLM:/HKCU: item
+# properties in the "registry" object (keys "HKLM\sub\key", as the stand-in registry keeps them); the resolver cache
+# in dnsCache (Entry, Data, Type).
+
+$script:MpModes = @{ Disabled = 0; Enabled = 1; AuditMode = 2 }
+
+function Get-MpPreference { [CmdletBinding()] param() [pscustomobject](Get-PC).defender.preferences }
+
+function Set-MpPreference {
+    [CmdletBinding()] param([string]$EnableNetworkProtection, [string]$PUAProtection)
+    $pc = Get-PC
+    foreach ($k in @($PSBoundParameters.Keys | Where-Object { $_ -in 'EnableNetworkProtection', 'PUAProtection' })) {
+        $v = $PSBoundParameters[$k]
+        if (-not $script:MpModes.ContainsKey($v)) { throw "Cannot convert value '$v' to a $k mode." }
+        $pc.defender.preferences[$k] = $script:MpModes[$v]
+    }
+    Save-PC $pc
+}
+
+# The registry key of an HKLM:\ or HKCU:\ path in machine.json (its existing spelling), or $null.
+function Find-RegKey($pc, [string]$path) {
+    $name = $path -replace '^(HKLM|HKCU):\\?', '$1\'
+    @($pc.registry.Keys) | Where-Object { $_ -eq $name } | Select-Object -First 1
+}
+
+function Get-ItemProperty {
+    [CmdletBinding()] param([Parameter(Position = 0)][string]$Path, [string]$LiteralPath, [Parameter(Position = 1)][string[]]$Name)
+    $p = if ($LiteralPath) { $LiteralPath } else { $Path }
+    if ($p -notmatch '^HK(LM|CU):') { return Microsoft.PowerShell.Management\Get-ItemProperty @PSBoundParameters }
+    $pc = Get-PC
+    $key = Find-RegKey $pc $p
+    if (-not $key) { Write-Error "Cannot find path '$p' because it does not exist."; return }
+    $out = [ordered]@{}
+    foreach ($v in $pc.registry[$key].Keys) {
+        if ($Name -and $Name -notcontains $v) { continue }
+        $d = $pc.registry[$key][$v]
+        $out[$v] = if ($d -is [System.Collections.IDictionary]) { if ($d.kind -in 'DWord', 'QWord') { [long]$d.data } else { $d.data } } else { $d }
+    }
+    if ($Name -and $out.Count -eq 0) { Write-Error "Property $Name does not exist at path $p."; return }
+    [pscustomobject]$out
+}
+
+function Set-ItemProperty {
+    [CmdletBinding()] param([string]$Path, [string]$LiteralPath, [string]$Name, $Value, [string]$Type = 'String')
+    $p = if ($LiteralPath) { $LiteralPath } else { $Path }
+    $pc = Get-PC
+    $key = Find-RegKey $pc $p
+    if (-not $key) { throw "Cannot find path '$p' because it does not exist." }
+    $pc.registry[$key][$Name] = if ($Type -eq 'String') { [string]$Value } else { [ordered]@{ kind = $Type; data = [string]$Value } }
+    Save-PC $pc
+}
+
+function Remove-ItemProperty {
+    [CmdletBinding()] param([string]$Path, [string]$LiteralPath, [string]$Name)
+    $p = if ($LiteralPath) { $LiteralPath } else { $Path }
+    $pc = Get-PC
+    $key = Find-RegKey $pc $p
+    if (-not $key -or -not $pc.registry[$key].Contains($Name)) { throw "Property $Name does not exist at path $p." }
+    $pc.registry[$key].Remove($Name)
+    Save-PC $pc
+}
+
+function Get-DnsClientCache { [CmdletBinding()] param() @((Get-PC).dnsCache) | Out-Obj }
+
+function Clear-DnsClientCache { [CmdletBinding()] param() $pc = Get-PC; $pc.dnsCache = @(); Save-PC $pc }

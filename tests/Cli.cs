@@ -11,6 +11,8 @@ public sealed class Cli : IDisposable
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), "alneto-pc-" + Guid.NewGuid().ToString("N"));
     public string Home => Path.Combine(Folder, "home");
     public string MachineFile => Path.Combine(Folder, "machine.json");
+    /// <summary>Environment settings for alneto (keys, stand-in server addresses).</summary>
+    public Dictionary<string, string> Env { get; } = new();
 
     public Cli()
     {
@@ -62,6 +64,7 @@ public sealed class Cli : IDisposable
         psi.RedirectStandardInput = psi.RedirectStandardOutput = psi.RedirectStandardError = true;
         psi.Environment["PATH"] = string.Join(':', Stubs, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dotnet", "tools"),
             Environment.GetEnvironmentVariable("PATH"));
+        foreach (var (name, value) in Env) psi.Environment[name] = value;
         using var p = Process.Start(psi)!;
         var stdout = p.StandardOutput.ReadToEndAsync();
         var stderr = p.StandardError.ReadToEndAsync();
