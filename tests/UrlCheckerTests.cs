@@ -11,7 +11,7 @@ public class UrlCheckerTests
 
     [Theory]
     [InlineData("https://evil.example/x", UrlRisk.Danger, "on the malicious-site block list")]
-    [InlineData("cdn.evil.example/a", UrlRisk.Danger, "belongs to evil.example")]
+    [InlineData("cdn.evil.example/a", UrlRisk.Danger, "belongs to evil.example")] // a bare name is read as a web address
     [InlineData("https://bank.example@203.0.113.9/login", UrlRisk.Caution, "not where the link goes")]
     [InlineData("https://203.0.113.9/", UrlRisk.Caution, "bare IP address")]
     [InlineData("https://xn--pypal-4ve.com/", UrlRisk.Caution, "international characters")]
@@ -27,7 +27,7 @@ public class UrlCheckerTests
     [Fact]
     public void CleanLinkHasNoFindingsAndWorstFollowsAddedFindings()
     {
-        var r = Check("https://www.example.org/page");
+        var r = Check("www.example.org/page"); // bare: read as a web address, not flagged as http
         Assert.Equal("www.example.org", r.Host);
         Assert.Null(r.Worst);
         var more = r with { Findings = [new UrlFinding(UrlRisk.Danger, "x")] };

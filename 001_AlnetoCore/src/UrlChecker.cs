@@ -36,7 +36,8 @@ public static class UrlChecker
         if (text.Length == 0)
             throw new ArgumentException("Enter a web address to check.");
         // A bare "example.com/page" is what people paste; read it as a web address.
-        if (!text.Contains("://", StringComparison.Ordinal))
+        var bare = !text.Contains("://", StringComparison.Ordinal);
+        if (bare)
             text = "http://" + text;
         if (!Uri.TryCreate(text, UriKind.Absolute, out var uri) || uri.Host.Length == 0)
             throw new ArgumentException("That is not a web address ALNETO can read.");
@@ -52,7 +53,7 @@ public static class UrlChecker
 
         if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
             findings.Add(new(UrlRisk.Caution, $"This is not a web page link ({uri.Scheme}:)."));
-        else if (uri.Scheme == Uri.UriSchemeHttp)
+        else if (uri.Scheme == Uri.UriSchemeHttp && !bare)
             findings.Add(new(UrlRisk.Info, "The connection is not encrypted (http, not https)."));
 
         if (uri.UserInfo.Length > 0)

@@ -31,6 +31,10 @@ internal class Program
           scan                                      the security check: score, contributions, protection, flagged items
           threats                                   Defender's detections, explained
           defender-scan quick|full|PATH             starts a Defender scan, then lists the detections
+          web [status] | web setting on NAME        web protection (NAME: smart-screen, network-protection, pua-protection)
+          web block [URL] | web unblock | web adblock [URL] | web adblock-off | web check URL
+          trackers [poll|clear]                     trackers seen in the DNS cache: the log, read once more, or clear it
+          undo ID                                   put a change back
         """;
 
     internal static int Main(string[] args)
@@ -61,13 +65,20 @@ internal class Program
                     return Threats(audit);
                 case "defender-scan" when args.Length == 2:
                     return DefenderScan(audit, args[1]);
+                case "web" when args is [_] or [_, "status" or "unblock" or "adblock-off"] or [_, "block" or "adblock"] or [_, "block" or "adblock", _] or [_, "check", _] or [_, "setting", "on", _]:
+                    return WebCommand(Web(audit, home), confirmer, args);
+                case "trackers" when args is [_] or [_, "poll" or "clear"]:
+                    return Trackers(audit, home, args.Length == 1 ? null : args[1]);
+                case "undo" when args.Length == 2:
+                    return UndoWeb(audit, home, confirmer, args[1]) ? 0 : throw new KeyNotFoundException("No change has the id " + args[1] + ".");
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
             }
         }
         catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException
-                                     or ArgumentException or System.Text.Json.JsonException or HttpRequestException)
+                                     or ArgumentException or System.Text.Json.JsonException or HttpRequestException
+                                     or OperationCanceledException or KeyNotFoundException)
         {
             Console.Error.WriteLine(e.Message.Split('\n')[0]);
             return 1;
@@ -121,6 +132,79 @@ internal class Program
         }
         Console.WriteLine($"Defender {kind.ToString().ToLowerInvariant()} scan finished.");
         return Threats(audit);
+    }
+
+    private static int WebCommand(WebProtection web, IConfirmer confirmer, string[] args)
+    {
+        string? url = args.Length > 2 ? args[2] : null;
+        WebChangeRecord rec;
+        switch (args.Length == 1 ? "status" : args[1])
+        {
+            case "setting":
+                var id = Enum.GetValues<WebSettingId>().FirstOrDefault(i => NameMatchesArgument(args, i.ToString()), (WebSettingId)(-1));
+                if (!Enum.IsDefined(id)) throw new ArgumentException("No such setting: " + args[3] + " (smart-screen, network-protection, pua-protection).");
+                rec = web.EnableSetting(id, confirmer);
+                break;
+            case "block":
+                var list = web.DownloadBlocklistAsync(new Uri(url ?? WebProtection.UrlhausHostsUrl)).GetAwaiter().GetResult();
+                rec = web.ApplyBlocklist(list, url ?? WebProtection.UrlhausName, confirmer);
+                break;
+            case "adblock":
+                var ads = web.DownloadBlocklistAsync(new Uri(url ?? WebProtection.AdListUrl)).GetAwaiter().GetResult();
+                rec = web.ApplyBlocklist(ads, url ?? WebProtection.AdListName, confirmer, BlockListKind.Ads);
+                break;
+            case "unblock":
+                rec = web.RemoveBlocklist(confirmer);
+                break;
+            case "adblock-off":
+                rec = web.RemoveBlocklist(confirmer, BlockListKind.Ads);
+                break;
+            case "check":
+                var result = web.CheckUrl(url);
+                Console.WriteLine(result.Verdict);
+                foreach (var f in result.Findings)
+                    Console.WriteLine($"  [{f.Level}] {f.Text}");
+                return 0;
+            default:
+                foreach (var s in web.ReadSettings())
+                    Console.WriteLine($"{s.Name}: {s.Display}" + (s.ManagedByPolicy ? " (managed by policy)" : ""));
+                foreach (var kind in new[] { BlockListKind.Malware, BlockListKind.Ads })
+                {
+                    var b = web.BlockStatus(kind);
+                    Console.WriteLine((kind == BlockListKind.Ads ? "Ad and tracker block list: " : "Malicious-site block list: ") +
+                        (b.Active ? $"on, {b.Count:N0} domains from {b.Source}, updated {b.Updated?.LocalDateTime:yyyy-MM-dd HH:mm}" : "off"));
+                }
+                return 0;
+        }
+        Console.WriteLine($"Done: {rec.Title}. Undo: alneto undo {rec.Id}");
+        return 0;
+    }
+
+    private static int Trackers(AuditLog audit, string home, string? what)
+    {
+        var web = Web(audit, home);
+        var monitor = new TrackerMonitor(new PowerShellRunner(), audit, Path.Combine(home, "trackers.json"),
+            () => web.BlockedDomains(BlockListKind.Ads));
+        if (what == "clear")
+        {
+            monitor.Clear();
+            Console.WriteLine("Tracker log cleared.");
+            return 0;
+        }
+        var rows = what == "poll" ? monitor.Poll() : monitor.Sightings;
+        if (rows.Count == 0) Console.WriteLine(what == "poll" ? "No new trackers in the DNS cache." : "The tracker log is empty.");
+        foreach (var s in rows)
+            Console.WriteLine($"{s.Domain}  {s.Company} ({s.Category})  seen {s.Times}x, last {s.LastSeen.LocalDateTime:yyyy-MM-dd HH:mm}" + (s.Blocked ? "  blocked" : ""));
+        return 0;
+    }
+
+    /// <summary>Undoes a web-protection change; false when the id is not one of WebProtection's.</summary>
+    private static bool UndoWeb(AuditLog audit, string home, IConfirmer confirmer, string id)
+    {
+        var web = Web(audit, home);
+        if (!web.Owns(id)) return false;
+        Console.WriteLine("Undone: " + web.Undo(id, confirmer).Title);
+        return true;
     }
 
     /// <summary>The running version, with a build number of at least zero.</summary>
