@@ -62,7 +62,7 @@ public sealed class DownloadWatcherTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, "old.zip"), "there before");
         var shell = new FakeDefender();
         var events = new System.Collections.Concurrent.ConcurrentQueue<DownloadEvent>();
-        using (new DownloadWatcher(_dir, new DownloadScanner(shell, Audit()), events.Enqueue, TimeSpan.FromMilliseconds(600)))
+        using (new DownloadWatcher(_dir, new DownloadScanner(shell, Audit()), events.Enqueue, TimeSpan.FromSeconds(1)))
         {
             var file = Path.Combine(_dir, "new.exe");
             File.WriteAllText(file + ":Zone.Identifier", "[ZoneTransfer]\nZoneId=3\nReferrerUrl=https://a.example/\nHostUrl=https://dl.example/new.exe\n");
@@ -73,7 +73,8 @@ public sealed class DownloadWatcherTests : IDisposable
                 Thread.Sleep(150);
             }
             Assert.Empty(events); // still being written
-            Thread.Sleep(1800);
+            for (var i = 0; i < 50 && events.IsEmpty; i++) Thread.Sleep(100);
+            Thread.Sleep(500); // and no second event for the same file
         }
 
         var e = Assert.Single(events);
