@@ -45,6 +45,7 @@ function Start-MpScan {
                  else { Get-ChildItem -LiteralPath $root -File -Recurse -Force -ErrorAction SilentlyContinue }
         foreach ($f in $files) {
             if ($f.FullName -eq $script:PcFile) { continue }
+            if (@($pc.defender.preferences.ExclusionPath) | Where-Object { $_ -and $f.FullName.StartsWith($_) }) { continue }
             $text = [System.Text.Encoding]::Latin1.GetString([System.IO.File]::ReadAllBytes($f.FullName))
             if ($text.Contains($script:Eicar)) { Add-Detection $pc $f.FullName }
         }
@@ -83,25 +84,166 @@ function Get-Process {
     $all | Where-Object { -not $Id -or $Id -contains $_.Id }
 }
 
+# ---------------- Protection controls: Defender preferences, shield events, firewall rules, task state ----------------
+# What the ransomware shield, Defender's scan schedule, the firewall manager and the startup fixes change. An action
+# that needs Administrator on Windows is allowed here.
+
+# The parameters a caller gave, without the common ones (-ErrorAction ...).
+function Get-Given($bound) { @($bound.Keys | Where-Object { $_ -notin [System.Management.Automation.Cmdlet]::CommonParameters }) }
+
+# Controlled Folder Access modes by name, kept as the number Get-MpPreference reports.
+$script:CfaModes = @{ Disabled = 0; Enabled = 1; AuditMode = 2; BlockDiskModificationOnly = 3; AuditDiskModificationOnly = 4 }
+
+function Set-MpPreference {
+    [CmdletBinding()] param([string]$EnableControlledFolderAccess, [int]$ScanParameters, [int]$ScanScheduleDay, [string]$ScanScheduleTime,
+        [string]$EnableNetworkProtection, [string]$PUAProtection)
+    $pc = Get-PC
+    foreach ($k in Get-Given $PSBoundParameters) {
+        $v = $PSBoundParameters[$k]
+        if ($k -eq 'EnableControlledFolderAccess') {
+            if (-not $script:CfaModes.ContainsKey($v)) { throw "Cannot convert value '$v' to a Controlled Folder Access mode." }
+            $v = $script:CfaModes[$v]
+        }
+        elseif ($k -in 'EnableNetworkProtection', 'PUAProtection') {
+            if (-not $script:MpModes.ContainsKey($v)) { throw "Cannot convert value '$v' to a $k mode." }
+            $v = $script:MpModes[$v]
+        }
+        $pc.defender.preferences[$k] = $v
+    }
+    Save-PC $pc
+}
+
+# The event logs of the stand-in PC ("events": LogName, Id, TimeCreated, Message), newest first.
+function Get-WinEvent {
+    [CmdletBinding()] param([hashtable]$FilterHashtable, [int]$MaxEvents = [int]::MaxValue)
+    $f = $FilterHashtable
+    @((Get-PC).events) | Where-Object { $_ -and $_.LogName -eq $f.LogName -and (-not $f.Id -or @($f.Id) -contains $_.Id) } |
+        ForEach-Object { [pscustomobject]@{ Id = $_.Id; LogName = $_.LogName; TimeCreated = [datetime]$_.TimeCreated; Message = $_.Message } } |
+        Sort-Object TimeCreated -Descending | Select-Object -First $MaxEvents
+}
+
+# Firewall rules ("firewall.rules"): each filter given must match the rule's value as text.
+function Get-NetFirewallRule {
+    [CmdletBinding()] param([string]$Name, [string]$Group, [string]$Direction, [string]$Action, [string]$Enabled)
+    $f = $PSBoundParameters; $keys = Get-Given $f
+    @((Get-PC).firewall.rules) | Where-Object { $r = $_; $r -and -not @($keys | Where-Object { [string]$r[$_] -ne [string]$f[$_] }) } | Out-Obj
+}
+
+function Get-NetFirewallApplicationFilter {
+    [CmdletBinding()] param([Parameter(ValueFromPipeline)]$AssociatedNetFirewallRule)
+    process { [pscustomobject]@{ Program = $AssociatedNetFirewallRule.Program } }
+}
+
+function New-NetFirewallRule {
+    [CmdletBinding()] param([string]$Name, [string]$DisplayName, [string]$Group, [string]$Direction, [string]$Action,
+        [string]$Program, [string]$Profile = 'Any', [string]$Enabled = 'True')
+    $pc = Get-PC
+    if (@($pc.firewall.rules) | Where-Object { $_ -and $_.Name -eq $Name }) { throw "Cannot create a file when that file already exists: rule '$Name'." }
+    $rule = [ordered]@{ Name = $Name; DisplayName = $DisplayName; Group = $Group; Direction = $Direction; Action = $Action
+        Program = $Program; Profile = $Profile; Enabled = $Enabled }
+    $pc.firewall.rules = @(@($pc.firewall.rules | Where-Object { $_ }) + $rule)
+    Save-PC $pc
+    [pscustomobject]$rule
+}
+
+function Remove-NetFirewallRule {
+    [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject)
+    process {
+        $pc = Get-PC
+        $pc.firewall.rules = @(@($pc.firewall.rules) | Where-Object { $_ -and $_.Name -ne $InputObject.Name })
+        Save-PC $pc
+    }
+}
+
+function Set-NetFirewallProfile {
+    [CmdletBinding()] param([string[]]$Profile, [string]$Enabled)
+    $pc = Get-PC
+    foreach ($p in @($pc.firewall.profiles)) { if ($Profile -contains $p.Name) { $p.Enabled = $Enabled -eq 'True' } }
+    Save-PC $pc
+}
+
+# A task's State ("Ready" or "Disabled").
+function Set-TaskState([string]$TaskPath, [string]$TaskName, [string]$State) {
+    $pc = Get-PC
+    $t = @($pc.tasks) | Where-Object { $_.TaskPath -eq $TaskPath -and $_.TaskName -eq $TaskName } | Select-Object -First 1
+    if (-not $t) { throw "No MSFT_ScheduledTask objects found with property 'TaskName' equal to '$TaskName'." }
+    $t.State = $State
+    Save-PC $pc
+    [pscustomobject]$t
+}
+function Disable-ScheduledTask { [CmdletBinding()] param([string]$TaskName, [string]$TaskPath = '\') Set-TaskState $TaskPath $TaskName 'Disabled' }
+function Enable-ScheduledTask { [CmdletBinding()] param([string]$TaskName, [string]$TaskPath = '\') Set-TaskState $TaskPath $TaskName 'Ready' }
+
+# ---------------- Behaviour watch, apps and the VM checklist ----------------
+
+# CIM classes by name; a section that stands in for another class adds its own entry here.
+$script:CimClasses = @{
+    # This machine's real processes (parent from /proc), after the stand-in PC's own.
+    Win32_Process = {
+        @((Get-PC).processes) | Where-Object { $_ } | ForEach-Object {
+            [pscustomobject]@{ ProcessId = $_.Id; ParentProcessId = [int]$_.ParentId; Name = $_.ProcessName + '.exe'
+                ExecutablePath = $_.Path; CommandLine = $_.CommandLine; CreationDate = $null } }
+        foreach ($p in Microsoft.PowerShell.Management\Get-Process) {
+            $parent = 0
+            try { $parent = [int](([IO.File]::ReadAllText("/proc/$($p.Id)/stat") -replace '^.*\) ', '').Split(' ')[1]) } catch { }
+            [pscustomobject]@{ ProcessId = $p.Id; ParentProcessId = $parent; Name = $p.ProcessName; ExecutablePath = $p.Path
+                CommandLine = $p.CommandLine; CreationDate = $p.StartTime }
+        }
+    }
+    # The stand-in PC's maker and model.
+    Win32_ComputerSystem = { [pscustomobject](Get-PC).computer }
+}
+
+function Get-CimInstance {
+    [CmdletBinding()] param([Parameter(Position = 0)][Alias('ClassName')][string]$Class)
+    if (-not $script:CimClasses.ContainsKey($Class)) { throw "Invalid class '$Class'" }
+    & $script:CimClasses[$Class]
+}
+
+# winget's upgrade table for machine.json's apps whose available version is newer than the installed one,
+# drawn in winget's fixed-width columns after its spinner.
+function winget.exe {
+    if ($args[0] -ne 'upgrade') { "Unrecognized command: '$($args[0])'"; $global:LASTEXITCODE = 1; return }
+    $rows = @(@((Get-PC).apps) | Where-Object { $_ -and [version]$_.Version -lt [version]$_.Available })
+    if ($rows.Count -eq 0) { 'No available upgrade found.'; return }
+    $cols = 'Name', 'Id', 'Version', 'Available', 'Source'
+    $width = @{}; foreach ($c in $cols) { $width[$c] = (@($c) + @($rows | ForEach-Object { [string]$_[$c] }) | Measure-Object Length -Maximum).Maximum + 1 }
+    $line = { param($values) -join ($cols | ForEach-Object { ([string]$values[$_]).PadRight($width[$_]) }) }
+    $head = @{}; foreach ($c in $cols) { $head[$c] = $c }
+    "   -`r   \`r" + (& $line $head).TrimEnd()
+    '-' * ($width.Values | Measure-Object -Sum).Sum
+    foreach ($r in $rows) { (& $line $r).TrimEnd() }
+    "$($rows.Count) upgrades available."
+}
+
+# Defender's preferences (exclusions), read back as Get-MpPreference shows them.
+function Get-MpPreference { [CmdletBinding()] param() [pscustomobject](Get-PC).defender.preferences }
+
+# Add-/Remove-MpPreference add to or take from the list preferences they are given (the same lists the
+# protection controls use, so either section's definition serves both).
+function Edit-MpList($bound, [bool]$add) {
+    $pc = Get-PC; $p = $pc.defender.preferences
+    foreach ($k in @($bound.Keys | Where-Object { $_ -notin [System.Management.Automation.Cmdlet]::CommonParameters })) {
+        $old = @($p[$k] | Where-Object { $_ })
+        $p[$k] = @(if ($add) { $old + @($bound[$k] | Where-Object { $old -notcontains $_ }) } else { $old | Where-Object { $bound[$k] -notcontains $_ } })
+    }
+    Save-PC $pc
+}
+function Add-MpPreference {
+    [CmdletBinding()] param([string[]]$ExclusionPath, [string[]]$ControlledFolderAccessProtectedFolders, [string[]]$ControlledFolderAccessAllowedApplications)
+    Edit-MpList $PSBoundParameters $true
+}
+function Remove-MpPreference {
+    [CmdletBinding()] param([string[]]$ExclusionPath, [string[]]$ControlledFolderAccessProtectedFolders, [string[]]$ControlledFolderAccessAllowedApplications)
+    Edit-MpList $PSBoundParameters $false
+}
+
 # ---------------- Web protection: network and PUA protection, SmartScreen's registry values, DNS cache ----------------
-# Defender's preferences live in defender.preferences (numbers, as Get-MpPreference reports them); HKLM:/HKCU: item
+# Network and PUA protection are defender.preferences numbers (set by name through Set-MpPreference above); HKLM:/HKCU: item
 # properties in the "registry" object (keys "HKLM\sub\key", as the stand-in registry keeps them); the resolver cache
 # in dnsCache (Entry, Data, Type).
 
 $script:MpModes = @{ Disabled = 0; Enabled = 1; AuditMode = 2 }
-
-function Get-MpPreference { [CmdletBinding()] param() [pscustomobject](Get-PC).defender.preferences }
-
-function Set-MpPreference {
-    [CmdletBinding()] param([string]$EnableNetworkProtection, [string]$PUAProtection)
-    $pc = Get-PC
-    foreach ($k in @($PSBoundParameters.Keys | Where-Object { $_ -in 'EnableNetworkProtection', 'PUAProtection' })) {
-        $v = $PSBoundParameters[$k]
-        if (-not $script:MpModes.ContainsKey($v)) { throw "Cannot convert value '$v' to a $k mode." }
-        $pc.defender.preferences[$k] = $script:MpModes[$v]
-    }
-    Save-PC $pc
-}
 
 # The registry key of an HKLM:\ or HKCU:\ path in machine.json (its existing spelling), or $null.
 function Find-RegKey($pc, [string]$path) {

@@ -39,6 +39,8 @@ public class WebJobTests(HttpsStandIn server) : IClassFixture<HttpsStandIn>
         Assert.Contains("Turn ON Network protection", on.Out);
         Assert.Equal(1, (int)pc.Machine["defender"]!["preferences"]!["EnableNetworkProtection"]!);
 
+        Assert.Matches(@"Applied +Network protection \(Defender\): OFF -> On", pc.Run("changes").Out);
+
         var undo = pc.Answer("y\n", "undo", UndoId(on.Out));
         Assert.Contains("Undone: Network protection", undo.Out);
         Assert.Equal(0, (int)pc.Machine["defender"]!["preferences"]!["EnableNetworkProtection"]!);

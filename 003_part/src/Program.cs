@@ -34,7 +34,19 @@ internal class Program
           web [status] | web setting on NAME        web protection (NAME: smart-screen, network-protection, pua-protection)
           web block [URL] | web unblock | web adblock [URL] | web adblock-off | web check URL
           trackers [poll|clear]                     trackers seen in the DNS cache: the log, read once more, or clear it
-          undo ID                                   put a change back
+          startup | fix NAME                        startup entries and their flags; fix one (or why it is left to you)
+          changes | undo ID                         the changes ALNETO made, newest first; put one back
+          shield [status] | shield on|audit|off | shield folder DIR | shield allow EXE | shield blocks
+          firewall [status] | firewall on PROFILE | firewall block EXE
+          schedule | schedule set quick|full DAY HH:MM   Defender's scan schedule (DAY: every-day, sunday ... saturday, never)
+          autostart on|off                          start ALNETO in the tray at sign-in
+          scan --watch SECONDS                      (Pro) watches behaviour that long, then scans with its alerts
+          watch [--seconds N] [--folder DIR]        (Pro) watches new processes and a folder's file activity
+          report [--out DIR]                        (Pro) writes the scan as .md and .html (default: HOME/reports)
+          apps                                      apps with updates (winget), security-sensitive first
+          update check [URL]                        checks for a newer signed ALNETO (URL else ALNETO_UPDATE_URL)
+          update download [URL] [DIR]               stages the verified package (default DIR: HOME/updates)
+          vmtest [--dry-run] [--work DIR]           the disposable-VM self-test V01-V13
           explain                                   Pro: an AI explanation of the scan (shows the masked text first)
           vt FILE|URL                               VirusTotal's verdict by hash or address (VT_API_KEY)
           leak password | leak email ADDRESS        known breaches (password read from standard input; email needs HIBP_API_KEY)
@@ -62,6 +74,7 @@ internal class Program
         var gate = new FeatureGate(new LicenseService(home, KeyStore.LoadPublicKey("license")!, audit), audit, enforce: true);
         var confirmer = new ConsoleConfirmer();
         IRegistryReader registry = OperatingSystem.IsWindows() ? new WindowsRegistryReader() : new StandInRegistry();
+        IRegistryWriter registryWriter = OperatingSystem.IsWindows() ? new WindowsRegistryWriter() : new StandInRegistry();
 
         try
         {
@@ -70,6 +83,9 @@ internal class Program
                 case "version":
                     Console.WriteLine(CurrentVersion());
                     return 0;
+                case "scan" when Flag(args, "--watch") is { } watchFor:
+                    if (Gated(gate, "watch")) return 1;
+                    return Scan(audit, registry, Watch(audit, Seconds(watchFor), null, print: false));
                 case "scan":
                     return Scan(audit, registry);
                 case "threats":
@@ -80,8 +96,34 @@ internal class Program
                     return WebCommand(Web(audit, home), confirmer, args);
                 case "trackers" when args is [_] or [_, "poll" or "clear"]:
                     return Trackers(audit, home, args.Length == 1 ? null : args[1]);
+                case "startup" when args.Length == 1:
+                    return Startup(registry);
+                case "fix" when args.Length == 2:
+                    return Fix(audit, home, registry, registryWriter, confirmer, args[1]);
+                case "changes" when args.Length == 1:
+                    return Changes(audit, home, registryWriter);
                 case "undo" when args.Length == 2:
-                    return UndoWeb(audit, home, confirmer, args[1]) ? 0 : throw new KeyNotFoundException("No change has the id " + args[1] + ".");
+                    return Undo(audit, home, registryWriter, confirmer, args[1]);
+                case "shield" when args is [_] or [_, "status" or "on" or "audit" or "off" or "blocks"] or [_, "folder" or "allow", _]:
+                    return Shield(Journal(audit, home, registryWriter), audit, confirmer, args);
+                case "firewall" when args is [_] or [_, "status"] or [_, "on" or "block", _]:
+                    return Firewall(Journal(audit, home, registryWriter), audit, confirmer, args);
+                case "schedule" when args is [_] or [_, "set", "quick" or "full", _, _]:
+                    return Schedule(Journal(audit, home, registryWriter), audit, confirmer, args);
+                case "autostart" when args is [_, "on" or "off"]:
+                    return Autostart(Journal(audit, home, registryWriter), audit, registryWriter, confirmer, args[1] == "on");
+                case "watch":
+                    if (Gated(gate, "watch")) return 1;
+                    Watch(audit, Seconds(Flag(args, "--seconds") ?? "60"), Flag(args, "--folder"), print: true);
+                    return 0;
+                case "report":
+                    return Report(audit, registry, gate, Flag(args, "--out") ?? Path.Combine(home, "reports"));
+                case "apps":
+                    return Apps(audit);
+                case "update" when args.Length is >= 2 and <= 4 && args[1] is "check" or "download":
+                    return Update(audit, home, args);
+                case "vmtest":
+                    return VmTest(args.Contains("--dry-run"), Flag(args, "--work"));
                 case "explain":
                     return Explain(audit, gate, confirmer, registry);
                 case "vt" when args.Length == 2:
@@ -126,9 +168,9 @@ internal class Program
         }
     }
 
-    private static int Scan(AuditLog audit, IRegistryReader registry)
+    private static int Scan(AuditLog audit, IRegistryReader registry, IReadOnlyList<BehaviorAlert>? alerts = null)
     {
-        var data = Gather(audit, registry);
+        var data = Gather(audit, registry, alerts);
         var risk = RiskScorer.Score(data.ToInputs());
         Console.WriteLine($"Risk score: {risk.Score}/100 ({risk.Band})");
         foreach (var c in risk.Contributions)
@@ -148,7 +190,110 @@ internal class Program
             Console.WriteLine($"Startup [{s.Source}] {s.Name}: {s.Command}\n  - " + string.Join("\n  - ", s.Flags));
         foreach (var c in data.Connections.Where(c => c.IsFlagged))
             Console.WriteLine($"Connection {c.ProcessName ?? "?"} ({c.Pid}) -> {c.RemoteAddress}:{c.RemotePort}\n  - " + string.Join("\n  - ", c.Flags));
+        foreach (var a in data.Alerts)
+            Console.WriteLine($"Alert [{a.Severity}] {a.Rule}: {a.Description}");
         return 0;
+    }
+
+    private static int Seconds(string text) => int.TryParse(text, out int n) && n > 0
+        ? n : throw new ArgumentException($"'{text}' is not a number of seconds.");
+
+    private static int Report(AuditLog audit, IRegistryReader registry, FeatureGate gate, string dir)
+    {
+        if (Gated(gate, "reports")) return 1;
+        var data = Gather(audit, registry);
+        var report = ReportBuilder.Build(data, RiskScorer.Score(data.ToInputs()), null);
+        Directory.CreateDirectory(dir);
+        var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
+        var baseName = Path.Combine(dir, "alneto-report-" + stamp);
+        for (int n = 2; File.Exists(baseName + ".md") || File.Exists(baseName + ".html"); n++)
+            baseName = Path.Combine(dir, $"alneto-report-{stamp}-{n}");
+        File.WriteAllText(baseName + ".md", report.Markdown);
+        File.WriteAllText(baseName + ".html", report.Html);
+        audit.Write("report.write", "ok", new Dictionary<string, string> { ["file"] = baseName, ["source"] = "cli" });
+        Console.WriteLine($"Report written: {baseName}.md and {baseName}.html");
+        return 0;
+    }
+
+    private static int Apps(AuditLog audit)
+    {
+        var result = new AppUpdateChecker(new PowerShellRunner(), audit).Check();
+        if (!result.Ok)
+        {
+            Console.Error.WriteLine(result.Message);
+            return 1;
+        }
+        Console.WriteLine(result.Message);
+        foreach (var u in result.Updates)
+            Console.WriteLine($"{(u.SecuritySensitive ? "! " : "  ")}{u.Name}: {u.Installed} -> {u.Available}\n    {u.Command}");
+        if (result.Updates.Count > 0)
+            Console.WriteLine("Update everything: " + AppUpdateChecker.UpdateAllCommand);
+        return 0;
+    }
+
+    /// <summary>update check [URL] | update download [URL] [DIR]: the URL is the argument with "://" in it.</summary>
+    private static int Update(AuditLog audit, string home, string[] args)
+    {
+        var key = KeyStore.LoadPublicKey("update");
+        if (key == null)
+        {
+            Console.Error.WriteLine("No update verification key is installed, so no update can be trusted; nothing was checked.");
+            return 1;
+        }
+        var rest = args.Skip(2).ToList();
+        var url = rest.FirstOrDefault(a => a.Contains("://")) ?? Environment.GetEnvironmentVariable("ALNETO_UPDATE_URL");
+        if (string.IsNullOrWhiteSpace(url))
+        {
+            Console.Error.WriteLine("No update address: give a URL or set ALNETO_UPDATE_URL.");
+            return 1;
+        }
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
+        var checker = new UpdateChecker(http, key, CurrentVersion(), audit);
+        try
+        {
+            var offer = checker.CheckAsync(new Uri(url)).GetAwaiter().GetResult();
+            if (offer == null)
+            {
+                Console.WriteLine($"ALNETO {CurrentVersion()} is up to date.");
+                return 0;
+            }
+            var m = offer.Manifest;
+            Console.WriteLine($"ALNETO {offer.Version} is available (this is {CurrentVersion()}), released {m.ReleasedAt:yyyy-MM-dd}, signature verified.");
+            if (m.Notes.Length > 0) Console.WriteLine(m.Notes);
+            if (args[1] == "check") return 0;
+            var dir = rest.FirstOrDefault(a => !a.Contains("://")) ?? Path.Combine(home, "updates");
+            var staged = checker.DownloadAsync(offer, dir).GetAwaiter().GetResult();
+            Console.WriteLine($"Downloaded and verified ({m.SizeBytes} bytes, SHA-256 {m.Sha256}): {staged}");
+            Console.WriteLine("Nothing was run; install it yourself when ready.");
+            return 0;
+        }
+        catch (Exception e) when (e is InvalidDataException or UriFormatException or TaskCanceledException)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    private static int VmTest(bool dryRun, string? work)
+    {
+        var env = new VmChecklistEnvironment(new PowerShellRunner(), new SystemProcessApi());
+        bool confirmed = false;
+        if (!dryRun && env.DetectVm() is { IsVirtualMachine: false } vm)
+        {
+            Console.WriteLine($"This computer does not look like a virtual machine ({vm.Evidence}). The real test writes " +
+                              "the antivirus test file and briefly changes a Defender setting.");
+            Console.Write($"Only on a disposable machine: type its name ({env.MachineName}) to go on: ");
+            confirmed = Console.IsInputRedirected ? false
+                : string.Equals(Console.ReadLine()?.Trim(), env.MachineName, StringComparison.OrdinalIgnoreCase);
+            Console.WriteLine();
+        }
+        work ??= Path.Combine(Path.GetTempPath(), "alneto-vmtest-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+        var report = new VmChecklist(env, new VmChecklistOptions { DryRun = dryRun, ConfirmedDisposable = confirmed, WorkDir = work }).Run();
+        var counts = new CheckCounts();
+        foreach (var r in report.Results)
+            Step(r.Outcome.ToString().ToUpperInvariant(), $"{r.Id} {r.Title}: {r.Detail}", ref counts);
+        Console.WriteLine($"{report.Results.Count} checks ({report.Mode}, {report.MachineName}), {counts.Failures} failed. Work folder: {work}");
+        return counts.Failures == 0 ? 0 : 1;
     }
 
     private static int Threats(AuditLog audit)
@@ -246,6 +391,122 @@ internal class Program
         if (!web.Owns(id)) return false;
         Console.WriteLine("Undone: " + web.Undo(id, confirmer).Title);
         return true;
+    }
+
+    /// <summary>Every startup entry (Run keys, Startup folders, Winlogon, IFEO, scheduled tasks) with its flags.</summary>
+    private static List<StartupItem> StartupItems(IRegistryReader registry) =>
+        [.. new StartupScanner(registry, OperatingSystem.IsWindows() ? null : StandInFolders.Startup).Scan()
+            .Concat(new TaskScanner(new PowerShellRunner()).Scan())];
+
+    private static int Startup(IRegistryReader registry)
+    {
+        foreach (var s in StartupItems(registry))
+        {
+            Console.WriteLine($"[{s.Source}] {s.Name}: {s.Command}");
+            foreach (var flag in s.Flags) Console.WriteLine("  - " + flag);
+        }
+        return 0;
+    }
+
+    private static Remediator Fixes(AuditLog audit, string home, IRegistryWriter registry) =>
+        new(new PowerShellRunner(), registry, audit, home);
+
+    private static int Fix(AuditLog audit, string home, IRegistryReader registry, IRegistryWriter writer, IConfirmer confirmer, string name)
+    {
+        var item = StartupItems(registry).FirstOrDefault(s => s.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
+            ?? throw new InvalidOperationException("No startup entry is named " + name + ".");
+        var plan = RemediationPlanner.Plan(item);
+        if (plan.Action is null) throw new InvalidOperationException(plan.ManualReason);
+        var rec = Fixes(audit, home, writer).Apply(plan.Action, confirmer, forced: item.IsFlagged);
+        Console.WriteLine($"Done: {plan.Summary}. Nothing was deleted from disk. Undo: alneto undo {rec.Id}");
+        return 0;
+    }
+
+    private static int Changes(AuditLog audit, string home, IRegistryWriter registry)
+    {
+        var rows = Journal(audit, home, registry).List().Select(r => (r.Id, r.Time, r.Title, r.Status, r.Note))
+            .Concat(Fixes(audit, home, registry).List().Select(r => (r.Id, r.Time, r.Title, r.Status, r.Note)))
+            .Concat(Web(audit, home).List().Select(r => (r.Id, r.Time, r.Title, r.Status, r.Note)));
+        foreach (var r in rows.OrderByDescending(r => r.Time))
+            Console.WriteLine($"{r.Id}  {r.Time.LocalDateTime:yyyy-MM-dd HH:mm:ss}  {r.Status,-8} {r.Title}" + (r.Note is null ? "" : $" ({r.Note})"));
+        return 0;
+    }
+
+    private static int Undo(AuditLog audit, string home, IRegistryWriter registry, IConfirmer confirmer, string id)
+    {
+        if (UndoWeb(audit, home, confirmer, id)) return 0;
+        var journal = Journal(audit, home, registry);
+        string title = journal.Owns(id) ? journal.Undo(id, confirmer).Title
+            : Fixes(audit, home, registry).Undo(id, confirmer).Title;
+        Console.WriteLine("Undone: " + title);
+        return 0;
+    }
+
+    private static int Done(JournalRecord rec)
+    {
+        Console.WriteLine($"Done: {rec.Title}. Undo: alneto undo {rec.Id}");
+        return 0;
+    }
+
+    private static int Shield(ChangeJournal journal, AuditLog audit, IConfirmer confirmer, string[] args)
+    {
+        var shield = new RansomwareShield(new PowerShellRunner(), audit, journal);
+        switch (args.Length == 1 ? "status" : args[1])
+        {
+            case "on": return Done(shield.SetMode(ShieldMode.On, confirmer));
+            case "audit": return Done(shield.SetMode(ShieldMode.Audit, confirmer));
+            case "off": return Done(shield.SetMode(ShieldMode.Off, confirmer));
+            case "folder": return Done(shield.AddProtectedFolder(args[2], confirmer));
+            case "allow": return Done(shield.AllowApp(args[2], confirmer));
+            case "blocks":
+                foreach (var b in shield.RecentBlocks())
+                    Console.WriteLine($"{b.Time.LocalDateTime:yyyy-MM-dd HH:mm}  {(b.Blocked ? "blocked" : "audited")}  {b.Program} -> {b.Target}");
+                return 0;
+        }
+        var s = shield.Status();
+        if (s.Error != null) throw new InvalidOperationException(s.Error);
+        Console.WriteLine("Ransomware shield: " + RansomwareShield.NameOf(s.Mode));
+        Console.WriteLine("Protected folders (besides Windows' own): " + (s.ProtectedFolders.Count == 0 ? "none" : string.Join(", ", s.ProtectedFolders)));
+        Console.WriteLine("Allowed programs: " + (s.AllowedApps is not { Count: > 0 } ? "none" : string.Join(", ", s.AllowedApps)));
+        return 0;
+    }
+
+    private static int Firewall(ChangeJournal journal, AuditLog audit, IConfirmer confirmer, string[] args)
+    {
+        var firewall = new FirewallManager(new PowerShellRunner(), audit, journal);
+        if (args.Length == 3)
+            return Done(args[1] == "on" ? firewall.EnableProfile(args[2], confirmer) : firewall.BlockProgram(args[2], confirmer));
+        var s = firewall.Status();
+        if (s.Error != null) throw new InvalidOperationException(s.Error);
+        foreach (var p in s.Profiles)
+            Console.WriteLine($"{p.Name,-8} {OnOff(p.Enabled),-3}  {FirewallManager.Explain(p.Name)}");
+        foreach (var r in s.AlnetoRules)
+            Console.WriteLine($"ALNETO rule {r.Name} ({r.Direction}{(r.Enabled ? "" : ", disabled")}): {r.Program}");
+        Console.WriteLine("Inbound allow rules: " + s.InboundAllowRules);
+        return 0;
+    }
+
+    private static int Schedule(ChangeJournal journal, AuditLog audit, IConfirmer confirmer, string[] args)
+    {
+        var scheduler = new ScanScheduler(new PowerShellRunner(), audit, journal);
+        if (args.Length == 1)
+        {
+            var now = scheduler.Read() ?? throw new InvalidOperationException("ALNETO could not read Defender's scan schedule.");
+            Console.WriteLine("Defender's scheduled scan: " + now.Describe());
+            return 0;
+        }
+        int day = Array.FindIndex(ScanSchedule.DayNames, d => d.Replace(' ', '-').Equals(args[3], StringComparison.OrdinalIgnoreCase));
+        if (day < 0) throw new ArgumentException("DAY must be every-day, sunday ... saturday or never.");
+        if (!TimeSpan.TryParseExact(args[4], @"h\:mm", System.Globalization.CultureInfo.InvariantCulture, out var time))
+            throw new ArgumentException("The time must be HH:MM, for example 02:30.");
+        return Done(scheduler.Set(new ScanSchedule(args[2] == "full" ? 2 : 1, day, time), confirmer));
+    }
+
+    private static int Autostart(ChangeJournal journal, AuditLog audit, IRegistryWriter registry, IConfirmer confirmer, bool on)
+    {
+        var autoStart = new AutoStart(registry, audit, journal);
+        string self = OperatingSystem.IsWindows() ? Environment.ProcessPath! : StandInFolders.ProgramPath;
+        return Done(on ? autoStart.Enable(self, confirmer) : autoStart.Disable(confirmer));
     }
 
     private static int Explain(AuditLog audit, FeatureGate gate, ConsoleConfirmer confirmer, IRegistryReader registry)
@@ -614,10 +875,10 @@ internal class Program
     private static WebProtection Web(AuditLog audit, string home) =>
         new WebProtection(new PowerShellRunner(), audit, Path.Combine(home, "webprotection"), null, null, null);
 
-    private static ChangeJournal Journal(AuditLog audit, string home)
+    private static ChangeJournal Journal(AuditLog audit, string home, IRegistryWriter registry)
     {
         var journal = new ChangeJournal(Path.Combine(home, "changes"), audit, null);
-        ProtectionWiring.RegisterAll(journal, new PowerShellRunner(), audit, new WindowsRegistryWriter());
+        ProtectionWiring.RegisterAll(journal, new PowerShellRunner(), audit, registry);
         return journal;
     }
 
