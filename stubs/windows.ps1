@@ -95,13 +95,18 @@ function Get-Given($bound) { @($bound.Keys | Where-Object { $_ -notin [System.Ma
 $script:CfaModes = @{ Disabled = 0; Enabled = 1; AuditMode = 2; BlockDiskModificationOnly = 3; AuditDiskModificationOnly = 4 }
 
 function Set-MpPreference {
-    [CmdletBinding()] param([string]$EnableControlledFolderAccess, [int]$ScanParameters, [int]$ScanScheduleDay, [string]$ScanScheduleTime)
+    [CmdletBinding()] param([string]$EnableControlledFolderAccess, [int]$ScanParameters, [int]$ScanScheduleDay, [string]$ScanScheduleTime,
+        [string]$EnableNetworkProtection, [string]$PUAProtection)
     $pc = Get-PC
     foreach ($k in Get-Given $PSBoundParameters) {
         $v = $PSBoundParameters[$k]
         if ($k -eq 'EnableControlledFolderAccess') {
             if (-not $script:CfaModes.ContainsKey($v)) { throw "Cannot convert value '$v' to a Controlled Folder Access mode." }
             $v = $script:CfaModes[$v]
+        }
+        elseif ($k -in 'EnableNetworkProtection', 'PUAProtection') {
+            if (-not $script:MpModes.ContainsKey($v)) { throw "Cannot convert value '$v' to a $k mode." }
+            $v = $script:MpModes[$v]
         }
         $pc.defender.preferences[$k] = $v
     }
@@ -232,6 +237,60 @@ function Remove-MpPreference {
     [CmdletBinding()] param([string[]]$ExclusionPath, [string[]]$ControlledFolderAccessProtectedFolders, [string[]]$ControlledFolderAccessAllowedApplications)
     Edit-MpList $PSBoundParameters $false
 }
+
+# ---------------- Web protection: network and PUA protection, SmartScreen's registry values, DNS cache ----------------
+# Network and PUA protection are defender.preferences numbers (set by name through Set-MpPreference above); HKLM:/HKCU: item
+# properties in the "registry" object (keys "HKLM\sub\key", as the stand-in registry keeps them); the resolver cache
+# in dnsCache (Entry, Data, Type).
+
+$script:MpModes = @{ Disabled = 0; Enabled = 1; AuditMode = 2 }
+
+# The registry key of an HKLM:\ or HKCU:\ path in machine.json (its existing spelling), or $null.
+function Find-RegKey($pc, [string]$path) {
+    $name = $path -replace '^(HKLM|HKCU):\\?', '$1\'
+    @($pc.registry.Keys) | Where-Object { $_ -eq $name } | Select-Object -First 1
+}
+
+function Get-ItemProperty {
+    [CmdletBinding()] param([Parameter(Position = 0)][string]$Path, [string]$LiteralPath, [Parameter(Position = 1)][string[]]$Name)
+    $p = if ($LiteralPath) { $LiteralPath } else { $Path }
+    if ($p -notmatch '^HK(LM|CU):') { return Microsoft.PowerShell.Management\Get-ItemProperty @PSBoundParameters }
+    $pc = Get-PC
+    $key = Find-RegKey $pc $p
+    if (-not $key) { Write-Error "Cannot find path '$p' because it does not exist."; return }
+    $out = [ordered]@{}
+    foreach ($v in $pc.registry[$key].Keys) {
+        if ($Name -and $Name -notcontains $v) { continue }
+        $d = $pc.registry[$key][$v]
+        $out[$v] = if ($d -is [System.Collections.IDictionary]) { if ($d.kind -in 'DWord', 'QWord') { [long]$d.data } else { $d.data } } else { $d }
+    }
+    if ($Name -and $out.Count -eq 0) { Write-Error "Property $Name does not exist at path $p."; return }
+    [pscustomobject]$out
+}
+
+function Set-ItemProperty {
+    [CmdletBinding()] param([string]$Path, [string]$LiteralPath, [string]$Name, $Value, [string]$Type = 'String')
+    $p = if ($LiteralPath) { $LiteralPath } else { $Path }
+    $pc = Get-PC
+    $key = Find-RegKey $pc $p
+    if (-not $key) { throw "Cannot find path '$p' because it does not exist." }
+    $pc.registry[$key][$Name] = if ($Type -eq 'String') { [string]$Value } else { [ordered]@{ kind = $Type; data = [string]$Value } }
+    Save-PC $pc
+}
+
+function Remove-ItemProperty {
+    [CmdletBinding()] param([string]$Path, [string]$LiteralPath, [string]$Name)
+    $p = if ($LiteralPath) { $LiteralPath } else { $Path }
+    $pc = Get-PC
+    $key = Find-RegKey $pc $p
+    if (-not $key -or -not $pc.registry[$key].Contains($Name)) { throw "Property $Name does not exist at path $p." }
+    $pc.registry[$key].Remove($Name)
+    Save-PC $pc
+}
+
+function Get-DnsClientCache { [CmdletBinding()] param() @((Get-PC).dnsCache) | Out-Obj }
+
+function Clear-DnsClientCache { [CmdletBinding()] param() $pc = Get-PC; $pc.dnsCache = @(); Save-PC $pc }
 
 # ---------------- USB drives ----------------
 

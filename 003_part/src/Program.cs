@@ -35,6 +35,9 @@ internal class Program
           wifi                                      how safe the Wi-Fi network is
           vpn [status] | vpn servers | vpn import FILE | vpn connect [NAME] | vpn fastest | vpn test
               | vpn disconnect | vpn remove NAME | vpn killswitch on|off
+          web [status] | web setting on NAME        web protection (NAME: smart-screen, network-protection, pua-protection)
+          web block [URL] | web unblock | web adblock [URL] | web adblock-off | web check URL
+          trackers [poll|clear]                     trackers seen in the DNS cache: the log, read once more, or clear it
           startup | fix NAME                        startup entries and their flags; fix one (or why it is left to you)
           changes | undo ID                         the changes ALNETO made, newest first; put one back
           shield [status] | shield on|audit|off | shield folder DIR | shield allow EXE | shield blocks
@@ -100,6 +103,10 @@ internal class Program
                     return Wifi(audit);
                 case "vpn":
                     return Vpn(audit, home, confirmer, args);
+                case "web" when args is [_] or [_, "status" or "unblock" or "adblock-off"] or [_, "block" or "adblock"] or [_, "block" or "adblock", _] or [_, "check", _] or [_, "setting", "on", _]:
+                    return WebCommand(Web(audit, home), confirmer, args);
+                case "trackers" when args is [_] or [_, "poll" or "clear"]:
+                    return Trackers(audit, home, args.Length == 1 ? null : args[1]);
                 case "startup" when args.Length == 1:
                     return Startup(registry);
                 case "fix" when args.Length == 2:
@@ -411,6 +418,79 @@ internal class Program
         return tested;
     }
 
+    private static int WebCommand(WebProtection web, IConfirmer confirmer, string[] args)
+    {
+        string? url = args.Length > 2 ? args[2] : null;
+        WebChangeRecord rec;
+        switch (args.Length == 1 ? "status" : args[1])
+        {
+            case "setting":
+                var id = Enum.GetValues<WebSettingId>().FirstOrDefault(i => NameMatchesArgument(args, i.ToString()), (WebSettingId)(-1));
+                if (!Enum.IsDefined(id)) throw new ArgumentException("No such setting: " + args[3] + " (smart-screen, network-protection, pua-protection).");
+                rec = web.EnableSetting(id, confirmer);
+                break;
+            case "block":
+                var list = web.DownloadBlocklistAsync(new Uri(url ?? WebProtection.UrlhausHostsUrl)).GetAwaiter().GetResult();
+                rec = web.ApplyBlocklist(list, url ?? WebProtection.UrlhausName, confirmer);
+                break;
+            case "adblock":
+                var ads = web.DownloadBlocklistAsync(new Uri(url ?? WebProtection.AdListUrl)).GetAwaiter().GetResult();
+                rec = web.ApplyBlocklist(ads, url ?? WebProtection.AdListName, confirmer, BlockListKind.Ads);
+                break;
+            case "unblock":
+                rec = web.RemoveBlocklist(confirmer);
+                break;
+            case "adblock-off":
+                rec = web.RemoveBlocklist(confirmer, BlockListKind.Ads);
+                break;
+            case "check":
+                var result = web.CheckUrl(url);
+                Console.WriteLine(result.Verdict);
+                foreach (var f in result.Findings)
+                    Console.WriteLine($"  [{f.Level}] {f.Text}");
+                return 0;
+            default:
+                foreach (var s in web.ReadSettings())
+                    Console.WriteLine($"{s.Name}: {s.Display}" + (s.ManagedByPolicy ? " (managed by policy)" : ""));
+                foreach (var kind in new[] { BlockListKind.Malware, BlockListKind.Ads })
+                {
+                    var b = web.BlockStatus(kind);
+                    Console.WriteLine((kind == BlockListKind.Ads ? "Ad and tracker block list: " : "Malicious-site block list: ") +
+                        (b.Active ? $"on, {b.Count:N0} domains from {b.Source}, updated {b.Updated?.LocalDateTime:yyyy-MM-dd HH:mm}" : "off"));
+                }
+                return 0;
+        }
+        Console.WriteLine($"Done: {rec.Title}. Undo: alneto undo {rec.Id}");
+        return 0;
+    }
+
+    private static int Trackers(AuditLog audit, string home, string? what)
+    {
+        var web = Web(audit, home);
+        var monitor = new TrackerMonitor(new PowerShellRunner(), audit, Path.Combine(home, "trackers.json"),
+            () => web.BlockedDomains(BlockListKind.Ads));
+        if (what == "clear")
+        {
+            monitor.Clear();
+            Console.WriteLine("Tracker log cleared.");
+            return 0;
+        }
+        var rows = what == "poll" ? monitor.Poll() : monitor.Sightings;
+        if (rows.Count == 0) Console.WriteLine(what == "poll" ? "No new trackers in the DNS cache." : "The tracker log is empty.");
+        foreach (var s in rows)
+            Console.WriteLine($"{s.Domain}  {s.Company} ({s.Category})  seen {s.Times}x, last {s.LastSeen.LocalDateTime:yyyy-MM-dd HH:mm}" + (s.Blocked ? "  blocked" : ""));
+        return 0;
+    }
+
+    /// <summary>Undoes a web-protection change; false when the id is not one of WebProtection's.</summary>
+    private static bool UndoWeb(AuditLog audit, string home, IConfirmer confirmer, string id)
+    {
+        var web = Web(audit, home);
+        if (!web.Owns(id)) return false;
+        Console.WriteLine("Undone: " + web.Undo(id, confirmer).Title);
+        return true;
+    }
+
     /// <summary>Every startup entry (Run keys, Startup folders, Winlogon, IFEO, scheduled tasks) with its flags.</summary>
     private static List<StartupItem> StartupItems(IRegistryReader registry) =>
         [.. new StartupScanner(registry, OperatingSystem.IsWindows() ? null : StandInFolders.Startup).Scan()
@@ -443,7 +523,8 @@ internal class Program
     private static int Changes(AuditLog audit, string home, IRegistryWriter registry)
     {
         var rows = Journal(audit, home, registry).List().Select(r => (r.Id, r.Time, r.Title, r.Status, r.Note))
-            .Concat(Fixes(audit, home, registry).List().Select(r => (r.Id, r.Time, r.Title, r.Status, r.Note)));
+            .Concat(Fixes(audit, home, registry).List().Select(r => (r.Id, r.Time, r.Title, r.Status, r.Note)))
+            .Concat(Web(audit, home).List().Select(r => (r.Id, r.Time, r.Title, r.Status, r.Note)));
         foreach (var r in rows.OrderByDescending(r => r.Time))
             Console.WriteLine($"{r.Id}  {r.Time.LocalDateTime:yyyy-MM-dd HH:mm:ss}  {r.Status,-8} {r.Title}" + (r.Note is null ? "" : $" ({r.Note})"));
         return 0;
@@ -451,6 +532,7 @@ internal class Program
 
     private static int Undo(AuditLog audit, string home, IRegistryWriter registry, IConfirmer confirmer, string id)
     {
+        if (UndoWeb(audit, home, confirmer, id)) return 0;
         var journal = Journal(audit, home, registry);
         string title = journal.Owns(id) ? journal.Undo(id, confirmer).Title
             : Fixes(audit, home, registry).Undo(id, confirmer).Title;
