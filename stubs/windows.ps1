@@ -95,13 +95,18 @@ function Get-Given($bound) { @($bound.Keys | Where-Object { $_ -notin [System.Ma
 $script:CfaModes = @{ Disabled = 0; Enabled = 1; AuditMode = 2; BlockDiskModificationOnly = 3; AuditDiskModificationOnly = 4 }
 
 function Set-MpPreference {
-    [CmdletBinding()] param([string]$EnableControlledFolderAccess, [int]$ScanParameters, [int]$ScanScheduleDay, [string]$ScanScheduleTime)
+    [CmdletBinding()] param([string]$EnableControlledFolderAccess, [int]$ScanParameters, [int]$ScanScheduleDay, [string]$ScanScheduleTime,
+        [string]$EnableNetworkProtection, [string]$PUAProtection)
     $pc = Get-PC
     foreach ($k in Get-Given $PSBoundParameters) {
         $v = $PSBoundParameters[$k]
         if ($k -eq 'EnableControlledFolderAccess') {
             if (-not $script:CfaModes.ContainsKey($v)) { throw "Cannot convert value '$v' to a Controlled Folder Access mode." }
             $v = $script:CfaModes[$v]
+        }
+        elseif ($k -in 'EnableNetworkProtection', 'PUAProtection') {
+            if (-not $script:MpModes.ContainsKey($v)) { throw "Cannot convert value '$v' to a $k mode." }
+            $v = $script:MpModes[$v]
         }
         $pc.defender.preferences[$k] = $v
     }
@@ -231,4 +236,124 @@ function Add-MpPreference {
 function Remove-MpPreference {
     [CmdletBinding()] param([string[]]$ExclusionPath, [string[]]$ControlledFolderAccessProtectedFolders, [string[]]$ControlledFolderAccessAllowedApplications)
     Edit-MpList $PSBoundParameters $false
+}
+
+# ---------------- Web protection: network and PUA protection, SmartScreen's registry values, DNS cache ----------------
+# Network and PUA protection are defender.preferences numbers (set by name through Set-MpPreference above); HKLM:/HKCU: item
+# properties in the "registry" object (keys "HKLM\sub\key", as the stand-in registry keeps them); the resolver cache
+# in dnsCache (Entry, Data, Type).
+
+$script:MpModes = @{ Disabled = 0; Enabled = 1; AuditMode = 2 }
+
+# The registry key of an HKLM:\ or HKCU:\ path in machine.json (its existing spelling), or $null.
+function Find-RegKey($pc, [string]$path) {
+    $name = $path -replace '^(HKLM|HKCU):\\?', '$1\'
+    @($pc.registry.Keys) | Where-Object { $_ -eq $name } | Select-Object -First 1
+}
+
+function Get-ItemProperty {
+    [CmdletBinding()] param([Parameter(Position = 0)][string]$Path, [string]$LiteralPath, [Parameter(Position = 1)][string[]]$Name)
+    $p = if ($LiteralPath) { $LiteralPath } else { $Path }
+    if ($p -notmatch '^HK(LM|CU):') { return Microsoft.PowerShell.Management\Get-ItemProperty @PSBoundParameters }
+    $pc = Get-PC
+    $key = Find-RegKey $pc $p
+    if (-not $key) { Write-Error "Cannot find path '$p' because it does not exist."; return }
+    $out = [ordered]@{}
+    foreach ($v in $pc.registry[$key].Keys) {
+        if ($Name -and $Name -notcontains $v) { continue }
+        $d = $pc.registry[$key][$v]
+        $out[$v] = if ($d -is [System.Collections.IDictionary]) { if ($d.kind -in 'DWord', 'QWord') { [long]$d.data } else { $d.data } } else { $d }
+    }
+    if ($Name -and $out.Count -eq 0) { Write-Error "Property $Name does not exist at path $p."; return }
+    [pscustomobject]$out
+}
+
+function Set-ItemProperty {
+    [CmdletBinding()] param([string]$Path, [string]$LiteralPath, [string]$Name, $Value, [string]$Type = 'String')
+    $p = if ($LiteralPath) { $LiteralPath } else { $Path }
+    $pc = Get-PC
+    $key = Find-RegKey $pc $p
+    if (-not $key) { throw "Cannot find path '$p' because it does not exist." }
+    $pc.registry[$key][$Name] = if ($Type -eq 'String') { [string]$Value } else { [ordered]@{ kind = $Type; data = [string]$Value } }
+    Save-PC $pc
+}
+
+function Remove-ItemProperty {
+    [CmdletBinding()] param([string]$Path, [string]$LiteralPath, [string]$Name)
+    $p = if ($LiteralPath) { $LiteralPath } else { $Path }
+    $pc = Get-PC
+    $key = Find-RegKey $pc $p
+    if (-not $key -or -not $pc.registry[$key].Contains($Name)) { throw "Property $Name does not exist at path $p." }
+    $pc.registry[$key].Remove($Name)
+    Save-PC $pc
+}
+
+function Get-DnsClientCache { [CmdletBinding()] param() @((Get-PC).dnsCache) | Out-Obj }
+
+function Clear-DnsClientCache { [CmdletBinding()] param() $pc = Get-PC; $pc.dnsCache = @(); Save-PC $pc }
+
+# ---------------- USB drives ----------------
+
+# A removable drive's files are the folder named like its root ("E:\") in the PC folder. PowerShell on this OS reads
+# "E:\" as a drive that does not exist, so a Defender scan of a drive path reads that folder through .NET and records
+# each detection under its drive path (E:\...), as Defender on Windows does.
+$script:MpScanOfFolders = ${function:Start-MpScan}
+function Start-MpScan {
+    [CmdletBinding()] param([string]$ScanType = 'QuickScan', [string]$ScanPath)
+    if ($ScanType -ne 'CustomScan' -or $ScanPath -notmatch '^[A-Za-z]:\\') { return & $script:MpScanOfFolders @PSBoundParameters }
+    $drive = $ScanPath.Substring(0, 3)
+    $folder = [System.IO.Path]::Combine((Get-Location).Path, $drive)
+    $target = [System.IO.Path]::Combine($folder, $ScanPath.Substring(3).Replace('\', '/'))
+    if (-not [System.IO.Directory]::Exists($folder)) { throw "The path '$ScanPath' does not exist." }
+    $pc = Get-PC
+    $files = if ([System.IO.File]::Exists($target)) { @($target) } else { [System.IO.Directory]::EnumerateFiles($target, '*', 'AllDirectories') }
+    foreach ($file in $files) {
+        $text = [System.Text.Encoding]::Latin1.GetString([System.IO.File]::ReadAllBytes($file))
+        if ($text.Contains($script:Eicar)) { Add-Detection $pc ($drive + $file.Substring($folder.Length).TrimStart('/').Replace('/', '\')) }
+    }
+    Save-PC $pc
+}
+
+# ---------------- Wi-Fi and network profiles ----------------
+
+# netsh's report of the PC's wireless interfaces ("wifi.interfaces"), in netsh's own layout.
+function netsh.exe {
+    if ("$args" -ne 'wlan show interfaces') { Write-Error "netsh.exe $args is not available on the stand-in PC"; return }
+    $interfaces = @((Get-PC).wifi.interfaces)
+    ''
+    "There $(if ($interfaces.Count -eq 1) { 'is 1 interface' } else { "are $($interfaces.Count) interfaces" }) on the system:"
+    foreach ($i in $interfaces) {
+        ''
+        $keys = if ($i.State -eq 'connected') { $i.Keys } else { @($i.Keys) | Where-Object { $_ -in 'Name', 'Description', 'GUID', 'Physical address', 'State' } }
+        foreach ($k in $keys) { '    {0,-23}: {1}' -f $k, $i[$k] }
+    }
+    ''
+    '    Hosted network status  : Not available'
+}
+
+function Get-NetConnectionProfile {
+    [CmdletBinding()] param([string]$InterfaceAlias)
+    @((Get-PC).networkProfiles) | Where-Object { -not $InterfaceAlias -or $_.InterfaceAlias -like $InterfaceAlias } | Out-Obj
+}
+
+# ---------------- Services ----------------
+
+function Get-Service {
+    [CmdletBinding()] param([string[]]$Name)
+    $found = @((Get-PC).services) | Where-Object { -not $Name -or $Name -contains $_.Name }
+    if ($Name -and -not $found) { Write-Error "Cannot find any service with service name '$Name'."; return }
+    $found | Out-Obj
+}
+
+# ---------------- File permissions ----------------
+
+# icacls.exe FILE /inheritance:r /grant:r ACCOUNT:F ...: only the listed accounts keep access. On this OS that is the
+# file's owner (Administrators, SYSTEM and the user are the owner here), so the file becomes owner read/write only.
+function icacls.exe {
+    $path, $rest = $args
+    if (-not [System.IO.File]::Exists($path)) { Write-Error "${path}: The system cannot find the file specified."; $global:LASTEXITCODE = 2; return }
+    if ($rest -contains '/inheritance:r' -and $rest -contains '/grant:r') { [System.IO.File]::SetUnixFileMode($path, 'UserRead, UserWrite') }
+    "processed file: $path"
+    'Successfully processed 1 files; Failed processing 0 files'
+    $global:LASTEXITCODE = 0
 }

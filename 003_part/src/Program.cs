@@ -31,6 +31,13 @@ internal class Program
           scan                                      the security check: score, contributions, protection, flagged items
           threats                                   Defender's detections, explained
           defender-scan quick|full|PATH             starts a Defender scan, then lists the detections
+          usb | usb scan                            the removable drives; each one scanned
+          wifi                                      how safe the Wi-Fi network is
+          vpn [status] | vpn servers | vpn import FILE | vpn connect [NAME] | vpn fastest | vpn test
+              | vpn disconnect | vpn remove NAME | vpn killswitch on|off
+          web [status] | web setting on NAME        web protection (NAME: smart-screen, network-protection, pua-protection)
+          web block [URL] | web unblock | web adblock [URL] | web adblock-off | web check URL
+          trackers [poll|clear]                     trackers seen in the DNS cache: the log, read once more, or clear it
           startup | fix NAME                        startup entries and their flags; fix one (or why it is left to you)
           changes | undo ID                         the changes ALNETO made, newest first; put one back
           shield [status] | shield on|audit|off | shield folder DIR | shield allow EXE | shield blocks
@@ -71,6 +78,7 @@ internal class Program
         var gate = new FeatureGate(new LicenseService(home, KeyStore.LoadPublicKey("license")!, audit), audit, enforce: true);
         var confirmer = new ConsoleConfirmer();
         IRegistryReader registry = OperatingSystem.IsWindows() ? new WindowsRegistryReader() : new StandInRegistry();
+        IDriveLister drives = OperatingSystem.IsWindows() ? new SystemDriveLister() : new StandInDriveLister();
         IRegistryWriter registryWriter = OperatingSystem.IsWindows() ? new WindowsRegistryWriter() : new StandInRegistry();
 
         try
@@ -89,6 +97,16 @@ internal class Program
                     return Threats(audit);
                 case "defender-scan" when args.Length == 2:
                     return DefenderScan(audit, args[1]);
+                case "usb" when args.Length == 1 || args is [_, "scan"]:
+                    return Usb(audit, drives, args.Length == 2);
+                case "wifi":
+                    return Wifi(audit);
+                case "vpn":
+                    return Vpn(audit, home, confirmer, args);
+                case "web" when args is [_] or [_, "status" or "unblock" or "adblock-off"] or [_, "block" or "adblock"] or [_, "block" or "adblock", _] or [_, "check", _] or [_, "setting", "on", _]:
+                    return WebCommand(Web(audit, home), confirmer, args);
+                case "trackers" when args is [_] or [_, "poll" or "clear"]:
+                    return Trackers(audit, home, args.Length == 1 ? null : args[1]);
                 case "startup" when args.Length == 1:
                     return Startup(registry);
                 case "fix" when args.Length == 2:
@@ -313,6 +331,166 @@ internal class Program
         return Threats(audit);
     }
 
+    private static int Usb(AuditLog audit, IDriveLister drives, bool scan)
+    {
+        var scanner = new UsbScanner(new PowerShellRunner(), audit, drives);
+        var list = scanner.ListDrives();
+        if (list.Count == 0) Console.WriteLine("No removable drives.");
+        int code = 0;
+        foreach (var drive in list)
+        {
+            if (!scan) { Console.WriteLine($"{UsbScanner.Describe(drive)}  {drive.SizeBytes / 1e9:0.0} GB"); continue; }
+            var result = scanner.Scan(drive);
+            PrintUsbResult(result);
+            if (result.Verdict == UsbVerdict.Failed) code = 1;
+        }
+        return code;
+    }
+
+    private static int Wifi(AuditLog audit)
+    {
+        var w = new WifiChecker(new PowerShellRunner(), audit).Check();
+        if (w.Connected)
+        {
+            Console.WriteLine($"Network:    {w.Ssid}");
+            Console.WriteLine($"Protection: {w.Authentication}, cipher {w.Cipher}");
+            Console.WriteLine($"Signal:     {w.Signal ?? "not reported"}");
+            Console.WriteLine($"Category:   {(string.IsNullOrEmpty(w.NetworkCategory) ? "unknown" : w.NetworkCategory)}");
+        }
+        Console.WriteLine($"Risk:       {w.Risk}");
+        foreach (var reason in w.Reasons) Console.WriteLine("  - " + reason);
+        return 0;
+    }
+
+    private static int Vpn(AuditLog audit, string home, IConfirmer confirmer, string[] args)
+    {
+        var vpn = new VpnManager(new PowerShellRunner(), new WireGuardLocator(), audit, home, new IcmpLatencyProbe());
+        VpnResult result;
+        switch (args.Length > 1 ? args[1] : "status")
+        {
+            case "status" when args.Length <= 2:
+                var s = vpn.GetStatus();
+                Console.WriteLine($"VPN: {s.State}" + (s.Message == s.State + "." ? "" : ". " + s.Message));
+                if (vpn.ActiveServerName != null) Console.WriteLine($"Server:         {vpn.ActiveServerName} ({s.Endpoint})");
+                if (s.LastHandshake is DateTimeOffset hs)
+                    Console.WriteLine($"Last handshake: {(int)(DateTimeOffset.UtcNow - hs).TotalSeconds}s ago");
+                if (s.State == VpnState.Connected || s.LastHandshake != null)
+                    Console.WriteLine($"Traffic:        {s.ReceivedBytes} bytes in, {s.SentBytes} bytes out");
+                Console.WriteLine("Kill switch:    " + (s.KillSwitch ? "on" : "off"));
+                return 0;
+            case "servers" when args.Length == 2:
+                var tested = LastSpeedTest(audit);
+                var servers = vpn.ListServers();
+                if (servers.Count == 0) Console.WriteLine("No VPN servers yet. Add one with: alneto vpn import FILE");
+                foreach (var server in servers)
+                    Console.WriteLine($"{(server.IsActive ? "*" : " ")} {server.Name}  {server.Endpoint}  last speed test: {tested.GetValueOrDefault(server.Name, "not yet")}");
+                return 0;
+            case "test" when args.Length == 2:
+                var results = vpn.TestServers();
+                if (results.Count == 0) Console.WriteLine("No VPN servers yet. Add one with: alneto vpn import FILE");
+                foreach (var r in results)
+                    Console.WriteLine($"{r.Server.Name}  {r.Server.Endpoint}  {(r.Ms == null ? "no answer" : r.Ms + " ms")}  ({r.Lost} of {r.Tries} lost)");
+                return 0;
+            case "import" when args.Length == 3: result = vpn.Import(args[2], confirmer); break;
+            case "connect" when args.Length <= 3: result = args.Length == 3 ? vpn.ConnectTo(args[2], confirmer) : vpn.Connect(confirmer); break;
+            case "fastest" when args.Length == 2: result = vpn.ConnectFastest(confirmer); break;
+            case "disconnect" when args.Length == 2: result = vpn.Disconnect(confirmer); break;
+            case "remove" when args.Length == 3: result = vpn.RemoveServer(args[2], confirmer); break;
+            case "killswitch" when args is [_, _, "on" or "off"]: result = vpn.SetKillSwitch(args[2] == "on", confirmer); break;
+            default:
+                Console.Error.WriteLine(Usage);
+                return 2;
+        }
+        (result.Ok ? Console.Out : Console.Error).WriteLine(result.Message);
+        return result.Ok ? 0 : 1;
+    }
+
+    /// <summary>Each server's answer in the last speed test the audit log holds ("name=12ms, other=no answer").</summary>
+    private static Dictionary<string, string> LastSpeedTest(AuditLog audit)
+    {
+        var last = audit.ReadAll().LastOrDefault(l => l.Contains("\"action\":\"vpn.speedtest\""));
+        var tested = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        if (last == null) return tested;
+        using var doc = System.Text.Json.JsonDocument.Parse(last);
+        var results = doc.RootElement.GetProperty("details").GetProperty("results").GetString() ?? "";
+        foreach (var item in results.Split(", ", StringSplitOptions.RemoveEmptyEntries))
+            if (item.Split('=', 2) is [var name, var answer]) tested[name] = answer;
+        return tested;
+    }
+
+    private static int WebCommand(WebProtection web, IConfirmer confirmer, string[] args)
+    {
+        string? url = args.Length > 2 ? args[2] : null;
+        WebChangeRecord rec;
+        switch (args.Length == 1 ? "status" : args[1])
+        {
+            case "setting":
+                var id = Enum.GetValues<WebSettingId>().FirstOrDefault(i => NameMatchesArgument(args, i.ToString()), (WebSettingId)(-1));
+                if (!Enum.IsDefined(id)) throw new ArgumentException("No such setting: " + args[3] + " (smart-screen, network-protection, pua-protection).");
+                rec = web.EnableSetting(id, confirmer);
+                break;
+            case "block":
+                var list = web.DownloadBlocklistAsync(new Uri(url ?? WebProtection.UrlhausHostsUrl)).GetAwaiter().GetResult();
+                rec = web.ApplyBlocklist(list, url ?? WebProtection.UrlhausName, confirmer);
+                break;
+            case "adblock":
+                var ads = web.DownloadBlocklistAsync(new Uri(url ?? WebProtection.AdListUrl)).GetAwaiter().GetResult();
+                rec = web.ApplyBlocklist(ads, url ?? WebProtection.AdListName, confirmer, BlockListKind.Ads);
+                break;
+            case "unblock":
+                rec = web.RemoveBlocklist(confirmer);
+                break;
+            case "adblock-off":
+                rec = web.RemoveBlocklist(confirmer, BlockListKind.Ads);
+                break;
+            case "check":
+                var result = web.CheckUrl(url);
+                Console.WriteLine(result.Verdict);
+                foreach (var f in result.Findings)
+                    Console.WriteLine($"  [{f.Level}] {f.Text}");
+                return 0;
+            default:
+                foreach (var s in web.ReadSettings())
+                    Console.WriteLine($"{s.Name}: {s.Display}" + (s.ManagedByPolicy ? " (managed by policy)" : ""));
+                foreach (var kind in new[] { BlockListKind.Malware, BlockListKind.Ads })
+                {
+                    var b = web.BlockStatus(kind);
+                    Console.WriteLine((kind == BlockListKind.Ads ? "Ad and tracker block list: " : "Malicious-site block list: ") +
+                        (b.Active ? $"on, {b.Count:N0} domains from {b.Source}, updated {b.Updated?.LocalDateTime:yyyy-MM-dd HH:mm}" : "off"));
+                }
+                return 0;
+        }
+        Console.WriteLine($"Done: {rec.Title}. Undo: alneto undo {rec.Id}");
+        return 0;
+    }
+
+    private static int Trackers(AuditLog audit, string home, string? what)
+    {
+        var web = Web(audit, home);
+        var monitor = new TrackerMonitor(new PowerShellRunner(), audit, Path.Combine(home, "trackers.json"),
+            () => web.BlockedDomains(BlockListKind.Ads));
+        if (what == "clear")
+        {
+            monitor.Clear();
+            Console.WriteLine("Tracker log cleared.");
+            return 0;
+        }
+        var rows = what == "poll" ? monitor.Poll() : monitor.Sightings;
+        if (rows.Count == 0) Console.WriteLine(what == "poll" ? "No new trackers in the DNS cache." : "The tracker log is empty.");
+        foreach (var s in rows)
+            Console.WriteLine($"{s.Domain}  {s.Company} ({s.Category})  seen {s.Times}x, last {s.LastSeen.LocalDateTime:yyyy-MM-dd HH:mm}" + (s.Blocked ? "  blocked" : ""));
+        return 0;
+    }
+
+    /// <summary>Undoes a web-protection change; false when the id is not one of WebProtection's.</summary>
+    private static bool UndoWeb(AuditLog audit, string home, IConfirmer confirmer, string id)
+    {
+        var web = Web(audit, home);
+        if (!web.Owns(id)) return false;
+        Console.WriteLine("Undone: " + web.Undo(id, confirmer).Title);
+        return true;
+    }
+
     /// <summary>Every startup entry (Run keys, Startup folders, Winlogon, IFEO, scheduled tasks) with its flags.</summary>
     private static List<StartupItem> StartupItems(IRegistryReader registry) =>
         [.. new StartupScanner(registry, OperatingSystem.IsWindows() ? null : StandInFolders.Startup).Scan()
@@ -345,7 +523,8 @@ internal class Program
     private static int Changes(AuditLog audit, string home, IRegistryWriter registry)
     {
         var rows = Journal(audit, home, registry).List().Select(r => (r.Id, r.Time, r.Title, r.Status, r.Note))
-            .Concat(Fixes(audit, home, registry).List().Select(r => (r.Id, r.Time, r.Title, r.Status, r.Note)));
+            .Concat(Fixes(audit, home, registry).List().Select(r => (r.Id, r.Time, r.Title, r.Status, r.Note)))
+            .Concat(Web(audit, home).List().Select(r => (r.Id, r.Time, r.Title, r.Status, r.Note)));
         foreach (var r in rows.OrderByDescending(r => r.Time))
             Console.WriteLine($"{r.Id}  {r.Time.LocalDateTime:yyyy-MM-dd HH:mm:ss}  {r.Status,-8} {r.Title}" + (r.Note is null ? "" : $" ({r.Note})"));
         return 0;
@@ -353,6 +532,7 @@ internal class Program
 
     private static int Undo(AuditLog audit, string home, IRegistryWriter registry, IConfirmer confirmer, string id)
     {
+        if (UndoWeb(audit, home, confirmer, id)) return 0;
         var journal = Journal(audit, home, registry);
         string title = journal.Owns(id) ? journal.Undo(id, confirmer).Title
             : Fixes(audit, home, registry).Undo(id, confirmer).Title;
