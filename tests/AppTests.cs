@@ -323,7 +323,47 @@ public sealed class AppJobTests
         Assert.DoesNotContain(app.Pc.Machine["firewall"]!["rules"]!.AsArray(), r => ((string)r!["Name"]!).StartsWith("ALNETO-"));
     }
 
+    [Fact]
+    public async Task WebSettingBlockListAndLinkCheck()
+    {
+        using var app = new App();
+        var m = app.Model;
+        await m.RefreshWebAsync();
+        await m.EnableWebSettingAsync(m.WebSettings.Single(w => w.Id == WebSettingId.NetworkProtection));
+        Assert.Equal(1, (int)app.Pc.Machine["defender"]!["preferences"]!["EnableNetworkProtection"]!);
+        Assert.False(m.WebSettings.Single(w => w.Id == WebSettingId.NetworkProtection).CanEnable);
 
+        var list = Path.Combine(app.Downloads, "bad-sites.txt");
+        File.WriteAllText(list, "# my list\n0.0.0.0 phish.example\n0.0.0.0 malware.example.net\n");
+        await m.ImportBlocklistAsync(list);
+        Assert.StartsWith("Blocking 2 domains from bad-sites.txt.", m.Status);
+        Assert.Contains("phish.example", File.ReadAllText(Path.Combine(app.Pc.Folder, "drivers", "etc", "hosts")));
+        Assert.Equal(2, m.Changes.Count(c => c.Source == "web"));
+
+        await m.CheckUrlAsync("http://login.phish.example/account", askVirusTotal: false);
+        Assert.Equal("Danger", m.UrlLevel);
+        await m.CheckUrlAsync("https://www.wikipedia.org/", askVirusTotal: false);
+        Assert.Equal("None", m.UrlLevel);
+    }
+
+    [Fact]
+    public async Task TrackerLogRecordsTheDnsCache()
+    {
+        using var app = new App();
+        var m = app.Model;
+        m.StartTrackerLog();
+        Assert.True(m.TrackerLogRunning, m.Status);
+        App.Until(() => m.TrackerRows.Count >= 2, "tracker poll");
+        await m.StopTrackerLogAsync();
+        Assert.False(m.TrackerLogRunning);
+        Assert.Contains(m.TrackerRows, t => t.Domain == "connect.facebook.net" && t.Company == "Meta (Facebook)");
+        Assert.Contains(m.TrackerRows, t => t.Company == "Google");
+        Assert.DoesNotContain(m.TrackerRows, t => t.Domain.Contains("bbc"));
+        Assert.True(File.Exists(app.Services.TrackerLogFile));
+
+        await m.ClearTrackerLogAsync();
+        Assert.Empty(m.TrackerRows);
+    }
 
 
     private static string Conf(App app, string name) => Path.Combine(app.Downloads, name + ".conf");
