@@ -22,7 +22,7 @@ internal sealed class ScriptedConfirmer : IConfirmer
     }
 }
 
-/// <summary>Answers HTTP requests with <see cref="Reply"/> and keeps each address asked for.</summary>
+/// <summary>Answers each HTTP request with what <c>reply</c> gives for its address, and keeps each address asked for.</summary>
 internal sealed class TestHttp(Func<Uri, string> reply) : HttpMessageHandler
 {
     public List<Uri> Asked { get; } = [];
@@ -264,6 +264,7 @@ public sealed class AppJobTests
         Assert.Contains(row.Result, new[] { "THREAT", "Removed by Defender" });
         m.StopDownloadWatch();
     }
+
     [Theory]
     [InlineData("shield", "On:")]
     [InlineData("firewall", "On for every kind")]
