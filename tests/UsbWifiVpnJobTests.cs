@@ -122,6 +122,9 @@ public class VpnJobTests
     {
         using var pc = WithServers();
         Assert.Equal(0, pc.Answer("y\n", "vpn", "connect", "zurich").Code);
+        // zurich stops answering pings, so amsterdam is the fastest whatever the machine's load.
+        var zurich = Path.Combine(pc.Home, "vpn", "servers", "zurich.conf");
+        File.WriteAllText(zurich, File.ReadAllText(zurich).Replace("127.0.0.2", "zurich.invalid"));
         var r = pc.Answer("y\n", "vpn", "fastest");
         Assert.Contains("Switch the VPN from zurich to amsterdam?", r.Out);
         Assert.Contains("VPN starting through amsterdam.", r.Out);
