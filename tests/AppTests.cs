@@ -77,6 +77,7 @@ internal sealed class App : IDisposable
             Leaks = http == null ? null : new LeakChecker(new HttpClient(http), audit),
             HibpKey = () => null,
             VirusTotalKey = () => null,
+            Drives = new StandInDriveLister(),
             Wifi = new WifiChecker(shell, audit),
             WifiInterval = TimeSpan.FromMilliseconds(300),
             Vpn = new VpnManager(shell, new WireGuardLocator(), audit, home),
@@ -366,8 +367,61 @@ public sealed class AppJobTests
         Assert.Empty(m.TrackerRows);
     }
 
+    [Fact]
+    public async Task UsbScanFindsTheTestFile()
+    {
+        using var app = new App();
+        File.WriteAllText(Path.Combine(app.Pc.Folder, @"E:\", "game.com"), ScanJobTests.Eicar);
+        await app.Model.ScanUsbNowAsync();
+
+        var row = Assert.Single(app.Model.UsbEvents);
+        Assert.Equal(("KINGSTON (E:)", "THREAT"), (row.Drive, row.Result));
+        Assert.Contains("Virus:DOS/EICAR_Test_File", row.Detail);
+    }
 
     private static string Conf(App app, string name) => Path.Combine(app.Downloads, name + ".conf");
 
+    [Fact]
+    public async Task VpnImportConnectDisconnect()
+    {
+        using var app = new App();
+        var m = app.Model;
+        await m.ImportVpnConfigAsync(Conf(app, "amsterdam"));
+        Assert.True(m.VpnHasConfig, m.Status);
+        Assert.Contains(m.VpnServers, s => s.Name == "amsterdam");
 
+        await m.ConnectVpnAsync();
+        Assert.True(m.VpnConnected, m.Status);
+        Assert.NotNull(app.Pc.Machine["wireguard"]!["tunnels"]!["AlnetoVPN"]);
+
+        await m.DisconnectVpnAsync();
+        Assert.False(m.VpnConnected, m.Status);
+        Assert.Equal("Off: not protected by the VPN", m.VpnHeadline);
+        Assert.Null(app.Pc.Machine["wireguard"]!["tunnels"]!["AlnetoVPN"]);
+    }
+
+    [Fact]
+    public async Task UnsafeWifiTurnsTheVpnOn()
+    {
+        using var app = new App(pc => pc.Edit(m =>
+        {
+            var wifi = m["wifi"]!["interfaces"]![0]!;
+            (wifi["SSID"], wifi["Authentication"], wifi["Cipher"]) = ("CafeFree", "Open", "None");
+        }));
+        var m = app.Model;
+        await m.CheckWifiAsync();
+        Assert.Equal("Danger", m.WifiRiskLevel);
+        Assert.Equal("\"CafeFree\" is NOT safe", m.WifiHeadline);
+
+        var notes = new List<string>();
+        m.Notify += (_, e) => notes.Add(e.Message);
+        await m.ImportVpnConfigAsync(Conf(app, "amsterdam"));
+        await m.SetWifiAutoVpnAsync(true);
+        Assert.True(m.WifiAutoVpn, m.Status);
+        App.Until(() => m.VpnConnected, "auto-VPN");
+        Assert.Equal("Unsafe Wi-Fi (CafeFree): ALNETO turned the VPN on for you.", Assert.Single(notes));
+        Assert.NotNull(app.Pc.Machine["wireguard"]!["tunnels"]!["AlnetoVPN"]);
+        await m.SetWifiAutoVpnAsync(false);
+        Assert.False(m.WifiAutoVpn);
+    }
 }
