@@ -172,7 +172,7 @@ internal class Program
         }
         catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException
                                      or ArgumentException or System.Text.Json.JsonException or HttpRequestException
-                                     or OperationCanceledException or KeyNotFoundException)
+                                     or OperationCanceledException or KeyNotFoundException or InvalidDataException)
         {
             Console.Error.WriteLine(e.Message.Split('\n')[0]);
             return 1;
@@ -639,9 +639,7 @@ internal class Program
             Console.WriteLine(v.Permalink);
             return 0;
         }
-        string sha256;
-        using (var stream = File.OpenRead(target))
-            sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)).ToLowerInvariant();
+        string sha256 = QuarantineStore.ComputeSha256(target).ToLowerInvariant();
         var f = client.LookupAsync(sha256).GetAwaiter().GetResult();
         audit.Write("virustotal.lookup", f.Found ? "found" : "not-found", new() { ["kind"] = "file", ["sha256"] = sha256 });
         Console.WriteLine("SHA-256: " + sha256);
@@ -674,17 +672,8 @@ internal class Program
     private static int LeakEmail(AuditLog audit, ConsoleConfirmer confirmer, string address)
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-        EmailLeakResult result;
-        try
-        {
-            result = new LeakChecker(http, audit)
-                .CheckEmailAsync(address, Environment.GetEnvironmentVariable("HIBP_API_KEY"), confirmer).GetAwaiter().GetResult();
-        }
-        catch (OperationCanceledException e)
-        {
-            Console.Error.WriteLine(e.Message);
-            return 1;
-        }
+        var result = new LeakChecker(http, audit)
+            .CheckEmailAsync(address, Environment.GetEnvironmentVariable("HIBP_API_KEY"), confirmer).GetAwaiter().GetResult();
         if (!result.Found)
         {
             Console.WriteLine("This address was not found in any breach Have I Been Pwned knows of.");
@@ -706,17 +695,9 @@ internal class Program
 
     private static int Quarantine(AuditLog audit, string home, ConsoleConfirmer confirmer, string file)
     {
-        try
-        {
-            var entry = Store(audit, home).Quarantine(file, confirmer, "alneto quarantine");
-            Console.WriteLine($"Quarantined {entry.OriginalPath} as {entry.Id} (SHA-256 {entry.Sha256}).");
-            return 0;
-        }
-        catch (OperationCanceledException e)
-        {
-            Console.Error.WriteLine(e.Message);
-            return 1;
-        }
+        var entry = Store(audit, home).Quarantine(file, confirmer, "alneto quarantine");
+        Console.WriteLine($"Quarantined {entry.OriginalPath} as {entry.Id} (SHA-256 {entry.Sha256}).");
+        return 0;
     }
 
     private static int QuarantineList(AuditLog audit, string home)
@@ -730,31 +711,15 @@ internal class Program
 
     private static int Restore(AuditLog audit, string home, ConsoleConfirmer confirmer, string id, string? to)
     {
-        try
-        {
-            Console.WriteLine("Restored " + Store(audit, home).Restore(id, confirmer, to));
-            return 0;
-        }
-        catch (Exception e) when (e is OperationCanceledException or InvalidDataException or KeyNotFoundException)
-        {
-            Console.Error.WriteLine(e.Message);
-            return 1;
-        }
+        Console.WriteLine("Restored " + Store(audit, home).Restore(id, confirmer, to));
+        return 0;
     }
 
     private static int Kill(AuditLog audit, ConsoleConfirmer confirmer, int pid)
     {
-        try
-        {
-            new ProcessGuard(new SystemProcessApi(), audit).Terminate(pid, confirmer);
-            Console.WriteLine($"Process {pid} ended.");
-            return 0;
-        }
-        catch (OperationCanceledException e)
-        {
-            Console.Error.WriteLine(e.Message);
-            return 1;
-        }
+        new ProcessGuard(new SystemProcessApi(), audit).Terminate(pid, confirmer);
+        Console.WriteLine($"Process {pid} ended.");
+        return 0;
     }
 
     private static int AuditVerify(AuditLog audit)
