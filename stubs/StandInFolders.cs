@@ -1,5 +1,5 @@
 // Stand-in for the Windows known folders that .NET leaves empty on this OS (not part of the product): the Startup
-// folders of the stand-in PC in the current folder, and the program's own path as Windows gives it (alneto.exe).
+// folders of the stand-in PC in the current folder, and the dashboard's program in the stand-in PC's program folder.
 internal static class StandInFolders
 {
     public static string[] Startup =>
@@ -8,5 +8,5 @@ internal static class StandInFolders
         Path.Combine(Environment.CurrentDirectory, "ProgramData", "Microsoft", "Windows", "Start Menu", "Programs", "StartUp"),
     ];
 
-    public static string ProgramPath => Path.Combine(AppContext.BaseDirectory, "alneto.exe");
+    public static string DashboardPath => Path.Combine(Environment.CurrentDirectory, "Program Files", "ALNETO", "Alneto.Dashboard.exe");
 }

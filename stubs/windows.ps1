@@ -31,10 +31,26 @@ function Add-Detection($pc, [string]$path) {
     if ($pc.defender.removeDetected) { Remove-Item -LiteralPath $path -Force }
 }
 
-# Really reads the files under the scanned folders and records each that holds the EICAR test string.
+# Really reads the files under the scanned folders and records each that holds the EICAR test string. A removable
+# drive's files are the folder named like its root ("E:\") in the PC folder. PowerShell on this OS reads "E:\" as a
+# drive that does not exist, so a scan of a drive path reads that folder through .NET and records each detection under
+# its drive path (E:\...), as Defender on Windows does.
 function Start-MpScan {
     [CmdletBinding()] param([string]$ScanType = 'QuickScan', [string]$ScanPath)
     $pc = Get-PC
+    if ($ScanType -eq 'CustomScan' -and $ScanPath -match '^[A-Za-z]:\\') {
+        $drive = $ScanPath.Substring(0, 3)
+        $folder = [System.IO.Path]::Combine((Get-Location).Path, $drive)
+        $target = [System.IO.Path]::Combine($folder, $ScanPath.Substring(3).Replace('\', '/'))
+        if (-not [System.IO.Directory]::Exists($folder)) { throw "The path '$ScanPath' does not exist." }
+        $files = if ([System.IO.File]::Exists($target)) { @($target) } else { [System.IO.Directory]::EnumerateFiles($target, '*', 'AllDirectories') }
+        foreach ($file in $files) {
+            $text = [System.Text.Encoding]::Latin1.GetString([System.IO.File]::ReadAllBytes($file))
+            if ($text.Contains($script:Eicar)) { Add-Detection $pc ($drive + $file.Substring($folder.Length).TrimStart('/').Replace('/', '\')) }
+        }
+        Save-PC $pc
+        return
+    }
     $roots = switch ($ScanType) {
         'CustomScan' { if (-not (Test-Path -LiteralPath $ScanPath)) { throw "The path '$ScanPath' does not exist." }; @($ScanPath) }
         'FullScan' { @((Get-Location).Path) }
@@ -291,28 +307,6 @@ function Remove-ItemProperty {
 function Get-DnsClientCache { [CmdletBinding()] param() @((Get-PC).dnsCache) | Out-Obj }
 
 function Clear-DnsClientCache { [CmdletBinding()] param() $pc = Get-PC; $pc.dnsCache = @(); Save-PC $pc }
-
-# ---------------- USB drives ----------------
-
-# A removable drive's files are the folder named like its root ("E:\") in the PC folder. PowerShell on this OS reads
-# "E:\" as a drive that does not exist, so a Defender scan of a drive path reads that folder through .NET and records
-# each detection under its drive path (E:\...), as Defender on Windows does.
-$script:MpScanOfFolders = ${function:Start-MpScan}
-function Start-MpScan {
-    [CmdletBinding()] param([string]$ScanType = 'QuickScan', [string]$ScanPath)
-    if ($ScanType -ne 'CustomScan' -or $ScanPath -notmatch '^[A-Za-z]:\\') { return & $script:MpScanOfFolders @PSBoundParameters }
-    $drive = $ScanPath.Substring(0, 3)
-    $folder = [System.IO.Path]::Combine((Get-Location).Path, $drive)
-    $target = [System.IO.Path]::Combine($folder, $ScanPath.Substring(3).Replace('\', '/'))
-    if (-not [System.IO.Directory]::Exists($folder)) { throw "The path '$ScanPath' does not exist." }
-    $pc = Get-PC
-    $files = if ([System.IO.File]::Exists($target)) { @($target) } else { [System.IO.Directory]::EnumerateFiles($target, '*', 'AllDirectories') }
-    foreach ($file in $files) {
-        $text = [System.Text.Encoding]::Latin1.GetString([System.IO.File]::ReadAllBytes($file))
-        if ($text.Contains($script:Eicar)) { Add-Detection $pc ($drive + $file.Substring($folder.Length).TrimStart('/').Replace('/', '\')) }
-    }
-    Save-PC $pc
-}
 
 # ---------------- Wi-Fi and network profiles ----------------
 

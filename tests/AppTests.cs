@@ -63,7 +63,7 @@ internal sealed class App : IDisposable
             Shell = shell, Registry = registry, RegistryWriter = registry, Audit = audit, Confirmer = Confirmer,
             Quarantine = new QuarantineStore(Path.Combine(home, "quarantine"), audit),
             Remediator = new Remediator(shell, registry, audit, home),
-            Gate = new FeatureGate(new LicenseService(home, KeyStore.LoadPublicKey("license")!, audit), audit, enforce: true),
+            Gate = new FeatureGate(new LicenseService(home, KeyStore.LoadPublicKey("license", _ => null)!, audit), audit, enforce: true),
             Processes = new SystemProcessApi(),
             ReportsDir = Path.Combine(home, "reports"),
             IsElevated = true,
@@ -83,7 +83,7 @@ internal sealed class App : IDisposable
             Vpn = new VpnManager(shell, new WireGuardLocator(), audit, home),
             VpnSettle = TimeSpan.Zero,
             StartupFolders = StandInFolders.Startup,
-            ExePath = StandInFolders.ProgramPath,
+            ExePath = StandInFolders.DashboardPath,
         };
         Model = new DashboardModel(Services);
     }

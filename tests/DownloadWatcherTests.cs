@@ -18,7 +18,7 @@ public sealed class DownloadWatcherTests : IDisposable
 
         public CommandResult RunPowerShell(string script)
         {
-            if (script.StartsWith("Start-MpScan", StringComparison.Ordinal))
+            if (script.Contains("Start-MpScan"))
             {
                 Scans++;
                 if (ScanFails) return new(1, "", "Scan failed: 0x80508023");

@@ -86,4 +86,17 @@ public class AiJobTests(OllamaStandIn ollama) : IClassFixture<OllamaStandIn>
         Assert.Contains("RelaunchStarted: the user said Yes", r.Out);
         Assert.Matches(@"Sources:\n(  \[\d\] .*\n)*  \[\d\] alneto-guide \(built in\)", r.Out);
     }
+
+    [Fact]
+    public void AskFindsKnowledgeAddedAfterTheFirstAsk()
+    {
+        using var pc = new Cli();
+        pc.Env["ALNETO_OLLAMA_URL"] = ollama.Url;
+        Assert.Equal(0, pc.Run("ai", "ask", "what is zebraquux?").Code);
+        Directory.CreateDirectory(Path.Combine(pc.Home, "knowledge"));
+        File.WriteAllText(Path.Combine(pc.Home, "knowledge", "notes.txt"), "zebraquux is the codename of the blue firewall profile.");
+        var r = pc.Run("ai", "ask", "what is zebraquux?");
+        Assert.Contains("zebraquux is the codename of the blue firewall profile.", r.Out);
+        Assert.Contains("[1] knowledge/notes.txt", r.Out);
+    }
 }

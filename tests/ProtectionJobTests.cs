@@ -138,7 +138,7 @@ public class ProtectionJobTests
         using var pc = new Cli();
         string? Value() => (string?)pc.Machine["registry"]![RunKey]!["ALNETO Security"];
         string on = Yes(pc, "autostart", "on");
-        Assert.Matches("^\".+/alneto\\.exe\" --tray$", Value());
+        Assert.Matches("^\".+/Alneto\\.Dashboard\\.exe\" --tray$", Value());
         string command = Value()!;
 
         pc.Edit(m => m["registry"]![RunKey]!["ALNETO Security"] = "other.exe");

@@ -100,7 +100,7 @@ public class QuarantineLicenseJobTests
         File.WriteAllText(made, """{"V":1,"Context":"ALNETO-license-v1","Payload":"{}","Signature":"AAAA"}""");
         var install = pc.Run("license", "install", made);
         Assert.Equal(1, install.Code);
-        Assert.Contains("License refused: No license public key is configured", install.Err);
+        Assert.Contains("No license public key is configured", install.Err);
         Assert.False(File.Exists(Path.Combine(pc.Home, "license.json")));
     }
 

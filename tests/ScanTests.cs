@@ -66,6 +66,17 @@ public class ScanJobTests
     }
 
     [Fact]
+    public void ScanPathIsNeverRunAsCode()
+    {
+        using var pc = new Cli();
+        const string path = "x’; New-Item -Path injected.txt; #";
+        var r = pc.Run("defender-scan", path);
+        Assert.Equal(1, r.Code);
+        Assert.Equal($"Defender scan failed: The path '{Path.Combine(pc.Folder, path)}' does not exist.", r.Err.Trim());
+        Assert.False(File.Exists(Path.Combine(pc.Folder, "injected.txt")));
+    }
+
+    [Fact]
     public void UnknownCommandPrintsUsage()
     {
         using var pc = new Cli();

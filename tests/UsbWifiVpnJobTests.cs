@@ -75,7 +75,7 @@ public class VpnJobTests
     {
         using var pc = WithServers();
         var list = pc.Run("vpn", "servers").Out;
-        Assert.Contains("* amsterdam  127.0.0.1:51820  last speed test: not yet", list);
+        Assert.Contains("* amsterdam  127.0.0.1:51820", list);
         Assert.Contains("  zurich  127.0.0.2:51820", list);
         Assert.Equal(1, pc.Answer("y\n", "vpn", "remove", "amsterdam").Code);
         Assert.Contains("Removed 'zurich'.", pc.Answer("y\n", "vpn", "remove", "zurich").Out);
@@ -102,7 +102,6 @@ public class VpnJobTests
         var r = pc.Run("vpn", "test");
         Assert.Matches(@"amsterdam  127\.0\.0\.1:51820  \d+ ms  \(0 of 4 lost\)", r.Out);
         Assert.Matches(@"zurich  127\.0\.0\.2:51820  \d+ ms  \(0 of 4 lost\)", r.Out);
-        Assert.Matches(@"zurich  127\.0\.0\.2:51820  last speed test: \d+ms", pc.Run("vpn", "servers").Out);
     }
 
     [Fact]

@@ -81,4 +81,10 @@ public class VpnRuleTests
         VpnStatus s = VpnManager.ParseStatus(json, "vpn.example.net:51820", false, DateTimeOffset.FromUnixTimeSeconds(2000));
         Assert.Equal((state, received), (s.State, s.ReceivedBytes));
     }
+
+    [Theory]
+    [InlineData("ch.zurich.conf")]
+    [InlineData("ch.zurich")]
+    public void ServerNamesKeepTheirDotsAndLoseOnlyConf(string file) =>
+        Assert.Equal("ch.zurich", VpnManager.ServerNameFor(file));
 }

@@ -30,6 +30,9 @@ public sealed class ChangeJournal
 
     public void Register(IUndoHandler handler) => _handlers[handler.Feature] = handler;
 
+    /// <summary>The registered owner of type <typeparamref name="T"/>.</summary>
+    public T Handler<T>() where T : IUndoHandler => _handlers.Values.OfType<T>().First();
+
     /// <summary>Write first, apply second, verify third, and call it applied only
     /// if it all goes through. A record left 'pending' is a real
     /// outcome and is not hidden.</summary>

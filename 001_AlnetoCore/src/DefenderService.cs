@@ -73,12 +73,13 @@ public sealed class DefenderService
         {
             ScanKind.Quick => "Start-MpScan -ScanType QuickScan -ErrorAction Stop",
             ScanKind.Full => "Start-MpScan -ScanType FullScan -ErrorAction Stop",
-            ScanKind.Custom => "Start-MpScan -ScanType CustomScan -ScanPath '" +
-                (path ?? throw new ArgumentException("A custom scan needs a path.", nameof(path))).Replace("'", "''") +
-                "' -ErrorAction Stop",
+            ScanKind.Custom => "Start-MpScan -ScanType CustomScan -ScanPath " +
+                PowerShellRunner.Quote(path ?? throw new ArgumentException("A custom scan needs a path.", nameof(path))) +
+                " -ErrorAction Stop",
             _ => "Start-MpWDOScan -ErrorAction Stop",
         };
-        var result = _shell.RunPowerShell(script);
+        // The error's own message, as plain text: PowerShell reports a stopped command as CLIXML.
+        var result = _shell.RunPowerShell("try { " + script + " } catch { [Console]::Error.WriteLine($_.Exception.Message); exit 1 }");
         var details = new Dictionary<string, string> { ["kind"] = kind.ToString(), ["exitCode"] = result.ExitCode.ToString() };
         if (path != null) details["path"] = path;
         _audit.Write("defender.scan", result.Success ? "ok" : "failed", details);

@@ -30,13 +30,17 @@ public sealed class DownloadScanner
                 "The file was gone before it could be scanned."));
 
         // Defender re-reports old threats without raising IsActive; only new or active ones count.
-        var before = ThreatsFor(path).Where(t => !t.IsActive).Select(t => t.ThreatId).ToHashSet();
+        var before = (ThreatsFor(path) ?? []).Where(t => !t.IsActive).Select(t => t.ThreatId).ToHashSet();
         var run = new DefenderService(_shell, _audit).StartScan(ScanKind.Custom, path);
         if (!run.Success)
             return Record(new(DateTimeOffset.UtcNow, path, source, DownloadVerdict.Failed,
                 "Defender could not scan the file: " + FirstLine(run.StdErr)));
 
-        var names = ThreatsFor(path).Where(t => t.IsActive || !before.Contains(t.ThreatId))
+        var after = ThreatsFor(path);
+        if (after == null)
+            return Record(new(DateTimeOffset.UtcNow, path, source, DownloadVerdict.Failed,
+                "Defender scanned the file, but its detections could not be read."));
+        var names = after.Where(t => t.IsActive || !before.Contains(t.ThreatId))
             .Select(t => t.Name).Distinct().ToList();
         var e = names.Count == 0
             ? new DownloadEvent(DateTimeOffset.UtcNow, path, source, DownloadVerdict.Clean, "Defender found no threats.")
@@ -67,7 +71,8 @@ public sealed class DownloadScanner
         lines.Select(l => l.Trim()).Where(l => l.StartsWith(key, StringComparison.OrdinalIgnoreCase))
             .Select(l => l[key.Length..]).FirstOrDefault(v => v.Length > 0);
 
-    private IReadOnlyList<ThreatInfo> ThreatsFor(string path)
+    /// <summary>Defender's threats that name this file; null when they could not be read.</summary>
+    private IReadOnlyList<ThreatInfo>? ThreatsFor(string path)
     {
         try
         {
@@ -78,7 +83,7 @@ public sealed class DownloadScanner
         }
         catch (Exception e) when (e is InvalidOperationException or JsonException)
         {
-            return Array.Empty<ThreatInfo>();
+            return null;
         }
     }
 
@@ -153,7 +158,9 @@ public sealed class DownloadWatcher : IDisposable
                     }
                     catch (Exception e) when (e is InvalidOperationException or IOException)
                     {
-                        // One failed scan must not end the watch.
+                        // One failed scan must not end the watch; it is reported as unscanned.
+                        _onEvent(new DownloadEvent(DateTimeOffset.UtcNow, path, null, DownloadVerdict.Failed,
+                            "Defender could not scan the file: " + ChangeJournal.FirstLine(e.Message)));
                     }
                 }
             }

@@ -73,15 +73,8 @@ public sealed class OllamaClient
         }
         using (resp)
         {
-            var text = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-            if (!resp.IsSuccessStatusCode)
-            {
-                string? error = null;
-                try { using var e = JsonDocument.Parse(text); error = e.RootElement.GetProperty("error").GetString(); }
-                catch (Exception x) when (x is JsonException or KeyNotFoundException or InvalidOperationException) { }
-                throw new InvalidOperationException($"Ollama returned HTTP {(int)resp.StatusCode}{(error == null ? "" : ": " + error)}.");
-            }
-            return JsonDocument.Parse(text);
+            AiHttp.ThrowIfFailed(resp, "Ollama");
+            return JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
         }
     }
 }

@@ -66,7 +66,9 @@ public sealed class VpnManager
     /// <summary>A safe file-ready name for a server (anything unsafe becomes a dash).</summary>
     public static string ServerNameFor(string fileName)
     {
-        string safe = SafeName.Replace(System.IO.Path.GetFileNameWithoutExtension(fileName), "-").Trim('-', '.');
+        string name = System.IO.Path.GetFileName(fileName);
+        if (name.EndsWith(".conf", System.StringComparison.OrdinalIgnoreCase)) name = name[..^5];
+        string safe = SafeName.Replace(name, "-").Trim('-', '.');
         if (safe.Length > 60) safe = safe.Substring(0, 60);
         return safe.Length == 0 ? "server" : safe;
     }

@@ -53,7 +53,7 @@ public partial class App : Application
             Audit = audit,
             Quarantine = new QuarantineStore(Path.Combine(home, "quarantine"), audit),
             Remediator = new Remediator(shell, registryWriter, audit, home),
-            Gate = new FeatureGate(new LicenseService(home, KeyStore.LoadPublicKey("license")!, audit), audit, enforce: true),
+            Gate = new FeatureGate(new LicenseService(home, KeyStore.LoadPublicKey("license", _ => null)!, audit), audit, enforce: true),
             Processes = new SystemProcessApi(),
             Confirmer = new MessageBoxConfirmer(),
             ReportsDir = Path.Combine(home, "reports"),

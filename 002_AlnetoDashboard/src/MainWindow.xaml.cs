@@ -105,7 +105,7 @@ public partial class MainWindow : Window
 
             await _model.CheckWifiAsync();
 
-            tray.Notify("Wi-Fi", _model.WifiHeadline ?? "", _model.WifiRiskLevel is "Danger" or "Caution");
+            tray.Notify("Wi-Fi", _model.WifiHeadline, _model.WifiRiskLevel is "Danger" or "Caution");
 
         };
 

@@ -75,7 +75,7 @@ internal class Program
         home ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ALNETO");
 
         var audit = new AuditLog(Path.Combine(home, "audit.jsonl"));
-        var gate = new FeatureGate(new LicenseService(home, KeyStore.LoadPublicKey("license")!, audit), audit, enforce: true);
+        var gate = new FeatureGate(new LicenseService(home, KeyStore.LoadPublicKey("license", _ => null)!, audit), audit, enforce: true);
         var confirmer = new ConsoleConfirmer();
         IRegistryReader registry = OperatingSystem.IsWindows() ? new WindowsRegistryReader() : new StandInRegistry();
         IDriveLister drives = OperatingSystem.IsWindows() ? new SystemDriveLister() : new StandInDriveLister();
@@ -88,9 +88,9 @@ internal class Program
                 case "version":
                     Console.WriteLine(CurrentVersion());
                     return 0;
-                case "scan" when Flag(args, "--watch") is { } watchFor:
+                case "scan" when args.Contains("--watch"):
                     if (Gated(gate, "watch")) return 1;
-                    return Scan(audit, registry, Watch(audit, Seconds(watchFor), null, print: false));
+                    return Scan(audit, registry, Watch(audit, Seconds(Flag(args, "--watch") ?? ""), null, print: false));
                 case "scan":
                     return Scan(audit, registry);
                 case "threats":
@@ -116,13 +116,13 @@ internal class Program
                 case "undo" when args.Length == 2:
                     return Undo(audit, home, registryWriter, confirmer, args[1]);
                 case "shield" when args is [_] or [_, "status" or "on" or "audit" or "off" or "blocks"] or [_, "folder" or "allow", _]:
-                    return Shield(Journal(audit, home, registryWriter), audit, confirmer, args);
+                    return Shield(Journal(audit, home, registryWriter), confirmer, args);
                 case "firewall" when args is [_] or [_, "status"] or [_, "on" or "block", _]:
-                    return Firewall(Journal(audit, home, registryWriter), audit, confirmer, args);
+                    return Firewall(Journal(audit, home, registryWriter), confirmer, args);
                 case "schedule" when args is [_] or [_, "set", "quick" or "full", _, _]:
-                    return Schedule(Journal(audit, home, registryWriter), audit, confirmer, args);
+                    return Schedule(Journal(audit, home, registryWriter), confirmer, args);
                 case "autostart" when args is [_, "on" or "off"]:
-                    return Autostart(Journal(audit, home, registryWriter), audit, registryWriter, confirmer, args[1] == "on");
+                    return Autostart(Journal(audit, home, registryWriter), confirmer, args[1] == "on");
                 case "watch":
                     if (Gated(gate, "watch")) return 1;
                     Watch(audit, Seconds(Flag(args, "--seconds") ?? "60"), Flag(args, "--folder"), print: true);
@@ -172,7 +172,8 @@ internal class Program
         }
         catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException
                                      or ArgumentException or System.Text.Json.JsonException or HttpRequestException
-                                     or OperationCanceledException or KeyNotFoundException or InvalidDataException)
+                                     or OperationCanceledException or KeyNotFoundException or InvalidDataException
+                                     or UriFormatException)
         {
             Console.Error.WriteLine(e.Message.Split('\n')[0]);
             return 1;
@@ -260,29 +261,21 @@ internal class Program
         }
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
         var checker = new UpdateChecker(http, key, CurrentVersion(), audit);
-        try
+        var offer = checker.CheckAsync(new Uri(url)).GetAwaiter().GetResult();
+        if (offer == null)
         {
-            var offer = checker.CheckAsync(new Uri(url)).GetAwaiter().GetResult();
-            if (offer == null)
-            {
-                Console.WriteLine($"ALNETO {CurrentVersion()} is up to date.");
-                return 0;
-            }
-            var m = offer.Manifest;
-            Console.WriteLine($"ALNETO {offer.Version} is available (this is {CurrentVersion()}), released {m.ReleasedAt:yyyy-MM-dd}, signature verified.");
-            if (m.Notes.Length > 0) Console.WriteLine(m.Notes);
-            if (args[1] == "check") return 0;
-            var dir = rest.FirstOrDefault(a => !a.Contains("://")) ?? Path.Combine(home, "updates");
-            var staged = checker.DownloadAsync(offer, dir).GetAwaiter().GetResult();
-            Console.WriteLine($"Downloaded and verified ({m.SizeBytes} bytes, SHA-256 {m.Sha256}): {staged}");
-            Console.WriteLine("Nothing was run; install it yourself when ready.");
+            Console.WriteLine($"ALNETO {CurrentVersion()} is up to date.");
             return 0;
         }
-        catch (Exception e) when (e is InvalidDataException or UriFormatException or TaskCanceledException)
-        {
-            Console.Error.WriteLine(e.Message);
-            return 1;
-        }
+        var m = offer.Manifest;
+        Console.WriteLine($"ALNETO {offer.Version} is available (this is {CurrentVersion()}), released {m.ReleasedAt:yyyy-MM-dd}, signature verified.");
+        if (m.Notes.Length > 0) Console.WriteLine(m.Notes);
+        if (args[1] == "check") return 0;
+        var dir = rest.FirstOrDefault(a => !a.Contains("://")) ?? Path.Combine(home, "updates");
+        var staged = checker.DownloadAsync(offer, dir).GetAwaiter().GetResult();
+        Console.WriteLine($"Downloaded and verified ({m.SizeBytes} bytes, SHA-256 {m.Sha256}): {staged}");
+        Console.WriteLine("Nothing was run; install it yourself when ready.");
+        return 0;
     }
 
     private static int VmTest(bool dryRun, string? work)
@@ -324,7 +317,7 @@ internal class Program
             .StartScan(kind, kind == ScanKind.Custom ? Path.GetFullPath(what) : null);
         if (!result.Success)
         {
-            Console.Error.WriteLine("Defender scan failed: " + result.StdErr.Trim());
+            Console.Error.WriteLine("Defender scan failed: " + result.StdErr.Split('\n')[0].Trim());
             return 1;
         }
         Console.WriteLine($"Defender {kind.ToString().ToLowerInvariant()} scan finished.");
@@ -364,7 +357,7 @@ internal class Program
 
     private static int Vpn(AuditLog audit, string home, IConfirmer confirmer, string[] args)
     {
-        var vpn = new VpnManager(new PowerShellRunner(), new WireGuardLocator(), audit, home, new IcmpLatencyProbe());
+        var vpn = new VpnManager(new PowerShellRunner(), new WireGuardLocator(), audit, home);
         VpnResult result;
         switch (args.Length > 1 ? args[1] : "status")
         {
@@ -379,11 +372,10 @@ internal class Program
                 Console.WriteLine("Kill switch:    " + (s.KillSwitch ? "on" : "off"));
                 return 0;
             case "servers" when args.Length == 2:
-                var tested = LastSpeedTest(audit);
                 var servers = vpn.ListServers();
                 if (servers.Count == 0) Console.WriteLine("No VPN servers yet. Add one with: alneto vpn import FILE");
                 foreach (var server in servers)
-                    Console.WriteLine($"{(server.IsActive ? "*" : " ")} {server.Name}  {server.Endpoint}  last speed test: {tested.GetValueOrDefault(server.Name, "not yet")}");
+                    Console.WriteLine($"{(server.IsActive ? "*" : " ")} {server.Name}  {server.Endpoint}");
                 return 0;
             case "test" when args.Length == 2:
                 var results = vpn.TestServers();
@@ -403,19 +395,6 @@ internal class Program
         }
         (result.Ok ? Console.Out : Console.Error).WriteLine(result.Message);
         return result.Ok ? 0 : 1;
-    }
-
-    /// <summary>Each server's answer in the last speed test the audit log holds ("name=12ms, other=no answer").</summary>
-    private static Dictionary<string, string> LastSpeedTest(AuditLog audit)
-    {
-        var last = audit.ReadAll().LastOrDefault(l => l.Contains("\"action\":\"vpn.speedtest\""));
-        var tested = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        if (last == null) return tested;
-        using var doc = System.Text.Json.JsonDocument.Parse(last);
-        var results = doc.RootElement.GetProperty("details").GetProperty("results").GetString() ?? "";
-        foreach (var item in results.Split(", ", StringSplitOptions.RemoveEmptyEntries))
-            if (item.Split('=', 2) is [var name, var answer]) tested[name] = answer;
-        return tested;
     }
 
     private static int WebCommand(WebProtection web, IConfirmer confirmer, string[] args)
@@ -546,9 +525,9 @@ internal class Program
         return 0;
     }
 
-    private static int Shield(ChangeJournal journal, AuditLog audit, IConfirmer confirmer, string[] args)
+    private static int Shield(ChangeJournal journal, IConfirmer confirmer, string[] args)
     {
-        var shield = new RansomwareShield(new PowerShellRunner(), audit, journal);
+        var shield = journal.Handler<RansomwareShield>();
         switch (args.Length == 1 ? "status" : args[1])
         {
             case "on": return Done(shield.SetMode(ShieldMode.On, confirmer));
@@ -557,7 +536,9 @@ internal class Program
             case "folder": return Done(shield.AddProtectedFolder(args[2], confirmer));
             case "allow": return Done(shield.AllowApp(args[2], confirmer));
             case "blocks":
-                foreach (var b in shield.RecentBlocks())
+                var blocks = shield.RecentBlocks();
+                if (blocks.Count == 0) Console.WriteLine("Defender's log holds no blocked or audited changes.");
+                foreach (var b in blocks)
                     Console.WriteLine($"{b.Time.LocalDateTime:yyyy-MM-dd HH:mm}  {(b.Blocked ? "blocked" : "audited")}  {b.Program} -> {b.Target}");
                 return 0;
         }
@@ -569,9 +550,9 @@ internal class Program
         return 0;
     }
 
-    private static int Firewall(ChangeJournal journal, AuditLog audit, IConfirmer confirmer, string[] args)
+    private static int Firewall(ChangeJournal journal, IConfirmer confirmer, string[] args)
     {
-        var firewall = new FirewallManager(new PowerShellRunner(), audit, journal);
+        var firewall = journal.Handler<FirewallManager>();
         if (args.Length == 3)
             return Done(args[1] == "on" ? firewall.EnableProfile(args[2], confirmer) : firewall.BlockProgram(args[2], confirmer));
         var s = firewall.Status();
@@ -584,9 +565,9 @@ internal class Program
         return 0;
     }
 
-    private static int Schedule(ChangeJournal journal, AuditLog audit, IConfirmer confirmer, string[] args)
+    private static int Schedule(ChangeJournal journal, IConfirmer confirmer, string[] args)
     {
-        var scheduler = new ScanScheduler(new PowerShellRunner(), audit, journal);
+        var scheduler = journal.Handler<ScanScheduler>();
         if (args.Length == 1)
         {
             var now = scheduler.Read() ?? throw new InvalidOperationException("ALNETO could not read Defender's scan schedule.");
@@ -600,10 +581,10 @@ internal class Program
         return Done(scheduler.Set(new ScanSchedule(args[2] == "full" ? 2 : 1, day, time), confirmer));
     }
 
-    private static int Autostart(ChangeJournal journal, AuditLog audit, IRegistryWriter registry, IConfirmer confirmer, bool on)
+    private static int Autostart(ChangeJournal journal, IConfirmer confirmer, bool on)
     {
-        var autoStart = new AutoStart(registry, audit, journal);
-        string self = OperatingSystem.IsWindows() ? Environment.ProcessPath! : StandInFolders.ProgramPath;
+        var autoStart = journal.Handler<AutoStart>();
+        string self = OperatingSystem.IsWindows() ? Path.Combine(AppContext.BaseDirectory, "Alneto.Dashboard.exe") : StandInFolders.DashboardPath;
         return Done(on ? autoStart.Enable(self, confirmer) : autoStart.Disable(confirmer));
     }
 
@@ -750,17 +731,9 @@ internal class Program
 
     private static int LicenseInstall(FeatureGate gate, string file)
     {
-        try
-        {
-            var status = gate.InstallLicense(file);
-            Console.WriteLine($"License installed: {status.State}. {status.Message}");
-            return 0;
-        }
-        catch (InvalidDataException e)
-        {
-            Console.Error.WriteLine("License refused: " + e.Message);
-            return 1;
-        }
+        var status = gate.InstallLicense(file);
+        Console.WriteLine($"License installed: {status.State}. {status.Message}");
+        return 0;
     }
 
     private static int Yara(string rules, string path)
@@ -805,12 +778,9 @@ internal class Program
         using var http = OllamaClient.CreateHttp();
         var client = new OllamaClient(http, settings.BaseUrl);
         var knowledge = new KnowledgeBase(home, new OllamaEmbedder(client, settings.EmbedModel), audit);
-        if (knowledge.FileCount == 0)
-        {
-            var update = knowledge.UpdateAsync().GetAwaiter().GetResult();
-            Console.WriteLine($"Indexed {update.Indexed} file(s) into {update.Chunks} piece(s).");
-            foreach (var note in update.Notes) Console.WriteLine("  " + note);
-        }
+        var update = knowledge.UpdateAsync().GetAwaiter().GetResult();
+        if (update.Indexed > 0) Console.WriteLine($"Indexed {update.Indexed} file(s) into {update.Chunks} piece(s).");
+        foreach (var note in update.Notes) Console.WriteLine("  " + note);
         var answer = new LocalAssistant(new OllamaProvider(client, settings.ChatModel), knowledge, audit)
             .AskAsync(question).GetAwaiter().GetResult();
         Console.WriteLine(answer.Text);

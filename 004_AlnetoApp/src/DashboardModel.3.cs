@@ -102,7 +102,8 @@ public sealed partial class DashboardModel : NotifyBase
             }
             catch (Exception ex) when (ex is InvalidOperationException or IOException or System.Text.Json.JsonException)
             {
-                // A failed sample is skipped; the log goes on.
+                // A failed sample is reported and skipped; the log goes on.
+                OnUi(() => Status = "Tracker log: a check failed: " + FirstLine(ex.Message, ex.GetType().Name));
             }
             try { await Task.Delay(_s.TrackerInterval, ct); }
             catch (OperationCanceledException) { break; }
