@@ -16,9 +16,9 @@ public class StandInServer : IDisposable
     public string CertFile => Path.Combine(_certs, "ca.pem");
     public string[] Log { get { lock (_log) return _log.ToArray(); } }
 
-    protected StandInServer(string script, bool https)
+    protected StandInServer(string script, bool https, params string[] args)
     {
-        var psi = new ProcessStartInfo("python3", [Path.Combine(Cli.Stubs, script), "--port", "0", .. https ? new[] { "--certs", _certs } : []])
+        var psi = new ProcessStartInfo("python3", [Path.Combine(Cli.Stubs, script), "--port", "0", .. https ? new[] { "--certs", _certs } : [], .. args])
         { RedirectStandardOutput = true, RedirectStandardError = true };
         _process = Process.Start(psi)!;
         _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_log) _log.Add(e.Data); };
@@ -50,6 +50,9 @@ public class StandInServer : IDisposable
 public sealed class HttpsStandIn : StandInServer
 {
     public HttpsStandIn() : base("https_server.py", true) { }
+
+    /// <summary>Serves the files of <paramref name="files"/>.</summary>
+    internal HttpsStandIn(string files) : base("https_server.py", true, "--files", files) { }
 
     /// <summary>Points alneto at this server as its proxy, trusting its certificate.</summary>
     public void Use(Cli pc)

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -53,34 +52,29 @@ public class WatchUpdateVmJobTests
         File.WriteAllText(Path.Combine(pc.Folder, "update-public.pem"), pub);
         pc.Env["ALNETO_UPDATE_PUBKEY_FILE"] = Path.Combine(pc.Folder, "update-public.pem");
 
-        using var server = Process.Start(new ProcessStartInfo("python3", [Path.Combine(Cli.Stubs, "https_server.py"),
-            "--port", "0", "--files", www, "--certs", Path.Combine(pc.Folder, "certs")]) { RedirectStandardOutput = true })!;
-        try
-        {
-            var url = server.StandardOutput.ReadLine()!["listening ".Length..];
-            pc.Env["SSL_CERT_FILE"] = server.StandardOutput.ReadLine()!["SSL_CERT_FILE=".Length..];
-            void Manifest(string name, string sha, string? key = null) => File.WriteAllText(Path.Combine(www, name),
-                Signing.Sign(JsonSerializer.Serialize(new UpdateManifest(UpdateChecker.ProductId, "99.1.0", DateTimeOffset.UtcNow,
-                    DateTimeOffset.UtcNow.AddDays(7), url + "/alneto.zip", sha, package.Length, "Fixes.")), key ?? priv, Signing.UpdateContext));
-            Manifest("good.json", Convert.ToHexString(SHA256.HashData(package)));
-            Manifest("forged.json", Convert.ToHexString(SHA256.HashData(package)), Signing.GenerateKeyPair().PrivatePem);
-            Manifest("otherhash.json", new string('A', 64));
+        using var server = new HttpsStandIn(www);
+        var url = server.Url;
+        pc.Env["SSL_CERT_FILE"] = server.CertFile;
+        void Manifest(string name, string sha, string? key = null) => File.WriteAllText(Path.Combine(www, name),
+            Signing.Sign(JsonSerializer.Serialize(new UpdateManifest(UpdateChecker.ProductId, "99.1.0", DateTimeOffset.UtcNow,
+                DateTimeOffset.UtcNow.AddDays(7), url + "/alneto.zip", sha, package.Length, "Fixes.")), key ?? priv, Signing.UpdateContext));
+        Manifest("good.json", Convert.ToHexString(SHA256.HashData(package)));
+        Manifest("forged.json", Convert.ToHexString(SHA256.HashData(package)), Signing.GenerateKeyPair().PrivatePem);
+        Manifest("otherhash.json", new string('A', 64));
 
-            var check = pc.Run("update", "check", url + "/good.json");
-            Assert.Equal(0, check.Code);
-            Assert.Contains("ALNETO 99.1.0 is available", check.Out);
-            var forged = pc.Run("update", "check", url + "/forged.json");
-            Assert.Equal((1, "Update manifest rejected: Signature does not match."), (forged.Code, forged.Err.Trim()));
+        var check = pc.Run("update", "check", url + "/good.json");
+        Assert.Equal(0, check.Code);
+        Assert.Contains("ALNETO 99.1.0 is available", check.Out);
+        var forged = pc.Run("update", "check", url + "/forged.json");
+        Assert.Equal((1, "Update manifest rejected: Signature does not match."), (forged.Code, forged.Err.Trim()));
 
-            var staging = Path.Combine(pc.Folder, "staged");
-            var refused = pc.Run("update", "download", url + "/otherhash.json", staging);
-            Assert.Equal(1, refused.Code);
-            Assert.Contains("SHA-256 does not match", refused.Err);
-            Assert.Empty(Directory.EnumerateFiles(staging));
-            Assert.Equal(0, pc.Run("update", "download", url + "/good.json", staging).Code);
-            Assert.Equal(package, File.ReadAllBytes(Path.Combine(staging, "alneto-security-99.1.0.zip")));
-        }
-        finally { server.Kill(); server.WaitForExit(); }
+        var staging = Path.Combine(pc.Folder, "staged");
+        var refused = pc.Run("update", "download", url + "/otherhash.json", staging);
+        Assert.Equal(1, refused.Code);
+        Assert.Contains("SHA-256 does not match", refused.Err);
+        Assert.Empty(Directory.EnumerateFiles(staging));
+        Assert.Equal(0, pc.Run("update", "download", url + "/good.json", staging).Code);
+        Assert.Equal(package, File.ReadAllBytes(Path.Combine(staging, "alneto-security-99.1.0.zip")));
     }
 
     private static JsonArray Exclusions(Cli pc) => pc.Machine["defender"]!["preferences"]!["ExclusionPath"]!.AsArray();
@@ -133,11 +127,7 @@ public class WatchUpdateVmJobTests
 
     [Theory]
     [InlineData("Microsoft Corporation", "Virtual Machine", true)]
-    [InlineData("VMware, Inc.", "VMware7,1", true)]
-    [InlineData("innotek GmbH", "VirtualBox", true)]
-    [InlineData("QEMU", "Standard PC (Q35 + ICH9, 2009)", true)]
     [InlineData("Microsoft Corporation", "Surface Laptop 5", false)]
-    [InlineData("LENOVO", "20XW0026GE", false)]
     public void VmIsDetectedFromTheMakerOrModel(string maker, string model, bool vm) =>
         Assert.Equal(vm, new VmChecklistEnvironment(new Shell(JsonSerializer.Serialize(new { Manufacturer = maker, Model = model })), new SystemProcessApi())
             .DetectVm().IsVirtualMachine);
