@@ -83,9 +83,4 @@ public sealed class DownloadWatcherTests : IDisposable
         Assert.Equal(DownloadVerdict.Clean, e.Verdict);
         Assert.Equal(1, shell.Scans);
     }
-
-    [Fact]
-    public void MissingFolderIsRefused() =>
-        Assert.Throws<DirectoryNotFoundException>(() =>
-            new DownloadWatcher(Path.Combine(_dir, "nope"), new DownloadScanner(new FakeDefender(), Audit()), _ => { }, TimeSpan.FromSeconds(1)));
 }

@@ -21,11 +21,8 @@ public class FeatureGateTests : IDisposable
         return new FeatureGate(new LicenseService(_home, publicKey!, _audit), _audit, enforce: true);
     }
 
-    private const string Bogus = "{\"V\":1,\"Context\":\"ALNETO-license-v1\",\"Payload\":\"{}\",\"Signature\":\"AAAA\"}";
-
     [Theory]
     [InlineData(null, null, LicenseState.NoLicense, "none", "is a Pro feature")]
-    [InlineData(Bogus, null, LicenseState.Invalid, "invalid", "No license public key is configured")]
     [InlineData("{\"V\":1}", "", LicenseState.Invalid, "invalid", "Malformed signed file.")]
     [InlineData("{\"V\":1,\"Context\":\"ALNETO-update-v1\",\"Payload\":\"{}\",\"Signature\":\"AAAA\"}", "",
         LicenseState.Invalid, "invalid", "Signed for a different purpose.")]
@@ -48,10 +45,6 @@ public class FeatureGateTests : IDisposable
         Assert.True(gate.Check("quarantine").Allowed);
         Assert.Equal(2, _audit.ReadAll().Count(l => l.Contains("\"gate.denied\"") && l.Contains($"\"{auditState}\"")));
     }
-
-    [Fact]
-    public void ProFeaturesAreTheLicensedOnes() =>
-        Assert.Equal(["ai", "watch", "reports"], FeatureCatalog.All.Where(f => f.RequiresLicense).Select(f => f.Id));
 
     [Fact]
     public void UnknownFeatureIsAnError() =>

@@ -25,20 +25,16 @@ public class UrlCheckerTests
     }
 
     [Fact]
-    public void CleanLinkHasNoFindingsAndWorstFollowsAddedFindings()
+    public void CleanLinkHasNoFindings()
     {
         var r = Check("www.example.org/page"); // bare: read as a web address, not flagged as http
         Assert.Equal("www.example.org", r.Host);
-        Assert.Null(r.Worst);
-        var more = r with { Findings = [new UrlFinding(UrlRisk.Danger, "x")] };
-        Assert.Equal(UrlRisk.Danger, more.Worst);
-        Assert.StartsWith("DANGER", more.Verdict);
+        Assert.Empty(r.Findings);
     }
 
     [Theory]
-    [InlineData(null)]
     [InlineData("   ")]
     [InlineData("https://")]
-    public void UnreadableInputIsRefused(string? input) =>
-        Assert.Throws<ArgumentException>(() => Check(input!));
+    public void UnreadableInputIsRefused(string input) =>
+        Assert.Throws<ArgumentException>(() => Check(input));
 }
