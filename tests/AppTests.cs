@@ -9,31 +9,6 @@ namespace Alneto.Tests;
 [CollectionDefinition("App", DisableParallelization = true)]
 public sealed class AppCollection;
 
-/// <summary>Answers the model's confirmations as the user would: <see cref="Answer"/>, and keeps each question.</summary>
-internal sealed class ScriptedConfirmer : IConfirmer
-{
-    public bool Answer = true;
-    public List<string> Prompts { get; } = [];
-
-    public bool Confirm(string prompt)
-    {
-        Prompts.Add(prompt);
-        return Answer;
-    }
-}
-
-/// <summary>Answers each HTTP request with what <c>reply</c> gives for its address, and keeps each address asked for.</summary>
-internal sealed class TestHttp(Func<Uri, string> reply) : HttpMessageHandler
-{
-    public List<Uri> Asked { get; } = [];
-
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-    {
-        Asked.Add(request.RequestUri!);
-        return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(reply(request.RequestUri!)) });
-    }
-}
-
 /// <summary>The dashboard's model as the window holds it, over the real Core classes on a fresh copy of the stand-in PC
 /// (the current folder), with the stand-in powershell.exe first on PATH.</summary>
 internal sealed class App : IDisposable
@@ -42,12 +17,11 @@ internal sealed class App : IDisposable
     private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
 
     public Cli Pc { get; } = new();
-    public ScriptedConfirmer Confirmer { get; } = new();
     public DashboardServices Services { get; }
     public DashboardModel Model { get; }
     public string Downloads => Path.Combine(Pc.Folder, "Users", "alex", "Downloads");
 
-    public App(Action<Cli>? setup = null, HttpMessageHandler? http = null)
+    public App(Action<Cli>? setup = null, HttpMessageHandler? http = null, bool answer = true)
     {
         setup?.Invoke(Pc);
         Environment.CurrentDirectory = Pc.Folder;
@@ -60,7 +34,7 @@ internal sealed class App : IDisposable
         var registry = new StandInRegistry();
         Services = new DashboardServices
         {
-            Shell = shell, Registry = registry, RegistryWriter = registry, Audit = audit, Confirmer = Confirmer,
+            Shell = shell, Registry = registry, RegistryWriter = registry, Audit = audit, Confirmer = new ScriptedConfirmer(answer),
             Quarantine = new QuarantineStore(Path.Combine(home, "quarantine"), audit),
             Remediator = new Remediator(shell, registry, audit, home),
             Gate = new FeatureGate(new LicenseService(home, KeyStore.LoadPublicKey("license")!, audit), audit, enforce: true),
@@ -152,22 +126,23 @@ public sealed class AppJobTests
         Assert.Contains(app.Model.Threats, t => t.Name == "Virus:DOS/EICAR_Test_File" && t.Items.Contains("eicar.com"));
     }
 
-    [Fact]
-    public async Task QuarantineAndRestore()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task QuarantineAndRestore(bool yes)
     {
-        using var app = new App();
+        using var app = new App(answer: yes);
         var file = Path.Combine(app.Downloads, "tool.exe");
         File.WriteAllText(file, "MZ suspicious");
         var m = app.Model;
 
-        app.Confirmer.Answer = false;
         await m.QuarantineFileAsync(file);
-        Assert.True(File.Exists(file));
-        Assert.Empty(m.QuarantineItems);
-
-        app.Confirmer.Answer = true;
-        await m.QuarantineFileAsync(file);
-        Assert.False(File.Exists(file), m.Status);
+        Assert.Equal(!yes, File.Exists(file));
+        if (!yes)
+        {
+            Assert.Empty(m.QuarantineItems);
+            return;
+        }
         var row = Assert.Single(m.QuarantineItems);
         Assert.Equal(file, row.OriginalPath);
 
@@ -198,12 +173,14 @@ public sealed class AppJobTests
     public async Task PasswordCheckSendsOnlyTheHashPrefix()
     {
         // SHA-1 of "password" is 5BAA61E4C9B93F3F0682250B6CF8331B7EE68FD8.
-        var http = new TestHttp(_ => "1E4C9B93F3F0682250B6CF8331B7EE68FD8:3861493\r\n0018A45C4D1DEF81644B54AB7F969B88D65:1\r\n");
+        var http = new FakeHttp(_ => FakeHttp.Reply(HttpStatusCode.OK, "1E4C9B93F3F0682250B6CF8331B7EE68FD8:3861493\r\n0018A45C4D1DEF81644B54AB7F969B88D65:1\r\n"));
         using var app = new App(http: http);
         await app.Model.CheckPasswordAsync("password");
 
         Assert.Equal("LEAKED: change this password", app.Model.LeakVerdict);
-        Assert.Equal(LeakChecker.RangeApi + "5BAA6", Assert.Single(http.Asked).ToString());
+        var asked = Assert.Single(http.Requests);
+        Assert.Equal(LeakChecker.RangeApi + "5BAA6", asked.RequestUri!.ToString());
+        Assert.Equal("true", asked.Headers.GetValues("Add-Padding").Single());
 
         await app.Model.CheckPasswordAsync("a much longer and rarer phrase");
         Assert.Equal("Not found in known breaches", app.Model.LeakVerdict);

@@ -19,17 +19,6 @@ public class AuditLogTests : IDisposable
     }
 
     [Fact]
-    public void IntactChainVerifiesToItsLastHash()
-    {
-        var log = WriteThree();
-        var v = log.Verify();
-
-        Assert.True(v.Ok);
-        Assert.Equal((3, 3, 0), (v.Total, v.Chained, v.Legacy));
-        Assert.EndsWith($"\"hash\":\"{v.HeadHash}\"}}", File.ReadLines(LogPath).Last());
-    }
-
-    [Fact]
     public void LeadingLegacyLinesAreCountedNotChained()
     {
         var v = WriteThree("{\"action\":\"old\"}", "{\"action\":\"older\"}").Verify();

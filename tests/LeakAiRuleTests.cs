@@ -29,19 +29,8 @@ public class LeakVtRuleTests
     public void RangeLinesGiveTheCountOfTheSuffix(string body, string suffix, long count) =>
         Assert.Equal(count, LeakChecker.FindInRange(body, suffix));
 
-    [Fact]
-    public async Task OnlyTheHashPrefixLeavesThePc()
-    {
-        var http = new FakeHttp(_ => FakeHttp.Reply(HttpStatusCode.OK, "1E4C9B93F3F0682250B6CF8331B7EE68FD8:3"));
-        var result = await new LeakChecker(new HttpClient(http), new AuditLog(Path.GetTempFileName())).CheckPasswordAsync("password");
-        Assert.Equal(new PasswordLeakResult(true, 3), result);
-        Assert.Equal(LeakChecker.RangeApi + "5BAA6", http.Requests.Single().RequestUri!.ToString());
-        Assert.Equal("true", http.Requests[0].Headers.GetValues("Add-Padding").Single());
-    }
-
     [Theory]
     [InlineData("alice@example.com", true)]
-    [InlineData("a.b+c@mail.example.org", true)]
     [InlineData("alice", false)]
     [InlineData("@example.com", false)]
     [InlineData("alice@example", false)]

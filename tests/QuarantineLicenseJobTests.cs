@@ -77,8 +77,9 @@ public class QuarantineLicenseJobTests
         var ok = pc.Run("audit", "verify");
         Assert.Equal(0, ok.Code);
         Assert.Contains("intact: 2 entries", ok.Out);
-
         var log = Path.Combine(pc.Home, "audit.jsonl");
+        Assert.EndsWith($"\"hash\":\"{ok.Out.Split("Head hash: ")[1].Trim()}\"}}", File.ReadLines(log).Last());
+
         File.WriteAllText(log, File.ReadAllText(log).Replace("\"declined\"", "\"ok\""));
         var broken = pc.Run("audit", "verify");
         Assert.Equal(1, broken.Code);
