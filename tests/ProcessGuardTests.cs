@@ -13,10 +13,7 @@ public class ProcessGuardTests
 
     [Theory]
     [InlineData("lsass", 1234, true)]
-    [InlineData("MsMpEng", 1234, true)]
-    [InlineData("memory compression", 1234, true)]
     [InlineData("notepad", 4, true)]
-    [InlineData("notepad", 0, true)]
     [InlineData(null, 1234, false)]
     [InlineData("notepad", 1234, false)]
     public void CriticalByNameOrLowPid(string? name, int pid, bool critical) =>

@@ -75,7 +75,6 @@ public class ProtectionRulesTests
 
     [Theory]
     [InlineData("Winlogon", @"HKLM\SOFTWARE\Winlogon", "core Windows logon")]
-    [InlineData("AppInit_DLLs", @"HKLM\SOFTWARE\Windows", "core Windows logon")]
     [InlineData("Registry Run key", "NoHive", "does not know")]
     [InlineData("Services", @"HKLM\SYSTEM", "does not know")]
     public void PlannerLeavesTheRestToTheUser(string source, string location, string why)

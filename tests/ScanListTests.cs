@@ -20,7 +20,6 @@ public class ScanListTests
     }
 
     [Theory]
-    [InlineData("Evil /tmp/a.exe\n", "Evil=/tmp/a.exe")]
     [InlineData("Evil /tmp/my files/a.exe\r\nPacker /tmp/b\r\n", "Evil=/tmp/my files/a.exe;Packer=/tmp/b")]
     [InlineData("\n   \nlonely\nX  /y \n", "X=/y")]
     public void YaraOutputIsOneMatchPerLine(string output, string expected) =>

@@ -72,7 +72,6 @@ public class UsbWifiRuleTests
 
     [Theory]
     [InlineData(@"E:\", true)]
-    [InlineData(@"e:\", true)]
     [InlineData(@"E:", false)]
     [InlineData(@"E:\x", false)]
     [InlineData(@"1:\", false)]

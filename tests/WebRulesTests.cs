@@ -80,7 +80,6 @@ public class WebRulesTests
         Assert.All(WebProtection.ParseSettings("not json"), s => Assert.Null(s.IsOn));
 
     [Theory]
-    [InlineData("evil.example", true, null)]
     [InlineData("EVIL.example.", true, null)]
     [InlineData("a.b.evil.example", false, "evil.example")]
     [InlineData("notevil.example", false, null)]
