@@ -8,7 +8,7 @@ public sealed class SystemProcessApi : IProcessApi
     public string? GetProcessName(int pid)
     {
         try { return Process.GetProcessById(pid).ProcessName; }
-        catch (ArgumentException) { return null; }
+        catch (Exception e) when (e is ArgumentException or InvalidOperationException) { return null; } // none, or it has just exited
     }
 
     public void Kill(int pid)
