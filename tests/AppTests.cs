@@ -424,4 +424,25 @@ public sealed class AppJobTests
         await m.SetWifiAutoVpnAsync(false);
         Assert.False(m.WifiAutoVpn);
     }
+
+    [Fact]
+    public async Task TrackerLogIsClearedOnlyAfterAYes()
+    {
+        using var app = new App();
+        var m = app.Model;
+        await m.PollTrackersOnceAsync();
+        Assert.NotEmpty(m.TrackerRows);
+
+        app.Confirmer.Answer = false;
+        await m.ClearTrackerLogAsync();
+        Assert.Equal("Not cleared.", m.Status);
+        Assert.NotEmpty(m.TrackerRows);
+        Assert.True(File.Exists(app.Services.TrackerLogFile));
+
+        app.Confirmer.Answer = true;
+        await m.ClearTrackerLogAsync();
+        Assert.Equal(2, app.Confirmer.Prompts.Count);
+        Assert.Empty(m.TrackerRows);
+        Assert.False(File.Exists(app.Services.TrackerLogFile));
+    }
 }

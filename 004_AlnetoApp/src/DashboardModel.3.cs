@@ -128,14 +128,7 @@ public sealed partial class DashboardModel : NotifyBase
     }
 
     /// <summary>Clear the tracker log after confirmation.</summary>
-    public Task ClearTrackerLogAsync() => Guard("Clear tracker log", async () =>
-    {
-        var trackers = EnsureTrackers();
-        if (_trackerCts != null) { _trackerCts.Cancel(); if (_trackerTask != null) await _trackerTask; TrackerLogRunning = false; }
-        await Task.Run(trackers.Clear);
-        ShowTrackers(trackers.Sightings);
-        Status = "Tracker log cleared.";
-    });
+    public Task ClearTrackerLogAsync() => Guard("Clear tracker log", ClearTrackers);
 
     /// <summary>Take one sample immediately.</summary>
     public async Task PollTrackersOnceAsync()
