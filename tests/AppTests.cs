@@ -402,24 +402,19 @@ public sealed class AppJobTests
         Assert.False(m.WifiAutoVpn);
     }
 
-    [Fact]
-    public async Task TrackerLogIsClearedOnlyAfterAYes()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task TrackerLogIsClearedOnlyAfterAYes(bool yes)
     {
-        using var app = new App();
+        using var app = new App(answer: yes);
         var m = app.Model;
         await m.PollTrackersOnceAsync();
         Assert.NotEmpty(m.TrackerRows);
 
-        app.Confirmer.Answer = false;
         await m.ClearTrackerLogAsync();
-        Assert.Equal("Not cleared.", m.Status);
-        Assert.NotEmpty(m.TrackerRows);
-        Assert.True(File.Exists(app.Services.TrackerLogFile));
-
-        app.Confirmer.Answer = true;
-        await m.ClearTrackerLogAsync();
-        Assert.Equal(2, app.Confirmer.Prompts.Count);
-        Assert.Empty(m.TrackerRows);
-        Assert.False(File.Exists(app.Services.TrackerLogFile));
+        Assert.Equal(yes ? "Tracker log cleared." : "Not cleared.", m.Status);
+        Assert.Equal(!yes, m.TrackerRows.Count > 0);
+        Assert.Equal(!yes, File.Exists(app.Services.TrackerLogFile));
     }
 }
