@@ -315,11 +315,7 @@ internal class Program
         var kind = what switch { "quick" => ScanKind.Quick, "full" => ScanKind.Full, _ => ScanKind.Custom };
         var result = new DefenderService(new PowerShellRunner(), audit)
             .StartScan(kind, kind == ScanKind.Custom ? Path.GetFullPath(what) : null);
-        if (!result.Success)
-        {
-            Console.Error.WriteLine("Defender scan failed: " + result.StdErr.Split('\n')[0].Trim());
-            return 1;
-        }
+        if (!result.Success) throw new InvalidOperationException("Defender scan failed: " + result.StdErr.Trim());
         Console.WriteLine($"Defender {kind.ToString().ToLowerInvariant()} scan finished.");
         return Threats(audit);
     }
