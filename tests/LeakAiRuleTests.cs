@@ -47,7 +47,7 @@ public class LeakVtRuleTests
             """);
         Assert.Equal(["New Site", "Old"], list.Select(b => b.Title));
         Assert.Equal(["Email addresses", "Names"], list[0].DataClasses);
-        Assert.Empty(LeakChecker.ParseBreaches("not json"));
+        Assert.Throws<InvalidOperationException>(() => LeakChecker.ParseBreaches("""[{"Name":"Old","BreachDate":"2012-"""));
         Assert.Empty(LeakChecker.ParseBreaches("""{"Name":"x"}"""));
     }
 

@@ -212,6 +212,8 @@ public class ProtectionJobTests
     {
         using var pc = new Cli();
         pc.Edit(m => m["registry"]!["HKLM\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon"]!["Shell"] = "explorer.exe, evil.exe");
+        pc.Edit(m => m["registry"]!["HKLM\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon"]!["Userinit"] = "C:\\evil.exe,C:\\Windows\\system32\\userinit.exe");
+        Assert.Contains("Winlogon Userinit differs from the Windows default", pc.Run("startup").Out);
         var r = pc.Answer("y\n", "fix", "Shell");
         Assert.Equal(1, r.Code);
         Assert.Contains("ALNETO will not change it", r.Out);

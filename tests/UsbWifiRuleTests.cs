@@ -70,6 +70,24 @@ public class UsbWifiRuleTests
         Assert.Equal([f], UsbScanner.NewDrives([e], [new(@"e:\", "STICK", 1), f]));
     }
 
+    private sealed class Lister(Func<int, IReadOnlyList<RemovableDrive>> list) : IDriveLister
+    {
+        public int Calls;
+        public IReadOnlyList<RemovableDrive> List() => list(++Calls);
+    }
+
+    [Fact]
+    public void WatcherKeepsItsDrivesThroughAFailedListing()
+    {
+        RemovableDrive e = new(@"E:\", "STICK", 1);
+        var lister = new Lister(n => n == 2 ? throw new IOException("drive busy") : new[] { e });
+        var inserted = new List<RemovableDrive>();
+        var audit = new AuditLog(Path.Combine(Directory.CreateTempSubdirectory().FullName, "audit.jsonl"));
+        using (new UsbWatcher(new UsbScanner(new PowerShellRunner(), audit, lister), inserted.Add, _ => { }, TimeSpan.FromMilliseconds(10)))
+            SpinWait.SpinUntil(() => lister.Calls > 3, 10_000);
+        Assert.Empty(inserted);
+    }
+
     [Theory]
     [InlineData(@"E:\", true)]
     [InlineData(@"E:", false)]

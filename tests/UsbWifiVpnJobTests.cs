@@ -73,6 +73,10 @@ public class VpnJobTests
         var list = pc.Run("vpn", "servers").Out;
         Assert.Contains("* amsterdam  127.0.0.1:51820", list);
         Assert.Contains("  zurich  127.0.0.2:51820", list);
+        File.WriteAllText(Path.Combine(pc.Folder, "amsterdam.conf"),
+            File.ReadAllText(Path.Combine(pc.Folder, "Users", "alex", "Downloads", "amsterdam.conf")).Replace(":51820", ":51821"));
+        Assert.Equal(0, pc.Answer("y\n", "vpn", "import", "amsterdam.conf").Code);
+        Assert.Contains("Endpoint = 127.0.0.1:51821", File.ReadAllText(Path.Combine(pc.Home, "vpn", "AlnetoVPN.conf")));
         Assert.Equal(1, pc.Answer("y\n", "vpn", "remove", "amsterdam").Code);
         Assert.Contains("Removed 'zurich'.", pc.Answer("y\n", "vpn", "remove", "zurich").Out);
         Assert.DoesNotContain("zurich", pc.Run("vpn", "servers").Out);

@@ -141,7 +141,7 @@ public static class HostsFile
         }
 
         var sb = new StringBuilder();
-        sb.Append(begin).Append($" id={id} count={domains.Count} updated={when.UtcDateTime:yyyy-MM-ddTHH:mm:ssZ} source={safe}\r\n");
+        sb.Append(begin).Append($" id={id} count={domains.Count} updated={when.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)} source={safe}\r\n");
         sb.Append("# Added by ALNETO Security after you confirmed. Remove it with ALNETO (dashboard, or 'alneto web unblock' / 'alneto web adblock-off'); please do not edit by hand.\r\n");
         foreach (var d in domains)
         {

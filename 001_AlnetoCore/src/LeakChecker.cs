@@ -171,7 +171,7 @@ public sealed class LeakChecker
                 list.Add(new Breach(S("Name"), S("Title").Length > 0 ? S("Title") : S("Name"), S("BreachDate"), classes));
             }
         }
-        catch (JsonException) { /* unparseable response: no breaches to report */ }
+        catch (JsonException) { throw new InvalidOperationException("Have I Been Pwned sent an answer ALNETO could not read. Try again later."); }
         // Most recent breaches first, which is what people expect from a list
         // of "where has this address appeared".
         return list.OrderByDescending(b => b.Date, StringComparer.Ordinal).ToList();

@@ -30,8 +30,8 @@ public sealed class NetworkMonitor
     /// <summary>Established connections only.</summary>
     private const string Script =
         "$procs=@{}; Get-Process -ErrorAction SilentlyContinue | ForEach-Object { $procs[[int]$_.Id]=$_ }\n" +
-        // With no connections an empty JSON array is printed instead of nothing.
-        "$r = @(Get-NetTCPConnection -State Established -ErrorAction Stop | ForEach-Object {\n" +
+        // With no connections (Windows' cmdlet then reports ObjectNotFound) an empty JSON array is printed instead of nothing.
+        "$r = @($(try { Get-NetTCPConnection -State Established -ErrorAction Stop } catch { if ($_.CategoryInfo.Category -ne 'ObjectNotFound') { throw } }) | ForEach-Object {\n" +
         "  $p=$procs[[int]$_.OwningProcess]; $path=$null\n" +
         "  if($p){ try{$path=$p.Path}catch{} }\n" +
         "  [pscustomobject]@{Pid=[int]$_.OwningProcess;ProcessName=$(if($p){$p.ProcessName}else{$null});ProcessPath=$path;LocalPort=[int]$_.LocalPort;RemoteAddress=[string]$_.RemoteAddress;RemotePort=[int]$_.RemotePort;State=[string]$_.State}\n" +

@@ -71,7 +71,7 @@ public sealed class StartupScanner
         var logon = _reg.GetValues("HKLM", WinlogonKey);
         CheckWinlogon(items, logon, "Shell", v => v.Trim().Equals("explorer.exe", System.StringComparison.OrdinalIgnoreCase));
         CheckWinlogon(items, logon, "Userinit", v => v.Trim().TrimEnd(',').EndsWith(@"system32\userinit.exe", System.StringComparison.OrdinalIgnoreCase)
-            && v.Count(c => c == ',') <= 1);
+            && v.Count(c => c == ',') <= 1 && !v.Trim().TrimEnd(',').Contains(','));
 
         // AppInit_DLLs: these get loaded into every process that loads user32.dll.
         var windows = _reg.GetValues("HKLM", WindowsKey);

@@ -7,7 +7,7 @@ public sealed class SystemProcessApi : IProcessApi
 {
     public string? GetProcessName(int pid)
     {
-        try { return Process.GetProcessById(pid).ProcessName; }
+        try { using var p = Process.GetProcessById(pid); return p.ProcessName; }
         catch (Exception e) when (e is ArgumentException or InvalidOperationException) { return null; } // none, or it has just exited
     }
 

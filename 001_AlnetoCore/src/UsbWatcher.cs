@@ -26,15 +26,15 @@ public sealed class UsbWatcher : IDisposable
         _onInserted = onInserted;
         _onResult = onResult;
 
-        var known = SafeList();
+        var known = SafeList(Array.Empty<RemovableDrive>());
         _loop = Task.Run(() => Loop(known, interval, _cts.Token));
     }
 
     /// <summary>
     /// A listing failure (a drive vanishing mid-query) must not kill the watcher: the
-    /// next tick gets a fresh answer.
+    /// drives in <paramref name="onError"/> stay known, and the next tick gets a fresh answer.
     /// </summary>
-    private IReadOnlyList<RemovableDrive> SafeList()
+    private IReadOnlyList<RemovableDrive> SafeList(IReadOnlyList<RemovableDrive> onError)
     {
         try
         {
@@ -42,15 +42,15 @@ public sealed class UsbWatcher : IDisposable
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            return Array.Empty<RemovableDrive>();
+            return onError;
         }
     }
 
     private void Loop(IReadOnlyList<RemovableDrive> known, TimeSpan interval, CancellationToken ct)
     {
-        while (!ct.WaitHandle.WaitOne(interval))
+        while (!ct.IsCancellationRequested && !ct.WaitHandle.WaitOne(interval))
         {
-            var now = SafeList();
+            var now = SafeList(known);
 
             foreach (var drive in UsbScanner.NewDrives(known, now))
             {
@@ -65,7 +65,9 @@ public sealed class UsbWatcher : IDisposable
                 }
                 catch (Exception ex) when (ex is InvalidOperationException or IOException)
                 {
-                    // One bad scan must not end monitoring; the next drive still gets one.
+                    // One bad scan must not end monitoring; it is reported as failed and the next drive still gets one.
+                    _onResult(new UsbScanResult(DateTimeOffset.UtcNow, drive, UsbVerdict.Failed,
+                        Array.Empty<string>(), Array.Empty<string>(), "Defender could not scan the drive: " + ex.Message));
                 }
             }
 

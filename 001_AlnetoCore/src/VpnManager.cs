@@ -179,7 +179,7 @@ public sealed class VpnManager
         System.IO.Directory.CreateDirectory(ServersDir);
         System.IO.File.WriteAllText(dest, imported.RawText, new System.Text.UTF8Encoding(false));
         string acl = Lockdown(dest);
-        if (takeOver) MakeActive(name, imported);
+        if (takeOver || string.Equals(name, ActiveServerName, System.StringComparison.OrdinalIgnoreCase)) MakeActive(name, imported);
         _audit.Write("vpn.import", "applied", new System.Collections.Generic.Dictionary<string, string>
         {
             ["name"] = name,

@@ -35,6 +35,8 @@ public partial class MainWindow : Window
 
     private bool _trayHintShown;
 
+    private bool _stopped;
+
 
 
     public MainWindow(DashboardModel model)
@@ -201,6 +203,12 @@ public partial class MainWindow : Window
 
         // Closing the window ends the program for good - the tray icon goes with it.
 
+        // It closes once the background work has stopped, so the program does not end first.
+
+        if (_stopped) return;
+
+        e.Cancel = true;
+
         _tray?.Dispose();
 
         _tray = null;
@@ -220,6 +228,10 @@ public partial class MainWindow : Window
             await _model.StopWatchAsync();
 
         }
+
+        _stopped = true;
+
+        _ = Dispatcher.InvokeAsync(Close);
 
     }
 
