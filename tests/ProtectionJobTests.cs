@@ -211,8 +211,11 @@ public class ProtectionJobTests
     public void FixLeavesWinlogonToTheUser()
     {
         using var pc = new Cli();
-        pc.Edit(m => m["registry"]!["HKLM\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon"]!["Shell"] = "explorer.exe, evil.exe");
-        pc.Edit(m => m["registry"]!["HKLM\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon"]!["Userinit"] = "C:\\evil.exe,C:\\Windows\\system32\\userinit.exe");
+        pc.Edit(m =>
+        {
+            var winlogon = m["registry"]!["HKLM\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon"]!;
+            (winlogon["Shell"], winlogon["Userinit"]) = ("explorer.exe, evil.exe", "C:\\evil.exe,C:\\Windows\\system32\\userinit.exe");
+        });
         Assert.Contains("Winlogon Userinit differs from the Windows default", pc.Run("startup").Out);
         var r = pc.Answer("y\n", "fix", "Shell");
         Assert.Equal(1, r.Code);

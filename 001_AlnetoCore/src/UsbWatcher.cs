@@ -67,7 +67,7 @@ public sealed class UsbWatcher : IDisposable
                 {
                     // One bad scan must not end monitoring; it is reported as failed and the next drive still gets one.
                     _onResult(new UsbScanResult(DateTimeOffset.UtcNow, drive, UsbVerdict.Failed,
-                        Array.Empty<string>(), Array.Empty<string>(), "Defender could not scan the drive: " + ex.Message));
+                        Array.Empty<string>(), Array.Empty<string>(), "Defender could not scan the drive: " + ChangeJournal.FirstLine(ex.Message)));
                 }
             }
 
