@@ -56,19 +56,19 @@ public sealed class BehaviorMonitor(IShellRunner shell, AuditLog audit,
         if (!_baselined) { _baselined = true; return []; }
 
         fresh = [.. fresh.Where(e => !IsOurs(e, byPid))];
-        var out_ = new List<BehaviorAlert>();
+        var alerts = new List<BehaviorAlert>();
         foreach (var e in fresh)
-            out_.AddRange(BehaviorRules.Evaluate(e, pid => byPid.TryGetValue(pid, out var p) ? p : null, _windir));
+            alerts.AddRange(BehaviorRules.Evaluate(e, pid => byPid.TryGetValue(pid, out var p) ? p : null, _windir));
 
         foreach (var g in fresh.GroupBy(e => e.ParentPid).Where(g => g.Count() >= 15))
-            out_.Add(new(Severity.Medium, "Burst of new processes",
+            alerts.Add(new(Severity.Medium, "Burst of new processes",
                 $"{g.Count()} processes started within one sample under parent PID {g.Key} (installers do this too)",
                 g.Key, byPid.TryGetValue(g.Key, out var par) ? par.Name : null));
 
-        foreach (var a in out_)
+        foreach (var a in alerts)
             audit.Write("behavior.alert", a.Severity.ToString(),
                 new() { ["rule"] = a.Rule, ["pid"] = a.Pid.ToString(), ["process"] = a.ProcessName });
-        return out_;
+        return alerts;
     }
 
     public static IReadOnlyList<ProcessEvent> ParseProcesses(string json)
