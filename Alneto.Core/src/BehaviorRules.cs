@@ -16,7 +16,7 @@ public static class BehaviorRules
         ProcessEvent e, Func<int, ProcessEvent?> findParent, string windir)
     {
         var alerts = new List<BehaviorAlert>();
-        static void Al(List<BehaviorAlert> a, ProcessEvent e, Severity s, string rule, string desc) =>
+        static void Add(List<BehaviorAlert> a, ProcessEvent e, Severity s, string rule, string desc) =>
             a.Add(new BehaviorAlert(s, rule, desc, e.Pid, e.Name));
 
         string child = Norm(e.Name);
@@ -27,37 +27,37 @@ public static class BehaviorRules
         string path = (e.Path ?? "").ToLowerInvariant();
 
         if (parentName != null && Office.Contains(parentName) && ShellHosts.Contains(child))
-            Al(alerts, e, Severity.High, "Office spawned a command/script host",
+            Add(alerts, e, Severity.High, "Office spawned a command/script host",
                $"{parent!.Name} started {e.Name}; this is a common malicious-document pattern");
 
         if (parentName != null && ScriptParents.Contains(parentName) && child is "cmd"
             or "powershell" or "pwsh")
-            Al(alerts, e, Severity.Medium, "Script host spawned a shell", $"{parent!.Name} started {e.Name}");
+            Add(alerts, e, Severity.Medium, "Script host spawned a shell", $"{parent!.Name} started {e.Name}");
 
         if (parentName != null && ReadersAndBrowsers.Contains(parentName) && ReaderChildren.Contains(child))
-            Al(alerts, e, Severity.Medium, "Browser or PDF reader spawned a shell", $"{parent!.Name} started {e.Name}");
+            Add(alerts, e, Severity.Medium, "Browser or PDF reader spawned a shell", $"{parent!.Name} started {e.Name}");
 
         if (path.Length > 0 && RiskyDirs.Any(d => path.Contains(d)))
-            Al(alerts, e, Severity.Medium, "Started from a risky folder",
+            Add(alerts, e, Severity.Medium, "Started from a risky folder",
                $"{e.Name} runs from {e.Path}");
 
         if ((child is "powershell" or "pwsh") && line.Length > 0 && StartupScanner.IsRiskyPowerShell(line))
-            Al(alerts, e, Severity.High, "PowerShell with hidden, encoded or download options", Trim(line));
+            Add(alerts, e, Severity.High, "PowerShell with hidden, encoded or download options", Trim(line));
 
         // A name every Windows process wears, outside System32, is an old malware trick:
         // lsass.exe in a user folder is not a spelling mistake. The directory comparison is
         // case-insensitive, since the real casing of the Windows folder varies between machines.
         if (SystemNames.Contains(child) && path.Length > 0
             && !path.StartsWith(windir.TrimEnd('\\') + "\\system32\\", StringComparison.OrdinalIgnoreCase))
-            Al(alerts, e, Severity.High, "System process name from an unexpected location",
+            Add(alerts, e, Severity.High, "System process name from an unexpected location",
                $"{e.Name} is running from {e.Path}; real Windows files of this name live in System32");
         if (child == "explorer" && path.Length > 0
             && !string.Equals(path, windir.TrimEnd('\\') + "\\explorer.exe", StringComparison.OrdinalIgnoreCase))
-            Al(alerts, e, Severity.High, "explorer.exe from an unexpected location", $"Running from {e.Path}");
+            Add(alerts, e, Severity.High, "explorer.exe from an unexpected location", $"Running from {e.Path}");
 
         if (cmd.Contains("delete shadows") || cmd.Contains("shadowcopy delete")
             || cmd.Contains("wbadmin delete") || cmd.Contains("bcdedit") && cmd.Contains("recoveryenabled") && cmd.Contains(" no"))
-            Al(alerts, e, Severity.High, "Backup/recovery destruction command",
+            Add(alerts, e, Severity.High, "Backup/recovery destruction command",
                Trim(line) + " (typical ransomware preparation; also used by some admin tools)");
         return alerts;
     }
