@@ -5,10 +5,8 @@ public sealed class BasicExplainer : IFindingExplainer
     public string Explain(ThreatInfo t)
     {
         string risk;
-		int id;
-		id = t.SeverityId;
 
-		switch (id)
+		switch (t.SeverityId)
         {
             case 1:
 				risk = "low";
