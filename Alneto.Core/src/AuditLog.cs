@@ -81,10 +81,10 @@ public sealed class AuditLog
                 }
             }
             string hash = HashOf(prev, body);
-            string line2 = body[..^1] + $",\"prev\":\"{prev}\",\"hash\":\"{hash}\"}}" + Environment.NewLine;
+            string entry = body[..^1] + $",\"prev\":\"{prev}\",\"hash\":\"{hash}\"}}" + Environment.NewLine;
 
             fs.Seek(0, SeekOrigin.End);
-            var bytes = new UTF8Encoding(false).GetBytes(line2);
+            var bytes = new UTF8Encoding(false).GetBytes(entry);
             fs.Write(bytes, 0, bytes.Length);
             // Write() alone only hands the bytes to the OS; a power loss right after could leave a
             // truncated last line, after which no later entry would ever verify again.
