@@ -80,9 +80,8 @@ public sealed class AppUpdateChecker
 
         var updates = new List<AppUpdate>();
         // winget prints the header, then a rule of "-".
-        foreach (var raw in lines.Skip(header + 1))
+        foreach (var line in lines.Skip(header + 1))
         {
-            string line = raw;
             if (line.TrimStart().StartsWith("---", StringComparison.Ordinal)) continue;
             if (line.Trim().Length == 0) break; // winget ends its table with a blank line
             if (Regex.IsMatch(line, @"^\d+ (upgrades?|package)", RegexOptions.IgnoreCase)) break;
