@@ -127,7 +127,7 @@ public static class AiProviderFactory
         if (which is "ollama" or "local")
         {
             var client = new OllamaClient(http, OllamaClient.ResolveBaseUrl(env));
-            return new OllamaProvider(client, string.IsNullOrWhiteSpace(model) ? env("ALNETO_LOCAL_MODEL") is { Length: > 0 } local ? local : "llama3.2" : model);
+            return new OllamaProvider(client, string.IsNullOrWhiteSpace(model) ? env("ALNETO_LOCAL_MODEL") is { Length: > 0 } local ? local : LocalAiDefaults.ChatModel : model);
         }
         if (which == "openai" || (which is null && string.IsNullOrWhiteSpace(anthropic) && !string.IsNullOrWhiteSpace(openai)))
         {
