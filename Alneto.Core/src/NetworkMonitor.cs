@@ -76,9 +76,9 @@ public sealed class NetworkMonitor
             string? name = S(e, "ProcessName");
             string? path = S(e, "ProcessPath");
             string remote = S(e, "RemoteAddress") ?? "";
-            int rp = I(e, "RemotePort");
-            var flags = Analyze(pid, name, path, remote, rp);
-            list.Add(new NetConnection(pid, name, path, I(e, "LocalPort"), remote, rp, S(e, "State") ?? "", flags));
+            int remotePort = I(e, "RemotePort");
+            var flags = Analyze(pid, name, path, remote, remotePort);
+            list.Add(new NetConnection(pid, name, path, I(e, "LocalPort"), remote, remotePort, S(e, "State") ?? "", flags));
         }
         return list.OrderByDescending(c => c.Flags.Count).ThenBy(c => c.ProcessName).ToList();
     }
