@@ -189,11 +189,11 @@ public sealed class FirewallManager : IUndoHandler
         return _journal.Apply(FeatureId, "Firewall: block " + file, "block:" + full, original: null, applied: id,
             apply: () =>
             {
-                foreach (var (dir, dn) in new[] { ("out", "Outbound"), ("in", "Inbound") })
+                foreach (var (dir, direction) in new[] { ("out", "Outbound"), ("in", "Inbound") })
                 {
                     Run("New-NetFirewallRule -Name " + PowerShellRunner.Quote("ALNETO-" + id + "-" + dir) +
                         $" -DisplayName {display} -Group {PowerShellRunner.Quote(Group)} " +
-                        $"-Direction {dn} -Action Block -Program {PowerShellRunner.Quote(full)} " +
+                        $"-Direction {direction} -Action Block -Program {PowerShellRunner.Quote(full)} " +
                         "-Profile Any -Enabled True -ErrorAction Stop | Out-Null");
                 }
             },
@@ -231,8 +231,8 @@ public sealed class FirewallManager : IUndoHandler
             if (!confirmer.Confirm($"Undo: remove ALNETO's block on {System.IO.Path.GetFileName(rec.Target["block:".Length..])}?\n\n" +
                                    "Only the two rules ALNETO added are removed; the program can use the network again."))
                 throw new OperationCanceledException("Undo declined; nothing was modified.");
-            foreach (string rn in names)
-                Run($"Get-NetFirewallRule -Name {PowerShellRunner.Quote(rn)} -ErrorAction SilentlyContinue | " +
+            foreach (string rule in names)
+                Run($"Get-NetFirewallRule -Name {PowerShellRunner.Quote(rule)} -ErrorAction SilentlyContinue | " +
                     $"Where-Object {{ $_.Group -eq {PowerShellRunner.Quote(Group)} }} | Remove-NetFirewallRule -ErrorAction Stop");
             if (Status().AlnetoRules.Any(r => names.Contains(r.Name)))
                 throw new InvalidOperationException("The block rules are still there after the undo.");
