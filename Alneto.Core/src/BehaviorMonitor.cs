@@ -1,74 +1,95 @@
+using System.Text.Json;
+
 namespace Alneto.Core;
 
-/// <summary>One new process, named and pathed by the caller, so the rules are pure functions
-/// over values and can be tested without watching a real process list.</summary>
-public sealed record ProcessEvent(int Pid, int ParentPid, string Name, string Path, string CommandLine, string Key);
-
-public static class BehaviorRules
+/// <summary>
+/// Polls the process table and feeds new processes into the rules.
+/// </summary>
+public sealed class BehaviorMonitor(IShellRunner shell, AuditLog audit,
+    string? windir = null, int? selfPid = null)
 {
-    public static string Norm(string name)
+    // Wrapping the result in @() and passing it with -InputObject keeps a
+    // single process a one-element array under Windows PowerShell 5.1.
+    private const string Script =
+        """
+        $p = @(Get-CimInstance Win32_Process | Select-Object ProcessId,ParentProcessId,Name,ExecutablePath,CommandLine,@{n='Created';e={if($_.CreationDate){$_.CreationDate.ToString('o')}else{''}}})
+        ConvertTo-Json -InputObject $p -Depth 2
+        """;
+
+    private readonly string _windir = windir
+        ?? Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+    private bool _baselined;
+    private readonly int _selfPid = selfPid ?? Environment.ProcessId;
+    private readonly HashSet<string> _seen = [];
+
+    /// <summary>True when the process is this instance or a descendant of it
+    /// (up to ten levels).</summary>
+    private bool IsOurs(ProcessEvent e, IReadOnlyDictionary<int, ProcessEvent> byPid)
     {
-        var n = (name ?? "").Trim().ToLowerInvariant();
-        return n.EndsWith(".exe", StringComparison.Ordinal) ? n[..^4] : n;
+        int pid = e.Pid;
+        for (int i = 0; i < 10; i++)
+        {
+            if (pid == _selfPid) return true;
+            if (!byPid.TryGetValue(pid, out var p) || p.ParentPid == pid
+                || p.ParentPid == 0) return false;
+            pid = p.ParentPid;
+        }
+        return false;
     }
 
-    public static IReadOnlyList<BehaviorAlert> Evaluate(
-        ProcessEvent e, Func<int, ProcessEvent?> findParent, string windir)
+    /// <summary>One poll → the alerts this cycle produced.</summary>
+    public IReadOnlyList<BehaviorAlert> Poll()
     {
+        var r = shell.RunPowerShell(Script);
+        if (!r.Success) throw new InvalidOperationException("Could not read processes: " + r.StdErr);
+        return Process(ParseProcesses(r.StdOut));
+    }
+
+    /// <summary>Feeds one snapshot and returns the alerts it produced.</summary>
+    public IReadOnlyList<BehaviorAlert> Process(IReadOnlyList<ProcessEvent> snapshot)
+    {
+        var byPid = snapshot.GroupBy(p => p.Pid).ToDictionary(g => g.Key, g => g.First());
+        var fresh = snapshot.Where(p => _seen.Add(p.Key)).ToList();
+
+        // No baseline yet: everything that is running now would fire the
+        // burst rule on startup.
+        if (!_baselined) { _baselined = true; return []; }
+
+        fresh = [.. fresh.Where(e => !IsOurs(e, byPid))];
         var alerts = new List<BehaviorAlert>();
-        static void Al(List<BehaviorAlert> a, ProcessEvent e, Severity s, string rule, string desc) =>
-            a.Add(new BehaviorAlert(s, rule, desc, e.Pid, e.Name));
+        foreach (var e in fresh)
+            alerts.AddRange(BehaviorRules.Evaluate(e, pid => byPid.TryGetValue(pid, out var p) ? p : null, _windir));
 
-        string child = Norm(e.Name);
-        var parent = findParent(e.ParentPid);
-        string? parentName = parent == null ? null : Norm(parent.Name);
-        string line = e.CommandLine ?? "";
-        string cmd = line.ToLowerInvariant();
-        string path = (e.Path ?? "").ToLowerInvariant();
+        foreach (var g in fresh.GroupBy(e => e.ParentPid).Where(g => g.Count() >= 15))
+            alerts.Add(new(Severity.Medium, "Burst of new processes",
+                $"{g.Count()} processes started within one sample under parent PID {g.Key} (installers do this too)",
+                g.Key, byPid.TryGetValue(g.Key, out var par) ? par.Name : null));
 
-        if (parentName != null && Office.Contains(parentName) && ShellHosts.Contains(child))
-            Al(alerts, e, Severity.High, "Office spawned a command/script host",
-               $"{parent!.Name} started {e.Name}; this is a common malicious-document pattern");
-
-        if (parentName != null && ScriptParents.Contains(parentName) && child is "cmd"
-            or "powershell" or "pwsh")
-            Al(alerts, e, Severity.Medium, "Script host spawned a shell", $"{parent!.Name} started {e.Name}");
-
-        if (parentName != null && ReadersAndBrowsers.Contains(parentName) && ReaderChildren.Contains(child))
-            Al(alerts, e, Severity.Medium, "Browser or PDF reader spawned a shell", $"{parent!.Name} started {e.Name}");
-
-        if (path.Length > 0 && RiskyDirs.Any(d => path.Contains(d)))
-            Al(alerts, e, Severity.Medium, "Started from a risky folder",
-               $"{e.Name} runs from {e.Path}");
-
-        if ((child is "powershell" or "pwsh") && line.Length > 0 && StartupScanner.IsRiskyPowerShell(line))
-            Al(alerts, e, Severity.High, "PowerShell with hidden, encoded or download options", Trim(line));
-
-        // A name every Windows process wears, outside System32, is an old malware trick:
-        // lsass.exe in a user folder is not a spelling mistake. The directory comparison is
-        // case-insensitive, since the real casing of the Windows folder varies between machines.
-        if (SystemNames.Contains(child) && path.Length > 0
-            && !path.StartsWith(windir.TrimEnd('\\') + "\\system32\\", StringComparison.OrdinalIgnoreCase))
-            Al(alerts, e, Severity.High, "System process name from an unexpected location",
-               $"{e.Name} is running from {e.Path}; real Windows files of this name live in System32");
-        if (child == "explorer" && path.Length > 0
-            && !string.Equals(path, windir.TrimEnd('\\') + "\\explorer.exe", StringComparison.OrdinalIgnoreCase))
-            Al(alerts, e, Severity.High, "explorer.exe from an unexpected location", $"Running from {e.Path}");
-
-        if (cmd.Contains("delete shadows") || cmd.Contains("shadowcopy delete")
-            || cmd.Contains("wbadmin delete") || cmd.Contains("bcdedit") && cmd.Contains("recoveryenabled") && cmd.Contains(" no"))
-            Al(alerts, e, Severity.High, "Backup/recovery destruction command",
-               Trim(line) + " (typical ransomware preparation; also used by some admin tools)");
+        foreach (var a in alerts)
+            audit.Write("behavior.alert", a.Severity.ToString(),
+                new() { ["rule"] = a.Rule, ["pid"] = a.Pid.ToString(), ["process"] = a.ProcessName });
         return alerts;
     }
 
-    private static string Trim(string s) => s.Length <= 200 ? s : s[..200] + "...";
-
-    private static readonly HashSet<string> Office = new() { "winword", "excel", "powerpnt", "outlook", "msaccess", "onenote", "mspub", "visio" };
-    private static readonly HashSet<string> ShellHosts = new() { "cmd", "powershell", "pwsh", "wscript", "cscript", "mshta", "regsvr32", "certutil", "bitsadmin", "msbuild", "installutil" };
-    private static readonly HashSet<string> ScriptParents = new() { "wscript", "cscript", "mshta" };
-    private static readonly HashSet<string> ReadersAndBrowsers = new() { "acrord32", "acrobat", "foxitreader", "chrome", "msedge", "firefox", "iexplore" };
-    private static readonly HashSet<string> ReaderChildren = new() { "powershell", "pwsh", "cmd", "wscript", "cscript", "mshta" };
-    private static readonly HashSet<string> SystemNames = new() { "svchost", "lsass", "csrss", "winlogon", "services", "smss", "wininit", "spoolsv" };
-    private static readonly string[] RiskyDirs = { "\\appdata\\local\\temp\\", "\\windows\\temp\\", "\\downloads\\", "\\users\\public\\", "\\$recycle.bin\\" };
+    public static IReadOnlyList<ProcessEvent> ParseProcesses(string json)
+    {
+        if (string.IsNullOrWhiteSpace(json)) return [];
+        using var doc = JsonDocument.Parse(json);
+        var items = doc.RootElement.ValueKind == JsonValueKind.Array
+            ? doc.RootElement.EnumerateArray().ToList()
+            : [doc.RootElement];
+        var list = new List<ProcessEvent>();
+        foreach (var o in items.Where(x => x.ValueKind == JsonValueKind.Object))
+        {
+            string? S(string n) => o.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String
+                ? v.GetString() : null;
+            int Int(string n) => o.TryGetProperty(n, out var v) && v.TryGetInt32(out int i) ? i : 0;
+            int pid = Int("ProcessId");
+            // The creation timestamp is what keeps a recycled PID in a later
+            // session from looking like the same process.
+            list.Add(new(pid, Int("ParentProcessId"), S("Name") ?? "", S("ExecutablePath"),
+                S("CommandLine"), pid + ":" + S("Created")));
+        }
+        return list;
+    }
 }
