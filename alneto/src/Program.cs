@@ -580,8 +580,8 @@ internal class Program
     private static int Autostart(ChangeJournal journal, IConfirmer confirmer, bool on)
     {
         var autoStart = journal.Handler<AutoStart>();
-        string self = OperatingSystem.IsWindows() ? Path.Combine(AppContext.BaseDirectory, "Alneto.Dashboard.exe") : StandInFolders.DashboardPath;
-        return Done(on ? autoStart.Enable(self, confirmer) : autoStart.Disable(confirmer));
+        string dashboardExe = OperatingSystem.IsWindows() ? Path.Combine(AppContext.BaseDirectory, "Alneto.Dashboard.exe") : StandInFolders.DashboardPath;
+        return Done(on ? autoStart.Enable(dashboardExe, confirmer) : autoStart.Disable(confirmer));
     }
 
     private static int Explain(AuditLog audit, FeatureGate gate, ConsoleConfirmer confirmer, IRegistryReader registry)
