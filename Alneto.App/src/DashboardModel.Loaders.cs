@@ -1,8 +1,8 @@
-namespace Alneto.App;
-
 using System.Globalization;
 using System.IO;
 using Alneto.Core;
+
+namespace Alneto.App;
 
 public sealed partial class DashboardModel : NotifyBase
 {
