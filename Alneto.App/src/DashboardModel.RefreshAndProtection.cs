@@ -165,7 +165,7 @@ public sealed partial class DashboardModel : NotifyBase
         RefreshWebCommands();
     }
 
-    // =============================================================== phase 2 ===
+    // ============================================================ protection ===
     // Firewall, safer startup, scheduled scans, and the ransomware shield. Every
     // control here is a thin pass-through to a Alneto.Core class that owns the logic:
     // confirm in the UI, then undo on the Changes tab. Nothing in this region touches a
@@ -276,7 +276,7 @@ public sealed partial class DashboardModel : NotifyBase
         }
     }
 
-    // ========================================= phase 2: protection controls ====
+    // ================================================ protection controls ====
 
     private void InitProtection()
     {

@@ -3,7 +3,7 @@ using Alneto.Core;
 namespace Alneto.App;
 
 /// <summary>
-/// Assembles the local AI assistant for the app (Phase 21). It wires an
+/// Assembles the local AI assistant for the app. It wires an
 /// Ollama chat model, an Ollama embedder, and a KnowledgeBase into the
 /// Assistant.
 ///

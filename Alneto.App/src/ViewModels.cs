@@ -15,7 +15,7 @@ public sealed record FirewallRuleRow(string RuleName, string Display, string Pro
 /// <summary>A chat message, as the UI presents it.</summary>
 public sealed record ChatMessageRow(string Who, string Text, string Sources, bool IsUser, string Time);
 
-/// <summary>A detected USB mass-storage device (Phase 25).</summary>
+/// <summary>A detected USB mass-storage device.</summary>
 public sealed record UsbRow(string When, string Drive, string Result, string Detail);
 
 public sealed class NotifyEventArgs : EventArgs
@@ -143,7 +143,7 @@ public sealed class DashboardServices
     /// <summary>How often the background watcher re-checks startup. Tests set this small.</summary>
     public TimeSpan WatchInterval { get; init; } = TimeSpan.FromSeconds(2);
 
-    // Phase 22 — this machine, not the network.
+    // this machine, not the network.
     public WebProtection?           Web          { get; init; }
     /// <summary>The folder whose new files are screened. The app passes the Windows one.</summary>
     public string?                  DownloadsFolder { get; init; }
@@ -152,20 +152,20 @@ public sealed class DashboardServices
     /// <summary>The leak check — for the "where am I exposed" line.</summary>
     public LeakChecker?              Leaks   { get; init; }
 
-    // Phase 24 — exactly who connected or was blocked, on this PC.
+    // exactly who connected or was blocked, on this PC.
     public string?                   TrackerLogFile    { get; init; }
     public TimeSpan                  TrackerInterval   { get; init; } = TimeSpan.FromSeconds(15);
 
-    // Phase 25 — VPN and USB plug-in watch.
+    // VPN and USB plug-in watch.
     public VpnManager?               Vpn        { get; init; }
     public IDriveLister?             Drives     { get; init; }
     public TimeSpan                  VpnSettle  { get; init; } = TimeSpan.FromSeconds(4);
     public TimeSpan                  UsbInterval { get; init; } = TimeSpan.FromSeconds(3);
 
-    // Phase 26 — change journal.
+    // change journal.
     public ChangeJournal?            Journal      { get; init; }
 
-    // Phase 27 (Part A) — Wi-Fi advice + leak check.
+    // Wi-Fi advice + leak check.
     public WifiChecker?              Wifi         { get; init; }
     public TimeSpan                  WifiInterval { get; init; } = TimeSpan.FromSeconds(30);
     public Func<string?>             HibpKey      { get; init; } = () => Environment.GetEnvironmentVariable("HIBP_API_KEY");
@@ -176,7 +176,7 @@ public sealed class DashboardServices
     /// <summary>How long after a download settles before it is judged — so a half-written file is not scored.</summary>
     public TimeSpan                  DownloadSettle { get; init; } = TimeSpan.FromSeconds(3);
 
-    /// <summary>The local AI assistant's services (Phase 21). Optional.</summary>
+    /// <summary>The local AI assistant's services. Optional.</summary>
     public LocalAiServices?          LocalAi      { get; init; }
 
     /// <summary>
