@@ -10,10 +10,10 @@ namespace Alneto.App;
 public sealed record FeatureRow(string Name, string Tier, string Availability, string Description);
 
 /// <summary>
-/// A row in the changelog panel.
+/// A row on the Changes tab.
 /// </summary>
-/// <param name="Id">The stable changelog identifier.</param>
-/// <param name="When">The date the change landed.</param>
+/// <param name="Id">The change record's id.</param>
+/// <param name="When">When the change was made.</param>
 /// <param name="What">A short note about the change.</param>
 /// <param name="Status">The change status.</param>
 /// <param name="Note">A note on what the item depends on, is blocked by,
@@ -32,7 +32,7 @@ public sealed record ChangeRow(string Id, string When, string What, string Statu
 public sealed record ConnectionRow(string Process, int Pid, string Remote, string Flags);
 
 /// <summary>
-/// A row in the firewall alert history.
+/// A row in the behaviour watch's alert list.
 /// </summary>
 /// <param name="Severity">The alert severity.</param>
 /// <param name="Rule">The rule identifier raising the alert.</param>

@@ -140,7 +140,7 @@ public sealed class DashboardServices
     /// </summary>
     public IEnumerable<string>? StartupFolders { get; init; }
 
-    /// <summary>How often the background watcher re-checks startup. Tests set this small.</summary>
+    /// <summary>How often the behaviour watch looks for new processes. Tests set this small.</summary>
     public TimeSpan WatchInterval { get; init; } = TimeSpan.FromSeconds(2);
 
     // this machine, not the network.
@@ -170,8 +170,8 @@ public sealed class DashboardServices
     public TimeSpan                  WifiInterval { get; init; } = TimeSpan.FromSeconds(30);
     public Func<string?>             HibpKey      { get; init; } = () => Environment.GetEnvironmentVariable("HIBP_API_KEY");
 
-    /// <summary>The registry writer (one-click fixes), needed by the
-    /// Security Advisor. Optional — only set where the advisor is wired in.</summary>
+    /// <summary>The registry writer, needed by Start with Windows.
+    /// Optional — only set where it is wired in.</summary>
     public IRegistryWriter?          RegistryWriter { get; init; }
     /// <summary>How long after a download settles before it is judged — so a half-written file is not scored.</summary>
     public TimeSpan                  DownloadSettle { get; init; } = TimeSpan.FromSeconds(3);
@@ -186,8 +186,8 @@ public sealed class DashboardServices
     public string?                   ExePath      { get; init; }
 
     /// <summary>
-    /// The app self-update checker. Optional — leave it unset and the app has
-    /// no way to replace itself.
+    /// The checker for app updates through winget. Optional — leave it unset and
+    /// the app update check is not available.
     /// </summary>
     public AppUpdateChecker?         AppUpdates   { get; init; }
 
