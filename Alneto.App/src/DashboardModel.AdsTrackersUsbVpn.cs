@@ -291,7 +291,7 @@ public sealed partial class DashboardModel : NotifyBase
     }
     public bool VpnAvailable => _s.Vpn != null;
 
-    public string? VpnHeadline { get => _vpnState; private set => Set(ref _vpnState, value); }
+    public string? VpnHeadline { get => _vpnHeadline; private set => Set(ref _vpnHeadline, value); }
 
     public string? VpnDetail { get => _vpnDetail; private set => Set(ref _vpnDetail, value); }
 

@@ -91,7 +91,7 @@ public sealed partial class DashboardModel : NotifyBase
     private bool _vpnHasConfig;
     private bool _vpnKillSwitchOn;
     private bool _vpnWireGuardMissing;
-    private string _vpnState = "Not checked yet.";
+    private string _vpnHeadline = "Not checked yet.";
     private string _vpnDetail = "";
     private string _vpnKillSwitchText = "";
     private readonly Dictionary<string, VpnSpeedResult> _vpnSpeeds = new(StringComparer.OrdinalIgnoreCase);
