@@ -71,7 +71,7 @@ public sealed partial class DashboardModel : NotifyBase
         Status = $"Blocking {list.Domains.Count:N0} domains from {info.Name}. Undo any time on the Changes tab (id {record.Id[..8]}).";
     }
 
-    private async Task ConnectAutoVpnAsync(bool on)
+    private async Task ApplyWifiAutoVpnAsync(bool on)
     {
         if (on == WifiAutoVpn) return;
         if (on)

@@ -392,7 +392,7 @@ public sealed partial class DashboardModel : NotifyBase
             : "Not connected to Wi-Fi.";
     });
 
-    public Task SetWifiAutoVpnAsync(bool on) => Guard("Wi-Fi auto-VPN", () => ConnectAutoVpnAsync(on));
+    public Task SetWifiAutoVpnAsync(bool on) => Guard("Wi-Fi auto-VPN", () => ApplyWifiAutoVpnAsync(on));
 
     /// <summary>Brings the Wi-Fi auto-VPN back if the user had it on.</summary>
     public void ResumeWifiWatchIfWanted()
