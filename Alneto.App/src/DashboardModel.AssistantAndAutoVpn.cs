@@ -107,8 +107,8 @@ public sealed partial class DashboardModel : NotifyBase
 
     private async Task<WifiStatus> CheckWifiCore()
     {
-        var guard = _s.Wifi ?? throw new InvalidOperationException("The Wi-Fi check is not available in this build.");
-        var status = await Task.Run(guard.Check);
+        var checker = _s.Wifi ?? throw new InvalidOperationException("The Wi-Fi check is not available in this build.");
+        var status = await Task.Run(checker.Check);
         ShowWifi(status);
         if (WifiAutoVpn) await AutoVpnIfNeeded(status);
         return status;
