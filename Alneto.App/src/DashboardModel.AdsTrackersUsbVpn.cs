@@ -310,7 +310,7 @@ public sealed partial class DashboardModel : NotifyBase
     /// <summary>Where to get WireGuard. ALNETO drives the official free app and never bundles it.</summary>
     public string VpnInstallHelp =>
         "The VPN uses the free, official WireGuard app. Download it from " +
-        "https://www.wireguard.com/install/ (Windows installer), install it, then come back here.";
+        WireGuardDownloadPage + " (Windows installer), install it, then come back here.";
 
     /// <summary>Import a WireGuard configuration file (.conf). Previews the change first.</summary>
     public Task ImportVpnConfigAsync(string path) => VpnAction("VPN import",
@@ -372,7 +372,7 @@ public sealed partial class DashboardModel : NotifyBase
     private void ShowServers(IReadOnlyList<VpnServer> servers)
     {
         Dictionary<string, VpnSpeedResult> speeds;
-        lock (_vpnSpeeds) speeds = new Dictionary<string, Alneto.Core.VpnSpeedResult>(_vpnSpeeds, StringComparer.OrdinalIgnoreCase);
+        lock (_vpnSpeeds) speeds = new Dictionary<string, VpnSpeedResult>(_vpnSpeeds, StringComparer.OrdinalIgnoreCase);
         var rows = servers
             .Select(s => new { Server = s, Speed = speeds.GetValueOrDefault(s.Name) })
             .OrderBy(x => x.Speed == null ? 1 : (x.Speed.Ms.HasValue ? 0 : 2))

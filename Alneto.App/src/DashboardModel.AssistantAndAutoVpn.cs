@@ -21,7 +21,7 @@ public sealed partial class DashboardModel : NotifyBase
         {
             var extension = Path.GetExtension(path).ToLowerInvariant();
             var info = new FileInfo(path);
-            if (!info.Exists || !KnowledgeSources.DocumentExtensions.Contains(extension) || info.Length > 5 * 1024 * 1024)
+            if (!info.Exists || !KnowledgeSources.DocumentExtensions.Contains(extension) || info.Length > KnowledgeSources.MaxFileBytes)
             {
                 skipped.Add(Path.GetFileName(path));
                 continue;

@@ -218,7 +218,7 @@ public sealed partial class DashboardModel : NotifyBase
 
     public string AppsText { get => _appsText; private set => Set(ref _appsText, value); }
 
-    public static string UpdateAllCommand => "winget upgrade --all";
+    public static string UpdateAllCommand => AppUpdateChecker.UpdateAllCommand;
 
     // --------------------------------------------------------------- assistant
 
