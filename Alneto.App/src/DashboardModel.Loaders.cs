@@ -137,7 +137,7 @@ public sealed partial class DashboardModel : NotifyBase
         ShowWifi(wifi);
     }
 
-    /// <summary>Looks for tracking software on this PC in the background.</summary>
+    /// <summary>Looks for tracking servers this PC contacted, in the background.</summary>
     private async Task RefreshTrackersAsync()
     {
         var monitor = EnsureTrackers();

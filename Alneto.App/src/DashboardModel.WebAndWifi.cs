@@ -34,7 +34,7 @@ public sealed partial class DashboardModel : NotifyBase
         RemoveBlocklistCommand = new AsyncCommand(RemoveBlocklistAsync, () => !IsBusy && WebAvailable);
     }
 
-    /// <summary>Re-evaluates the web-protection buttons (they also track the selected row).</summary>
+    /// <summary>Re-evaluates the web-protection buttons.</summary>
     private void RefreshWebCommands()
     {
         RefreshWebCommand?.Refresh();
@@ -371,7 +371,7 @@ public sealed partial class DashboardModel : NotifyBase
 
     public string? WifiDetail { get => _wifiDetail; private set => Set(ref _wifiDetail, value); }
 
-    /// <summary>Risk level of the last Wi-Fi check: Safe, Weak or Unsafe (null means there is no fresh result).</summary>
+    /// <summary>Risk level of the last Wi-Fi check: Safe, Caution, Danger or Unknown.</summary>
     public string? WifiRiskLevel { get => _wifiRiskLevel; private set => Set(ref _wifiRiskLevel, value); }
 
     public bool WifiAutoVpn

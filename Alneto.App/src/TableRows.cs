@@ -16,8 +16,7 @@ public sealed record FeatureRow(string Name, string Tier, string Availability, s
 /// <param name="When">When the change was made.</param>
 /// <param name="What">A short note about the change.</param>
 /// <param name="Status">The change status.</param>
-/// <param name="Note">A note on what the item depends on, is blocked by,
-/// still needs, or what result it produced.</param>
+/// <param name="Note">The change record's note.</param>
 /// <param name="Source">The channel tag the row was read from; defaults to
 /// <c>fix</c>.</param>
 public sealed record ChangeRow(string Id, string When, string What, string Status, string Note, string Source = "fix");
