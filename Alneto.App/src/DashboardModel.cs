@@ -91,7 +91,7 @@ public sealed partial class DashboardModel : NotifyBase
     private bool _vpnHasConfig;
     private bool _vpnKillSwitchOn;
     private bool _vpnWireGuardMissing;
-    private string _vpnState = "Not checked yet.";
+    private string _vpnHeadline = "Not checked yet.";
     private string _vpnDetail = "";
     private string _vpnKillSwitchText = "";
     private readonly Dictionary<string, VpnSpeedResult> _vpnSpeeds = new(StringComparer.OrdinalIgnoreCase);
@@ -218,7 +218,7 @@ public sealed partial class DashboardModel : NotifyBase
 
     public string AppsText { get => _appsText; private set => Set(ref _appsText, value); }
 
-    public static string UpdateAllCommand => "winget upgrade --all";
+    public static string UpdateAllCommand => AppUpdateChecker.UpdateAllCommand;
 
     // --------------------------------------------------------------- assistant
 

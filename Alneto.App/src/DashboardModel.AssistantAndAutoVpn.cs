@@ -21,7 +21,7 @@ public sealed partial class DashboardModel : NotifyBase
         {
             var extension = Path.GetExtension(path).ToLowerInvariant();
             var info = new FileInfo(path);
-            if (!info.Exists || !KnowledgeSources.DocumentExtensions.Contains(extension) || info.Length > 5 * 1024 * 1024)
+            if (!info.Exists || !KnowledgeSources.DocumentExtensions.Contains(extension) || info.Length > KnowledgeSources.MaxFileBytes)
             {
                 skipped.Add(Path.GetFileName(path));
                 continue;
@@ -71,7 +71,7 @@ public sealed partial class DashboardModel : NotifyBase
         Status = $"Blocking {list.Domains.Count:N0} domains from {info.Name}. Undo any time on the Changes tab (id {record.Id[..8]}).";
     }
 
-    private async Task ConnectAutoVpnAsync(bool on)
+    private async Task ApplyWifiAutoVpnAsync(bool on)
     {
         if (on == WifiAutoVpn) return;
         if (on)
@@ -107,8 +107,8 @@ public sealed partial class DashboardModel : NotifyBase
 
     private async Task<WifiStatus> CheckWifiCore()
     {
-        var guard = _s.Wifi ?? throw new InvalidOperationException("The Wi-Fi check is not available in this build.");
-        var status = await Task.Run(guard.Check);
+        var checker = _s.Wifi ?? throw new InvalidOperationException("The Wi-Fi check is not available in this build.");
+        var status = await Task.Run(checker.Check);
         ShowWifi(status);
         if (WifiAutoVpn) await AutoVpnIfNeeded(status);
         return status;
