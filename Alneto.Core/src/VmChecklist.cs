@@ -16,25 +16,25 @@ public sealed class VmChecklist
     private static readonly TimeSpan Settle = TimeSpan.FromSeconds(3);
 
     private readonly VmChecklistEnvironment _env;
-    private readonly VmChecklistOptions _o;
+    private readonly VmChecklistOptions _options;
 
     public VmChecklist(VmChecklistEnvironment env, VmChecklistOptions options)
     {
         _env = env;
-        _o = options;
+        _options = options;
     }
 
     /// <summary>Runs the checks in order and returns the report.</summary>
     public ChecklistReport Run()
     {
         var vm = _env.DetectVm();
-        if (!_o.DryRun && !vm.IsVirtualMachine && !_o.ConfirmedDisposable)
+        if (!_options.DryRun && !vm.IsVirtualMachine && !_options.ConfirmedDisposable)
             throw new InvalidOperationException(
                 "Refusing to run: this computer does not look like a virtual machine (" + vm.Evidence +
                 "). The real test writes the antivirus test file and briefly changes a Defender " +
                 "setting. Run it inside a disposable VM.");
 
-        var work = Path.GetFullPath(_o.WorkDir);
+        var work = Path.GetFullPath(_options.WorkDir);
         if (Directory.Exists(work) && Directory.EnumerateFileSystemEntries(work).Any())
             throw new IOException(work + " already exists and is not empty; choose a fresh folder " +
                                   "(nothing is ever overwritten).");
@@ -47,13 +47,13 @@ public sealed class VmChecklist
         Directory.CreateDirectory(home);
         Directory.CreateDirectory(detect);
 
-        var dry = _o.DryRun;
+        var dry = _options.DryRun;
         var audit = new AuditLog(Path.Combine(home, "audit.jsonl"));
         var store = new QuarantineStore(Path.Combine(home, "quarantine"), audit);
         var defender = new DefenderService(_env.Shell, audit);
         var guard = new ProcessGuard(_env.Processes, audit);
 
-        var bytes = _o.Sample();
+        var bytes = _options.Sample();
         var expectedHash = Convert.ToHexString(SHA256.HashData(bytes));
         var results = new List<CheckResult>();
 
@@ -173,7 +173,7 @@ public sealed class VmChecklist
                     if (!scan.Success)
                         return (CheckOutcome.Fail, "Defender could not run the scan: " + FirstLine(scan.StdErr));
 
-                    var polls = Math.Max(1, (int)(_o.DetectionTimeout.TotalSeconds / 5));
+                    var polls = Math.Max(1, (int)(_options.DetectionTimeout.TotalSeconds / 5));
                     for (int i = 0; i < polls; i++)
                     {
                         var hit = defender.GetThreats().FirstOrDefault(
@@ -183,7 +183,7 @@ public sealed class VmChecklist
                         _env.Sleep(TimeSpan.FromSeconds(5));
                     }
                     return (CheckOutcome.Fail, blockedPrefix + "Defender did not report the sample within " +
-                        $"{_o.DetectionTimeout.TotalSeconds:0} s. Check signatures are up to date, real-time " +
+                        $"{_options.DetectionTimeout.TotalSeconds:0} s. Check signatures are up to date, real-time " +
                         "protection is on, and the folder is not excluded.");
                 });
 
@@ -247,11 +247,11 @@ public sealed class VmChecklist
                 Skip("V09", "Tampered quarantine data is refused on restore", "Needs the restored sample from V08.");
             else Step("V09", "Tampered quarantine data is refused on restore", () =>
             {
-                var e2 = store.Quarantine(samplePath, new ScriptedConfirmer(true), reason: "vm-test-tamper");
-                File.WriteAllBytes(Path.Combine(home, "quarantine", e2.Id + ".qdat"), "tampered"u8.ToArray());
+                var tamperedEntry = store.Quarantine(samplePath, new ScriptedConfirmer(true), reason: "vm-test-tamper");
+                File.WriteAllBytes(Path.Combine(home, "quarantine", tamperedEntry.Id + ".qdat"), "tampered"u8.ToArray());
                 try
                 {
-                    store.Restore(e2.Id, new ScriptedConfirmer(true));
+                    store.Restore(tamperedEntry.Id, new ScriptedConfirmer(true));
                     return (CheckOutcome.Fail, "ALNETO restored data whose hash no longer matched.");
                 }
                 catch (InvalidDataException) { /* expected */ }
@@ -371,8 +371,6 @@ public sealed class VmChecklist
 
     private static string FirstLine(string s)
     {
-        var text = s ?? "";
-        var line = text.Split('\n', 2)[0].Trim();
-        return line;
+        return (s ?? "").Split('\n', 2)[0].Trim();
     }
 }
