@@ -110,8 +110,7 @@ public sealed class VirusTotalClient
         using var doc = JsonDocument.Parse(json);
         var attrs = doc.RootElement.GetProperty("data").GetProperty("attributes");
 
-        JsonElement stats = default;
-        bool hasStats = attrs.TryGetProperty("last_analysis_stats", out stats);
+        bool hasStats = attrs.TryGetProperty("last_analysis_stats", out var stats);
 
         string? label = null;
         if (attrs.TryGetProperty("popular_threat_classification", out var popular) &&

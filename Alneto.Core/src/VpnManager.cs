@@ -462,7 +462,7 @@ public sealed class VpnManager
                 rx += r; tx += t;
             }
         }
-        System.DateTimeOffset? last = latestHandshake > 0 ? System.DateTimeOffset.FromUnixTimeSeconds(latestHandshake) : (System.DateTimeOffset?)null;
+        System.DateTimeOffset? last = latestHandshake > 0 ? System.DateTimeOffset.FromUnixTimeSeconds(latestHandshake) : null;
         bool live = last != null && now - last.Value <= System.TimeSpan.FromMinutes(3);
         if (!live)
         {
