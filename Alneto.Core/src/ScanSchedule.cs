@@ -138,11 +138,11 @@ public sealed class ScanScheduler : IUndoHandler
             throw new InvalidOperationException("That is already the schedule.");
         }
 
-        string catchup = wanted.Kind == 2 && wanted.Day != 8
+        string fullScanNote = wanted.Kind == 2 && wanted.Day != 8
             ? "\n\nA full scan can take an hour or more and slows the PC while it runs; most people use a daily quick scan."
             : "";
 
-        if (!confirmer.Confirm($"Change Microsoft Defender's scan schedule?\n\nNow: {before.Describe()}\nAfter: {wanted.Describe()}{catchup}\n\nThe PC must be on (or asleep) at that time. You can undo this from the Changes tab."))
+        if (!confirmer.Confirm($"Change Microsoft Defender's scan schedule?\n\nNow: {before.Describe()}\nAfter: {wanted.Describe()}{fullScanNote}\n\nThe PC must be on (or asleep) at that time. You can undo this from the Changes tab."))
         {
             _audit.Write("schedule.set", "declined", new System.Collections.Generic.Dictionary<string, string> { ["wanted"] = wanted.Encode() });
             throw new OperationCanceledException("Change declined; nothing was modified.");
