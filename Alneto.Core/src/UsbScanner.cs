@@ -58,7 +58,7 @@ public sealed class UsbScanner
         if (!run.Success)
         {
             return Record(new UsbScanResult(_clock(), drive, UsbVerdict.Failed,
-                Array.Empty<string>(), warnings, "Defender could not scan the drive: " + JournalFirstLine(run.StdErr, "unknown error")));
+                Array.Empty<string>(), warnings, "Defender could not scan the drive: " + FirstLineOr(run.StdErr, "unknown error")));
         }
 
         var threats = ThreatsOn(drive.Root)
@@ -165,7 +165,7 @@ public sealed class UsbScanner
         return r;
     }
 
-    private static string JournalFirstLine(string? s, string fallback)
+    private static string FirstLineOr(string? s, string fallback)
     {
         var line = ChangeJournal.FirstLine(s);
         return line.Length > 0 ? line : fallback;
