@@ -72,7 +72,7 @@ public sealed class TrackerMonitor
             .ToDictionary(g => g.Key,
                           g => g.Any(x => IsSink(x.Data)));
 
-        var created = new List<TrackerSighting>();
+        var recorded = new List<TrackerSighting>();
         lock (_lock)
         {
             var present = new HashSet<string>(StringComparer.Ordinal);
@@ -92,13 +92,13 @@ public sealed class TrackerMonitor
                 if (prev != null || _log.Count < MaxEntries)
                 {
                     _log[domain] = s;
-                    created.Add(s);
+                    recorded.Add(s);
                 }
             }
             _present = present;
-            if (created.Count > 0) Save();
+            if (recorded.Count > 0) Save();
         }
-        return created;
+        return recorded;
     }
 
     /// <summary>
