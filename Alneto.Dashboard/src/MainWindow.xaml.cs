@@ -371,7 +371,7 @@ public partial class MainWindow : Window
 
     {
 
-        if (WebSettingsGrid.SelectedItem is not Alneto.App.WebSettingRow row)
+        if (WebSettingsGrid.SelectedItem is not WebSettingRow row)
 
         {
 
