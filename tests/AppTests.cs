@@ -350,6 +350,7 @@ public sealed class AppJobTests
         using var app = new App();
         File.WriteAllText(Path.Combine(app.Pc.Folder, @"E:\", "game.com"), ScanJobTests.Eicar);
         await app.Model.ScanUsbNowAsync();
+        App.Until(() => app.Model.UsbEvents.Count > 0, "USB result row");
 
         var row = Assert.Single(app.Model.UsbEvents);
         Assert.Equal(("KINGSTON (E:)", "THREAT"), (row.Drive, row.Result));
